@@ -1,0 +1,45 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
+using JalveRen.Utils.HttpRequests;
+
+namespace JalveRen.Services
+{
+    internal class AxisSystemFirmwareDownloadService : DownloadService
+    {
+        private static readonly string ApiPrefix = "https://app.cloudvendor.example";
+        public AxisSystemFirmwareDownloadService()
+        {
+        }
+
+        protected override async Task<bool> DownloadImpl(string path, string url)
+        {
+            // Strips the service prefix so the path can be rebuilt through ApiUrlBuilder, which
+            // supplies the base address and query separator.
+            var apiPath = url.Replace(ApiPrefix, "");
+            var urlFinal = new ApiUrlBuilder()
+                            .Path(apiPath)
+                            .Build("&");
+            var mr = new ManualResetEvent(false);
+            mr.Reset();
+            var wc = new WebClient();
+            // The event fires on success, failure and cancel alike, so the wait below always ends
+            // once the transfer stops.
+            wc.DownloadFileCompleted += (sender, args) => mr.Set();
+            try
+            {
+                wc.DownloadFileAsync(new Uri(urlFinal), path);
+                 // Blocks a pool thread rather than the caller until the completion event signals.
+                 await Task.Run(() => { mr.WaitOne(); });
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+            // Success is judged only by the file existing at the path, not by the transfer result.
+            return File.Exists(path);
+        }
+    }
+}
