@@ -1,6 +1,5 @@
 namespace JalveRen.Models
 {
-    using JalveRen.Network;
 
     /// <summary>
     /// Plain scan result holding one network's SSID and signal level; both default to null and 0

@@ -10,7 +10,6 @@ using System.ComponentModel;
 using JalveRen.Constants;
 using JalveRen.Models;
 using JalveRen.Utils;
-using JalveRen.Utils.Logger;
 using JalveRen.Utils.Worklog;
 
 namespace JalveRen.Services

@@ -1132,7 +1132,7 @@ namespace JalveRen.Services
         {
             if (callback == null) callback = (dev, prog) => { };
 
-            if (device.DeviceStatus != Device.Status.OK)
+            if (device.DeviceStatus != Device.DeviceStatusCode.OK)
             {
                 return InitializeDeviceResult.Unauthorized;
             }

@@ -496,7 +496,7 @@ namespace JalveRen.Services
         {
             if (callback == null) callback = ((Device devuce, InitializeDeviceProgress progress) => { });
 
-            if (device.DeviceStatus != ServerConstants.DeviceStatus.NotRegistered)
+            if (device.DeviceStatus != Device.DeviceStatusCode.OK)
             {
                 return InitializeDeviceResult.Unauthorized;
             }

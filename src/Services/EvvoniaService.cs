@@ -9,7 +9,7 @@ namespace JalveRen.Services
     using global::JalveRen.Constants;
     using global::JalveRen.Models;
     using global::JalveRen.Utils;
-    using global::JalveRen.Utils.HttpRequests;
+    using static global::JalveRen.Utils.HttpRequests;
 
     using NLog;
 

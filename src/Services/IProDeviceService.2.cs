@@ -13,7 +13,7 @@ namespace JalveRen.Services
 {
     public partial class IProDeviceService : DeviceServiceBase
     {
-        public async Task<bool> UploadApplication(Device device, string filePath)
+        public override async Task<bool> UploadApplication(Device device, string filePath)
         {
             async Task<bool> DoRequest(AccessInfo info)
             {

@@ -1,4 +1,3 @@
-using JalveRen.DeviceExceptions;
 using JalveRen.Models;
 using JalveRen.Utils;
 using System;
@@ -230,7 +229,7 @@ namespace JalveRen.Services
             });
         }
 
-        public async Task<bool> ChangePassword(Device device, string password)
+        public override async Task<bool> ChangePassword(Device device, string password)
         {
             // Only the first 32 characters are sent and both password fields carry the same
             // truncated value, so a caller passing a longer password must use the truncated form

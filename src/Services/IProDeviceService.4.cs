@@ -7,11 +7,10 @@ using System.Net.Http.Headers;
 using System.Runtime.Serialization.Json;
 using System.Threading.Tasks;
 using System.Windows;
-using DeviceMgr.ProdInfo;
 using NLog;
 using JalveRen.Models;
 using JalveRen.Utils;
-using JalveRen.Utils.HttpRequests;
+using static JalveRen.Utils.HttpRequests;
 using JalveRen.Utils.IProHttpRequests;
 using static JalveRen.Services.DeviceServiceBase;
 
@@ -83,7 +82,7 @@ namespace JalveRen.Services
         /// CLIENT_APP_NAME以外のアプリが入っていればアンインストールする
         /// </summary>
         /// <param name="device">対象デバイス</param>
-        public async Task<bool> RemoveApplication(Device device)
+        public async Task<bool> RemoveApplicationsExceptClient(Device device)
         {
             // 入っているアプリのリスト取得
             async Task<bool> getList(AccessInfo info)

@@ -15,7 +15,7 @@ namespace JalveRen.Services
         /// <param name="device"></param>
         /// <param name="callback"></param>
         /// <returns></returns>
-        public async Task<InitializeDeviceResult> FormatSDCard(Device device, InitializeDeviceProgressDelegate callback)
+        public override async Task<InitializeDeviceResult> FormatSDCard(Device device, InitializeDeviceProgressDelegate callback)
         {
             // A no-op callback lets the progress calls run without null checks.
             if (callback == null)
@@ -132,7 +132,7 @@ namespace JalveRen.Services
                 return false;
             }, false);
 
-            return formatResult ? InitializeDeviceResult.Succeeded : InitializeDeviceResult.FormatSDCardFailed;
+            return formatResult ? InitializeDeviceResult.OK : InitializeDeviceResult.FailedToFormatSDCard;
         }
     }
 }

@@ -1,7 +1,7 @@
 using Newtonsoft.Json.Linq;
 using NLog;
 using JalveRen.Models;
-using JalveRen.Models.Device;
+using static JalveRen.Models.Device;
 using JalveRen.Utils;
 using System;
 using System.Collections.Generic;
@@ -16,7 +16,7 @@ namespace JalveRen.Services
 {
     public partial class IProDeviceService : DeviceServiceBase
     {
-        public async Task<DeviceSetting> GetDeviceSetting(Models.Device device)
+        public override async Task<DeviceSetting> GetDeviceSetting(Models.Device device)
         {
             try
             {
@@ -33,7 +33,7 @@ namespace JalveRen.Services
                 }
                 else
                 {
-                    return await ExecuteRequest(
+                    return await ExecuteRequest<DeviceSetting>(
                         device,
                         async info =>
                         {

@@ -4,7 +4,7 @@ using JalveRen.Constants;
 using JalveRen.Exceptions;
 using JalveRen.Models;
 using JalveRen.Utils;
-using JalveRen.Utils.HttpRequests;
+using static JalveRen.Utils.HttpRequests;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -1509,7 +1509,7 @@ namespace JalveRen.Services
 
             // Only devices already reported as ready are initialised. Anything else is reported as
             // unauthorized without contacting the camera.
-            if (device.DeviceStatus != Device.STATUS_READY)
+            if (device.DeviceStatus != Device.DeviceStatusCode.OK)
             {
                 return InitializeDeviceResult.Unauthorized;
             }

@@ -84,7 +84,7 @@ namespace JalveRen.Views.Windows
                 if (plugin == PluginId.PeopleCounter)
                 {
                     // AXIS People Counterの条件チェック
-                    Version notSupportedVersionMax = new Version(3, 14, 0);
+                    System.Version notSupportedVersionMax = new System.Version(3, 14, 0);
                     // root passwordの設定（設定されていなければデフォルトパスワードをセットする）
                     await service.SetDefaultRootPasswordIfNeeded(this.Device, true);
 

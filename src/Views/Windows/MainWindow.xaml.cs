@@ -27,7 +27,7 @@ namespace JalveRen.Views.Windows
             Assembly assm = Assembly.GetExecutingAssembly();
 
             AssemblyTitleAttribute title = System.Attribute.GetCustomAttribute(assm, typeof(AssemblyTitleAttribute)) as AssemblyTitleAttribute;
-            Version ver = Assembly.GetExecutingAssembly().GetName().Version;
+            System.Version ver = Assembly.GetExecutingAssembly().GetName().Version;
             this.Title = title.Title + " - v" + ver.ToString(3);
 
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using JalveRen.Models;
 using JalveRen.Utils;
+using Nito.AsyncEx;
 
 namespace JalveRen.Views.Windows
 {

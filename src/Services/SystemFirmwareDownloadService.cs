@@ -3,14 +3,14 @@ using System.IO;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
-using JalveRen.Utils.HttpRequests;
+using static JalveRen.Utils.HttpRequests;
 
 namespace JalveRen.Services
 {
-    internal class AxisSystemFirmwareDownloadService : DownloadService
+    internal class SystemFirmwareDownloadService : DownloadService
     {
         private static readonly string ApiPrefix = "https://app.cloudvendor.example";
-        public AxisSystemFirmwareDownloadService()
+        public SystemFirmwareDownloadService()
         {
         }
 

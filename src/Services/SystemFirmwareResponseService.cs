@@ -7,7 +7,7 @@ using JalveRen.Models;
 
 namespace JalveRen.Services
 {
-    public class AxisSystemFirmwareResponseService: ISystemFirmwareCheckService
+    public class SystemFirmwareResponseService: ISystemFirmwareCheckService
     {
         /// <summary>
         /// One semaphore per model id, shared across instances, so only one lookup per model
@@ -24,12 +24,17 @@ namespace JalveRen.Services
             new ConcurrentDictionary<string, SystemFirmwareResponseBase>();
 
         private EvvoniaService Service;
-        public AxisSystemFirmwareResponseService(EvvoniaService service)
+        public SystemFirmwareResponseService(EvvoniaService service)
         {
             this.Service = service;
         }
 
-        public async Task<bool> IsNeedUpgrade(Device device)
+        protected EvvoniaService GetService()
+        {
+            return this.Service;
+        }
+
+        public virtual async Task<bool> IsNeedUpgrade(Device device)
         {
             // A device without DeviceInfo or product number yields null here, which reports no
             // upgrade.
@@ -74,7 +79,7 @@ namespace JalveRen.Services
             return "";
         }
         
-        private async Task<SystemFirmwareResponseBase> GetFirmwareResponse(string modelId)
+        protected virtual async Task<SystemFirmwareResponseBase> GetFirmwareResponse(string modelId)
         {
             if (modelId == null)
             {

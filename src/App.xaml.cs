@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace JalveRen
+{
+    public partial class App : Application
+    {
+    }
+}

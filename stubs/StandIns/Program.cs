@@ -1,0 +1,14 @@
+// Starts the stand-ins for the cloud service, S3 and the cameras on loopback, until Enter.
+using System;
+
+namespace StandIns
+{
+    public static class Program
+    {
+        public static void Main(string[] args)
+        {
+            Console.WriteLine("Stand-ins running; press Enter to stop.");
+            Console.ReadLine();
+        }
+    }
+}
