@@ -7,6 +7,7 @@ namespace StandIns
     {
         public static void Main(string[] args)
         {
+            new CloudStandIn().Start(); new S3StandIn().Start();
             Console.WriteLine("Stand-ins running; press Enter to stop.");
             Console.ReadLine();
         }
