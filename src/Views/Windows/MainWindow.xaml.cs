@@ -31,6 +31,8 @@ namespace JalveRen.Views.Windows
             this.Title = title.Title + " - v" + ver.ToString(3);
 
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+
+            Navigate(new Pages.DeviceListPage());
         }
     }
 }
