@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
+using System.Threading.Tasks;
 using JalveRen.Models;
 using JalveRen.Services;
 using JalveRen.Views.Pages;
@@ -8,8 +10,15 @@ using Xunit;
 
 namespace JalveRen.Tests
 {
-    public class DeviceListTests
+    public class DeviceListTests : IClassFixture<CloudHosts>
     {
+        private readonly CloudHosts hosts;
+
+        public DeviceListTests(CloudHosts hosts)
+        {
+            this.hosts = hosts;
+        }
+
         private static Device Camera(string serial, string address, bool permission)
         {
             return new Device
@@ -68,6 +77,33 @@ namespace JalveRen.Tests
             Assert.False(DeviceListLogic.IsSubscriptionConfirmed(null, null, default(DateTime)));
             Assert.False(DeviceListLogic.IsSubscriptionConfirmed(plan, owner, default(DateTime)));
             Assert.False(DeviceListLogic.IsSubscriptionConfirmed(plan, owner, new DateTime(2030, 4, 2)));
+        }
+
+        [Fact]
+        public async Task SubscribeMakesTheCallsOfTheWindowsChoices()
+        {
+            var contractDate = new DateTime(2030, 4, 1);
+            var plan = new SubscriptionItem { ID = 2 };
+            var owner = new EvvoniaUser { Number = "U0002" };
+            var group = new DeviceGroup { ID = 2 };
+            var installer = new EvvoniaUser { Number = "I0001" };
+
+            Assert.Null(await DeviceListLogic.Subscribe("dev-axis-0001", plan, contractDate, owner, group, installer));
+            var axis = hosts.Cloud.Devices.Single(d => d.DeviceId == "dev-axis-0001");
+            Assert.Equal("2030-04-01", axis.Subscriptions.Single(s => s.ItemId == 2).ContractDate);
+            Assert.Equal("U0002", axis.Owner);
+            Assert.Equal(2, axis.GroupId);
+            Assert.Equal("I0001", axis.Installer);
+
+            // A failed step stops the later ones; no group or installer chosen means no call.
+            Assert.Equal("契約の作成に失敗しました。",
+                await DeviceListLogic.Subscribe("dev-canon-0001", new SubscriptionItem { ID = 99 }, contractDate, owner, null, null));
+            Assert.Equal("U0001", hosts.Cloud.Devices.Single(d => d.DeviceId == "dev-canon-0001").Owner);
+            Assert.Null(await DeviceListLogic.Subscribe("dev-canon-0001", plan, contractDate, owner, null, null));
+            var canon = hosts.Cloud.Devices.Single(d => d.DeviceId == "dev-canon-0001");
+            Assert.Equal("U0002", canon.Owner);
+            Assert.Null(canon.GroupId);
+            Assert.Null(canon.Installer);
         }
     }
 }
