@@ -10,7 +10,6 @@ using Microsoft.Win32;
 using JalveRen.Constants;
 using JalveRen.Models;
 using JalveRen.Services;
-using JalveRen.Utils.Worklog;
 using JalveRen.Views.Windows;
 
 namespace JalveRen.Views.Pages
@@ -214,11 +213,6 @@ namespace JalveRen.Views.Pages
                 {
                     ok = await service.SetIPAddress(device, window.IP, window.SubnetMask, window.DefaultGateway, window.PrimaryDNS, window.SecondaryDNS);
                 }
-                if (ok)
-                {
-                    // As IPSettingWindow does for each camera it sets.
-                    WorklogManager.GetInstance().Logging(device, WorklogManager.FormatSelect.IPSetting);
-                }
                 return ok ? "成功" : "失敗";
             });
         }
@@ -354,11 +348,6 @@ namespace JalveRen.Views.Pages
             await RunJob(devices, "初期化", async (service, device, progress) =>
             {
                 var result = await service.InitializeDevice(device, callback: ShowProgress("初期化", progress));
-                if (result == InitializeDeviceResult.OK)
-                {
-                    // As the shipment does for each camera it initializes.
-                    WorklogManager.GetInstance().Logging(device, WorklogManager.FormatSelect.Kitting);
-                }
                 return result.ToString();
             });
         }
