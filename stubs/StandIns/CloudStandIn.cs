@@ -235,7 +235,10 @@ namespace StandIns
                 case "GET /manage/v1/profile":
                     return (200, new { user_number = account.UserNumber, agency = new { name = account.Agency } });
                 case "GET /manage/v1/users":
-                    return (200, Page(Users.Where(u => p["agency"] == null || u.Agency == p["agency"]).ToList(), p));
+                    {
+                        var agency = p["agency"];
+                        return (200, Page(Users.Where(u => agency == null || u.Agency == agency).ToList(), p));
+                    }
                 case "GET /agency/installer/list":
                     return (200, Page(Installers, p));
                 case "POST /agency/installation":

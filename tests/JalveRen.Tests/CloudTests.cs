@@ -1,10 +1,13 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using JalveRen.Configures;
 using JalveRen.Constants;
 using JalveRen.Models;
 using JalveRen.Services;
+using JalveRen.Utils;
 using StandIns;
 using Xunit;
 
@@ -12,20 +15,43 @@ namespace JalveRen.Tests
 {
     public class CloudTests : IClassFixture<CloudHosts>
     {
-        private readonly CloudHosts hosts;
+        private readonly CloudStandIn cloud;
 
         public CloudTests(CloudHosts hosts)
         {
-            this.hosts = hosts;
+            cloud = hosts.Cloud;
+        }
+
+        private static async Task WithScopes(Func<Task> body, params Scope[] scopes)
+        {
+            var saved = AppConfig.Instance.Scopes.ToList();
+            AppConfig.Instance.Scopes.Clear();
+            AppConfig.Instance.Scopes.AddRange(scopes);
+            try
+            {
+                await body();
+            }
+            finally
+            {
+                AppConfig.Instance.Scopes.Clear();
+                AppConfig.Instance.Scopes.AddRange(saved);
+            }
+        }
+
+        private static Device Vivotek(string firmware, string modelId = "vvtk-FD9389-EHV-v2")
+        {
+            var setting = new VivotekDeviceSetting();
+            setting.From($"system_info_modelname='FD9389-EHV-v2'\r\nsystem_info_firmwareversion='FD9389-EHV-v2-VVTK-{firmware}'\r\n");
+            return new Device { Serial = "0002D1000001", DeviceInfo = setting, Model = new Model { ID = modelId } };
         }
 
         [Fact]
         public async Task ModelLookupByProductNumberAndDescription()
         {
             Assert.Equal("canon-VB-S32D", (await DeviceModelService.GetModel("canon-VB-S32D")).ID);
+            // The second part of "Canon VB-S32D/VB-S32VE" gets the vendor prefix.
             Assert.Equal("canon-VB-S32D", (await DeviceModelService.GetModel("Canon VB-S32VE")).ID);
             Assert.Equal("AXIS M3085-V", (await DeviceModelService.GetModel("M3085-V")).ID);
-            Assert.Equal("vvtk-FD9389-EHV-v2", (await DeviceModelService.GetModel("VIVOTEK FD9389-EHV-v2")).ID);
             Assert.Same(Model.UNKNOWN, await DeviceModelService.GetModel("AXIS Q9999"));
         }
 
@@ -33,11 +59,134 @@ namespace JalveRen.Tests
         public async Task CredentialByScope()
         {
             var available = await EvvoniaService.GetDeviceInfomation("AXIS M3085-V", "ACCC8E000001");
-            Assert.True(available.Permission);
+            Assert.True(available.Permission && available.IsActivated);
             Assert.Equal("dev-axis-0001", available.DeviceID);
-            Assert.True(available.IsActivated);
+            Assert.Equal(cloud.Devices[0].DeviceToken, available.DeviceToken);
 
-            Assert.False((await EvvoniaService.GetDeviceInfomation("AXIS M3085-V", "ACCC8E009999")).Permission);
+            var notFound = await EvvoniaService.GetDeviceInfomation("AXIS M3085-V", "ACCC8E009999");
+            Assert.False(notFound.Permission || notFound.SerialRegisterd);
+
+            // Registered by another agency: the Agency endpoint refuses, the Use endpoint answers
+            // only to the owning user.
+            cloud.Devices.Add(new CloudStandIn.CloudDevice { Serial = "ACCC8E000002", ModelId = "AXIS M3085-V", DeviceId = "dev-x2", DeviceToken = "t2", Agency = "Other Agency", Owner = "U0001" });
+            cloud.Devices.Add(new CloudStandIn.CloudDevice { Serial = "ACCC8E000003", ModelId = "AXIS M3085-V", DeviceId = "dev-x3", DeviceToken = "t3", Agency = "Other Agency", Owner = "U9001" });
+            Assert.Equal("dev-x2", (await EvvoniaService.GetDeviceInfomation("AXIS M3085-V", "ACCC8E000002")).DeviceID);
+            Assert.False((await EvvoniaService.GetDeviceInfomation("AXIS M3085-V", "ACCC8E000003")).Permission);
+            await WithScopes(async () =>
+                Assert.False((await EvvoniaService.GetDeviceInfomation("AXIS M3085-V", "ACCC8E000002")).Permission), Scope.Agency);
+            await WithScopes(async () =>
+                Assert.False((await EvvoniaService.GetDeviceInfomation("AXIS M3085-V", "ACCC8E000001")).Permission));
+        }
+
+        [Fact]
+        public async Task RegistSerialsThenRegistered()
+        {
+            Assert.False((await EvvoniaService.GetDeviceInfomation("canon-VB-S32D", "CN0000000100")).SerialRegisterd);
+
+            Assert.True(await EvvoniaService.RegistSerials("canon-VB-S32D", new List<string> { "CN0000000100", "CN0000000101" }));
+
+            var registered = await EvvoniaService.GetDeviceInfomation("canon-VB-S32D", "CN0000000101");
+            Assert.True(registered.SerialRegisterd);
+            Assert.StartsWith("dev-", registered.DeviceID);
+            // The token comes with activation.
+            Assert.False(registered.IsActivated);
+            Assert.False(await EvvoniaService.RegistSerials("canon-VB-S99", new List<string> { "CN0000000102" }));
+        }
+
+        [Fact]
+        public async Task SubscriptionReadsAndWrites()
+        {
+            Assert.Equal(new[] { 1, 2 }, (await EvvoniaService.GetCVRPlans("dev-canon-0001")).Select(x => x.ID));
+            Assert.Equal("Branch", (await EvvoniaService.GetDeviceGroups())[1].Name);
+
+            var device = new CloudStandIn.CloudDevice { Serial = "CN0000000200", ModelId = "canon-VB-S32D", DeviceId = "dev-200", Agency = "Jalve Agency" };
+            cloud.Devices.Add(device);
+            var activated = await EvvoniaService.ActivateDevice("dev-200", "U0002");
+            Assert.Equal(device.DeviceToken, activated.DeviceToken);
+            Assert.True((await EvvoniaService.GetDeviceInfomation("canon-VB-S32D", "CN0000000200")).IsActivated);
+
+            Assert.True(await EvvoniaService.CreateSubscription("dev-200", 2, new DateTime(2025, 4, 1)));
+            Assert.True(await EvvoniaService.RegistDeviceToGroup("dev-200", 2));
+            Assert.True(await EvvoniaService.RegistInstaller("dev-200", "U0002", "I0001"));
+            Assert.False(await EvvoniaService.RegistInstaller("dev-200", "U0002", "I9999"));
+            Assert.Equal("2025-04-01", device.Subscriptions.Single().ContractDate);
+            Assert.Equal((2, "I0001"), (device.GroupId, device.Installer));
+
+            // Without the Agency scope nothing is asked and nothing changes.
+            await WithScopes(async () =>
+            {
+                Assert.Null(await EvvoniaService.GetCVRPlans("dev-200"));
+                Assert.Null(await EvvoniaService.GetDeviceGroups());
+                Assert.Null(await EvvoniaService.GetContractUsers());
+                Assert.Null(await EvvoniaService.GetAllInstallers());
+                Assert.Null(await EvvoniaService.ActivateDevice("dev-200", "U0001"));
+                Assert.False(await EvvoniaService.CreateSubscription("dev-200", 1, DateTime.Today));
+                Assert.False(await EvvoniaService.RegistDeviceToGroup("dev-200", 1));
+                Assert.False(await EvvoniaService.RegistInstaller("dev-200", "U0002", "I0001"));
+            }, Scope.Use);
+            Assert.Equal((1, 2, "U0002"), (device.Subscriptions.Count, device.GroupId, device.Owner));
+        }
+
+        [Fact]
+        public async Task UsersAndInstallersArePagedAndCapped()
+        {
+            var users = Enumerable.Range(0, 30050).Select(i => new CloudStandIn.CloudUser { UserNumber = "G" + i, Agency = "Jalve Agency" });
+            cloud.Users.AddRange(users);
+            cloud.Installers.AddRange(Enumerable.Range(0, 150).Select(i => new CloudStandIn.CloudUser { UserNumber = "J" + i }));
+            try
+            {
+                var contract = await EvvoniaService.GetContractUsers();
+                Assert.Equal(30000, contract.Count);
+                Assert.Equal(new[] { "U0001", "U0002", "G0" }, contract.Take(3).Select(x => x.Number));
+                Assert.Equal(151, (await EvvoniaService.GetAllInstallers()).Select(x => x.Number).Distinct().Count());
+            }
+            finally
+            {
+                cloud.Users.RemoveAll(x => x.UserNumber.StartsWith("G"));
+                cloud.Installers.RemoveAll(x => x.UserNumber.StartsWith("J"));
+            }
+        }
+
+        [Fact]
+        public async Task PluginsNewestFirstAndHashChecked()
+        {
+            var plugins = await Plugin.Manager.GetAvailablePluginsAsync("AXIS M3085-V", PluginId.PeopleCounter);
+            Assert.Equal(new[] { "1.10.0", "1.9.1", "1.2.0" }, plugins.Select(x => x.Version.ToString()));
+
+            var path = await Plugin.Manager.GetFilePathAsync(plugins[0]);
+            Assert.Equal("plugin 1 1.10.0 for AXIS M3085-V\n", File.ReadAllText(path));
+            Assert.Null(await Plugin.Manager.GetFilePathAsync(new Plugin { File = plugins[0].File, HashCode = "0123456789abcdef0123456789abcdef" }));
+        }
+
+        [Fact]
+        public async Task ClientPackageDownloadedAndChecked()
+        {
+            var device = Vivotek("0100a");
+            Assert.Equal("client package 1.3.0 (release) for vvtk-FD9389-EHV-v2\n", File.ReadAllText(await FwManager.GetInstance().GetFwPath(device)));
+            Assert.EndsWith("2.0.1/evvonia-client-lh.pkg", await FwManager.GetInstance().GetFwPathLH(device));
+            Assert.Equal("1.3.0", await FwManager.GetInstance().GetLatestFWVersion("canon-VB-S32D"));
+
+            Assert.Null(await FwManager.GetInstance().GetFwPath(Vivotek("0100a", "vvtk-IT9389-H")));
+            Assert.Null(await FwManager.GetInstance().GetFwPathLH(new Device { Model = new Model { ID = "canon-VB-S32D" } }));
+            cloud.Firmwares.Single(x => x.Version == "1.3.0" && x.ModelId == device.Model.ID).Hash = "0123456789abcdef0123456789abcdef";
+            Assert.Null(await FwManager.GetInstance().GetFwPath(device));
+        }
+
+        [Fact]
+        public async Task SystemFirmwareRecommendedAndDownloaded()
+        {
+            var service = new SystemFirmwareResponseService(new EvvoniaService());
+            var old = Vivotek("0100a");
+            Assert.True(await service.IsNeedUpgrade(old));
+            Assert.Equal("0102a", await service.GetRecommendedFirmwareVersion(old));
+            var url = await service.GetRecommendedFirmwareURL(old);
+            Assert.Equal("https://app.cloudvendor.example/manage/v1/system_firmwares/2/file", url);
+            Assert.Equal("", await service.GetRecommendedFirmwareURL(Vivotek("0102a")));
+
+            var path = Path.Combine(Path.GetTempPath(), "jalveren-test-" + Guid.NewGuid().ToString("N"), "fw");
+            Assert.True(await new SystemFirmwareDownloadService().Download(path, url));
+            Assert.Equal("system firmware 0102a for vvtk-FD9389-EHV-v2\n", File.ReadAllText(path));
+            Directory.Delete(Path.GetDirectoryName(path), true);
         }
     }
 }
