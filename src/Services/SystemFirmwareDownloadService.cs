@@ -27,7 +27,8 @@ namespace JalveRen.Services
             var wc = new WebClient();
             // The event fires on success, failure and cancel alike, so the wait below always ends
             // once the transfer stops.
-            wc.DownloadFileCompleted += (sender, args) => mr.Set();
+            Exception error = null;
+            wc.DownloadFileCompleted += (sender, args) => { error = args.Error; mr.Set(); };
             try
             {
                 wc.DownloadFileAsync(new Uri(urlFinal), path);
@@ -38,7 +39,13 @@ namespace JalveRen.Services
             {
                 return false;
             }
-            // Success is judged only by the file existing at the path, not by the transfer result.
+            // A failed transfer can leave a partial or empty file, which a later Download would take
+            // as done.
+            if (error != null)
+            {
+                File.Delete(path);
+                return false;
+            }
             return File.Exists(path);
         }
     }

@@ -186,6 +186,8 @@ namespace JalveRen.Tests
             var path = Path.Combine(Path.GetTempPath(), "jalveren-test-" + Guid.NewGuid().ToString("N"), "fw");
             Assert.True(await new SystemFirmwareDownloadService().Download(path, url));
             Assert.Equal("system firmware 0102a for vvtk-FD9389-EHV-v2\n", File.ReadAllText(path));
+            Assert.False(await new SystemFirmwareDownloadService().Download(path + "2", url.Replace("/2/", "/9/")));
+            Assert.False(File.Exists(path + "2"));
             Directory.Delete(Path.GetDirectoryName(path), true);
         }
     }
