@@ -8,6 +8,7 @@ namespace StandIns
         public static void Main(string[] args)
         {
             new CloudStandIn().Start(); new S3StandIn().Start();
+            new IProCamera().Start();
             Console.WriteLine("Stand-ins running; press Enter to stop.");
             Console.ReadLine();
         }
