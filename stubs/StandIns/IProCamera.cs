@@ -35,6 +35,8 @@ namespace StandIns
         public string Model = "WV-S1136";
         public string Architecture = "s3l";
         public string FirmwareVersion = "2.40";
+        /// <summary>Name of the add-on in the cloud's client package.</summary>
+        public string ClientAppName = "client";
         public string User = "admin";
         /// <summary>null in the factory state: no administrator registered.</summary>
         public string Password = "12345";
@@ -150,7 +152,7 @@ namespace StandIns
         {
             var request = context.Request;
             var path = request.Url.AbsolutePath;
-            var p = ReadParameters(request, body);
+            var p = Parameters(request, body);
             if (path == "/cgi-bin/initial" && request.HttpMethod == "GET")
             {
                 Reply(context, 200, "initial=" + (Password == null ? "1" : ""));
@@ -276,7 +278,7 @@ namespace StandIns
                         return;
                     }
                     Firmware = parts["pics"];
-                    FirmwareVersion = Header(Firmware, "version") ?? FirmwareVersion;
+                    FirmwareVersion = VersionOf(Firmware, "system firmware") ?? FirmwareVersion;
                     Log.Add("firmware " + FirmwareVersion);
                     if (parts.ContainsKey("initial") && Latin1.GetString(parts["initial"]) == "1")
                     {
@@ -288,6 +290,27 @@ namespace StandIns
                     Reply(context, 404, "Not Found");
                     return;
             }
+        }
+
+        /// <summary>
+        /// Query and urlencoded form fields, read without System.Web: under Mono its first use in the
+        /// tests' domain replaces the configuration the program reads its settings from.
+        /// </summary>
+        private static NameValueCollection Parameters(HttpListenerRequest request, byte[] body)
+        {
+            var parameters = new NameValueCollection(StringComparer.OrdinalIgnoreCase);
+            var text = request.Url.Query.TrimStart('?');
+            if ((request.ContentType ?? "").StartsWith("application/x-www-form-urlencoded"))
+            {
+                text += "&" + Encoding.UTF8.GetString(body);
+            }
+            foreach (var pair in text.Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                var index = pair.IndexOf('=');
+                string Decode(string value) => Uri.UnescapeDataString(value.Replace('+', ' '));
+                parameters.Add(Decode(index < 0 ? pair : pair.Substring(0, index)), index < 0 ? "" : Decode(pair.Substring(index + 1)));
+            }
+            return parameters;
         }
 
         private bool Authorized(HttpListenerContext context)
@@ -416,44 +439,47 @@ namespace StandIns
             Reply(context, 200, "OK");
         }
 
-        /// <summary>A package starts with "name=" and "version=" lines.</summary>
+        /// <summary>
+        /// The cloud's client package reads "client package VERSION ..."; the add-on it holds is
+        /// named ClientAppName.
+        /// </summary>
         private void InstallOrUpdate(HttpListenerContext context, string path, Dictionary<string, byte[]> parts)
         {
-            var name = parts.ContainsKey("file") ? Header(parts["file"], "name") : null;
-            var version = parts.ContainsKey("file") ? Header(parts["file"], "version") : null;
-            if (name == null || version == null)
+            var version = parts.ContainsKey("file") ? VersionOf(parts["file"], "client package") : null;
+            if (version == null)
             {
                 Reply(context, 400, "not a package");
                 return;
             }
             if (path == "/cgi-bin/adam_install.cgi")
             {
-                if (Apps.Any(a => a.Name == name))
+                if (Apps.Any(a => a.Name == ClientAppName))
                 {
                     Reply(context, 409, "installed already");
                     return;
                 }
-                AddApp(name, version, false);
-                Log.Add($"install {name} {version}");
+                AddApp(ClientAppName, version, false);
+                Log.Add($"install {ClientAppName} {version}");
             }
             else
             {
                 var id = parts.ContainsKey("installId") ? Latin1.GetString(parts["installId"]) : null;
-                var app = Apps.FirstOrDefault(a => a.InstallId == id && a.Name == name);
+                var app = Apps.FirstOrDefault(a => a.InstallId == id && a.Name == ClientAppName);
                 if (app == null)
                 {
                     Reply(context, 404, "no such add-on");
                     return;
                 }
                 app.Version = version;
-                Log.Add($"update {name} {version}");
+                Log.Add($"update {app.Name} {version}");
             }
             Reply(context, 200, "OK");
         }
 
-        private static string Header(byte[] data, string key)
+        /// <summary>The word after kind at the start of data, as in "system firmware 2.50 for ...".</summary>
+        private static string VersionOf(byte[] data, string kind)
         {
-            var match = Regex.Match(Latin1.GetString(data), "^" + key + "=(.*?)\r?$", RegexOptions.Multiline);
+            var match = Regex.Match(Latin1.GetString(data), "^" + kind + " (\\S+)");
             return match.Success ? match.Groups[1].Value : null;
         }
 

@@ -12,13 +12,14 @@ using Xunit;
 
 namespace JalveRen.Tests
 {
-    public class IProTests : IDisposable
+    public class IProTests : IClassFixture<CloudHosts>, IDisposable
     {
         private readonly IProCamera camera = new IProCamera();
         private readonly DeviceServiceBase service = DeviceServiceFactory.Factory(DeviceVendor.IPRO);
 
-        public IProTests()
+        public IProTests(CloudHosts hosts)
         {
+            camera.ClientAppName = service.CLIENT_APP_NAME;
             camera.Start();
         }
 
@@ -27,28 +28,89 @@ namespace JalveRen.Tests
             camera.Dispose();
         }
 
-        private async Task<Device> ReadDevice()
+        private async Task<Device> CheckedDevice()
         {
             var device = new Device { Serial = camera.Serial, IPAddress = camera.Address };
-            device.DeviceInfo = await service.GetDeviceSetting(device);
+            Assert.Equal(CheckDeviceInfoResult.OK, await service.CheckDeviceInfo(device));
             return device;
         }
 
         [Fact]
-        public async Task CameraInInitialStateGivesDefaultSetting()
+        public async Task CheckFillsSettingAndInitialCameraGivesDefault()
         {
-            camera.Password = null;
-            var setting = (IProDeviceSetting)await ReadDevice().ContinueWith(t => t.Result.DeviceInfo);
+            var client = camera.AddApp(service.CLIENT_APP_NAME, "1.2.0", true);
+            camera.ExtAppMode = true;
+            var device = await CheckedDevice();
 
-            Assert.True(setting.Permission);
-            Assert.False(setting.InitializedRootPassword);
-            Assert.Null(setting.ProductNumber);
+            var setting = (IProDeviceSetting)device.DeviceInfo;
+            Assert.Equal("WV-S1136", device.Model.ID);
+            Assert.True(device.ServerInfo.IsActivated);
+            Assert.Equal((IProDeviceSetting.IPRO_ARCHITECTURE_ID.s3l, IProDeviceSetting.IPRO_SDCARD_SUPPORT_MODE.SDCARD_ENABLE, true, 30000, 1024),
+                (setting.ArchitectureID, setting.SupportSDCard, setting.SDCardExtMode, setting.SDCardTotalSize, setting.SDCardRemainSize));
+            Assert.Equal((client.InstallId, "1.2.0", "running"), (setting.EvvoniaClientIndex, setting.EvvoniaClientVersion, setting.EvvoniaClientStatus));
+            Assert.True(setting.InitializedRootPassword);
+
+            camera.Password = null;
+            var initial = (IProDeviceSetting)await service.GetDeviceSetting(device);
+            Assert.True(initial.Permission);
+            Assert.False(initial.InitializedRootPassword);
+            Assert.Null(initial.ProductNumber);
+        }
+
+        [Fact]
+        public async Task InitializeSetsModesInstallsClientAndWritesToken()
+        {
+            camera.SdCard = "off";
+            camera.AddApp("viewer", "1.0", true);
+            var device = await CheckedDevice();
+
+            Assert.Equal(InitializeDeviceResult.OK, await service.InitializeDevice(device));
+
+            Assert.Equal(("1", "on", true), (camera.Settings["ext_ramextend"], camera.SdCard, camera.ExtAppMode));
+            var client = Assert.Single(camera.Apps);
+            Assert.Equal((service.CLIENT_APP_NAME, "1.3.0", true), (client.Name, client.Version, client.Running));
+            Assert.Equal("{\"token\":\"" + device.ServerInfo.DeviceToken + "\"}", client.Data);
+            Assert.Equal("12345", camera.Password);
+        }
+
+        [Fact]
+        public async Task InstallUpdatesClientInPlace()
+        {
+            var client = camera.AddApp(service.CLIENT_APP_NAME, "1.2.0", false);
+            var device = await CheckedDevice();
+            var package = Path.Combine(Path.GetTempPath(), "ipro-client.ext");
+            File.WriteAllText(package, "client package 1.4.0");
+
+            Assert.True(await service.InstallEvvoniaApplication(device, package));
+
+            Assert.Same(client, Assert.Single(camera.Apps));
+            Assert.Equal(("1.4.0", true), (client.Version, client.Running));
+            Assert.Equal(client.InstallId, device.DeviceInfo.EvvoniaClientIndex);
+        }
+
+        [Fact]
+        public async Task FirmwareUpgradeFollowsArchitectureRule()
+        {
+            // s2 on 2.40 takes only versions below 2.50: the default 2.50 is refused
+            camera.Architecture = "s2";
+            Assert.True(await service.UpgradeSystemFirmware(await CheckedDevice()));
+            Assert.Null(camera.Firmware);
+
+            camera.Architecture = "s3l";
+            var device = await CheckedDevice();
+            // the service then waits minutes for the camera; the upload is what the rule decides
+            _ = service.UpgradeSystemFirmware(device);
+            for (var i = 0; i < 300 && camera.Firmware == null; i++)
+            {
+                await Task.Delay(100);
+            }
+            Assert.Equal("2.50", camera.FirmwareVersion);
         }
 
         [Fact]
         public async Task NetworkFixedThenDhcp()
         {
-            var device = await ReadDevice();
+            var device = await CheckedDevice();
 
             Assert.True(await service.SetIPAddress(device, IPAddress.Parse(camera.Address), IPAddress.Parse("255.255.0.0"),
                 IPAddress.Parse("127.0.0.1"), IPAddress.Parse("127.0.0.53"), null));
@@ -64,7 +126,7 @@ namespace JalveRen.Tests
         [Fact]
         public async Task SdCardFormatEndsOkOrFails()
         {
-            var device = await ReadDevice();
+            var device = await CheckedDevice();
 
             Assert.Equal(InitializeDeviceResult.OK, await service.FormatSDCard(device));
             Assert.Equal(30000, ((IProDeviceSetting)device.DeviceInfo).SDCardRemainSize);
@@ -77,7 +139,7 @@ namespace JalveRen.Tests
         public async Task FactoryResetStopsAndRemovesClientFirst()
         {
             var client = camera.AddApp(service.CLIENT_APP_NAME, "1.0.0", true);
-            var device = await ReadDevice();
+            var device = await CheckedDevice();
             Assert.Equal(client.InstallId, device.DeviceInfo.EvvoniaClientIndex);
 
             Assert.True(await service.ResetFactoryDefault(device, false));
@@ -92,7 +154,7 @@ namespace JalveRen.Tests
         [Fact]
         public async Task ServerReportIsTheCameraLog()
         {
-            var device = await ReadDevice();
+            var device = await CheckedDevice();
             var path = Path.Combine(Path.GetTempPath(), "ipro-report.txt");
 
             Assert.True(await service.GetServerReport(device, path));
