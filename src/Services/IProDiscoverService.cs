@@ -121,8 +121,9 @@ namespace JalveRen.Services
                     return device.SerialNumber.IsNullOrEmpty() ? null : device;
                 }
             }
-            catch (HttpRequestException)
+            catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException)
             {
+                // nothing answers there
                 return null;
             }
         }
