@@ -6,7 +6,6 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading.Tasks;
-using System.Web;
 
 namespace StandIns
 {
@@ -74,13 +73,23 @@ namespace StandIns
             }
         }
 
-        /// <summary>Query string and urlencoded form fields together.</summary>
+        /// <summary>
+        /// Query and urlencoded form fields together, read without System.Web: under Mono its first
+        /// use in the tests' domain replaces the configuration the program reads its settings from.
+        /// </summary>
         protected static NameValueCollection ReadParameters(HttpListenerRequest request, byte[] body)
         {
-            var parameters = HttpUtility.ParseQueryString(request.Url.Query);
+            var parameters = new NameValueCollection(StringComparer.OrdinalIgnoreCase);
+            var text = request.Url.Query.TrimStart('?');
             if ((request.ContentType ?? "").StartsWith("application/x-www-form-urlencoded"))
             {
-                parameters.Add(HttpUtility.ParseQueryString(Encoding.UTF8.GetString(body)));
+                text += "&" + Encoding.UTF8.GetString(body);
+            }
+            foreach (var pair in text.Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                var index = pair.IndexOf('=');
+                string Decode(string value) => Uri.UnescapeDataString(value.Replace('+', ' '));
+                parameters.Add(Decode(index < 0 ? pair : pair.Substring(0, index)), index < 0 ? "" : Decode(pair.Substring(index + 1)));
             }
             return parameters;
         }

@@ -152,7 +152,7 @@ namespace StandIns
         {
             var request = context.Request;
             var path = request.Url.AbsolutePath;
-            var p = Parameters(request, body);
+            var p = ReadParameters(request, body);
             if (path == "/cgi-bin/initial" && request.HttpMethod == "GET")
             {
                 Reply(context, 200, "initial=" + (Password == null ? "1" : ""));
@@ -290,27 +290,6 @@ namespace StandIns
                     Reply(context, 404, "Not Found");
                     return;
             }
-        }
-
-        /// <summary>
-        /// Query and urlencoded form fields, read without System.Web: under Mono its first use in the
-        /// tests' domain replaces the configuration the program reads its settings from.
-        /// </summary>
-        private static NameValueCollection Parameters(HttpListenerRequest request, byte[] body)
-        {
-            var parameters = new NameValueCollection(StringComparer.OrdinalIgnoreCase);
-            var text = request.Url.Query.TrimStart('?');
-            if ((request.ContentType ?? "").StartsWith("application/x-www-form-urlencoded"))
-            {
-                text += "&" + Encoding.UTF8.GetString(body);
-            }
-            foreach (var pair in text.Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                var index = pair.IndexOf('=');
-                string Decode(string value) => Uri.UnescapeDataString(value.Replace('+', ' '));
-                parameters.Add(Decode(index < 0 ? pair : pair.Substring(0, index)), index < 0 ? "" : Decode(pair.Substring(index + 1)));
-            }
-            return parameters;
         }
 
         private bool Authorized(HttpListenerContext context)
