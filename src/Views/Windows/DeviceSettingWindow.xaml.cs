@@ -27,6 +27,22 @@ namespace JalveRen.Views.Windows
 
             if (devices.Count > 0 &&devices[0].DeviceInfo.Vendor == DeviceVendor.VIVOTEK)
                 this.CaptureFrequencySetStackPanel.Visibility = Visibility.Collapsed;
+
+            // The items are the camera's own parameter values, sent as they are by GetParameterList.
+            bool vivotek = Vendor == DeviceVendor.VIVOTEK;
+            AddItems(this.TimeZoneComboBox, vivotek ? new[] { "320" } : new[] { "JST-9" });
+            AddItems(this.FrequencyComboBox, new[] { "60", "50" });
+            AddItems(this.ExposureComboBox, vivotek ? new[] { "6", "4", "8" } : new[] { "auto", "flickerfree60", "flickerfree50" });
+            AddItems(this.CaptureFrequencySetComboBox, new[] { "60", "50" });
+        }
+
+        private static void AddItems(ComboBox comboBox, string[] values)
+        {
+            foreach (var value in values)
+            {
+                comboBox.Items.Add(new ComboBoxItem { Content = value });
+            }
+            comboBox.SelectedIndex = 0;
         }
 
         public void SettingExecuteButton_Click(object sender, RoutedEventArgs args)
