@@ -23,7 +23,7 @@ namespace JalveRen.Models
         /// Address of the interface that discovered the device; "0.0.0.0" means any.
         /// </summary>
         public string Dest { get; set; }
-        public Model Model { get; set; }
+        public Model Model { get; set; } = Model.UNKNOWN;
         public DeviceSetting DeviceInfo { get; set; }
         public ServerSetting ServerInfo { get; set; }
         public bool APIErrorPossibility { get; set; }

@@ -1232,10 +1232,8 @@ namespace JalveRen.Services
         {
             return await ExecuteRequest(device, async (AccessInfo info) =>
             {
-                // This cuts to 16 characters without the "a0" prefix that ExecuteRequest uses for
-                // SECURE_PASS_REQUIRED_MODEL. Changing either rule changes which password later
-                // logins must present.
-                password = password.Length > 16 ? password.Substring(0, 16) : password;
+                // Cut as ExecuteRequest cuts the password that later logins present.
+                password = password.Length > 16 ? !SECURE_PASS_REQUIRED_MODEL.Contains(device.Model.ID) ? password.Substring(0, 16) : "a0" + password.Substring(0, 14) : password;
                 var parameters = new Dictionary<string, string>
                 {
                     {Device.DeviceSetting.VIVOTEK_PARAMETER_PASSWORD_INDEX, "0"},
@@ -1322,9 +1320,8 @@ namespace JalveRen.Services
 
         public override Task<string> GetLicenseString(Device device)
         {
-            // This returns a null task rather than a task holding null. Callers that await it will
-            // throw.
-            return null;
+            // No license text for this vendor.
+            return Task.FromResult<string>(null);
         }
 
         /// <summary>
@@ -1435,6 +1432,11 @@ namespace JalveRen.Services
             // OK.
             await Task.Delay(120000);
             return InitializeDeviceResult.OK;
+        }
+
+        public override async Task<bool> UpgradeSystemFirmware(Device device, InitializeDeviceProgressDelegate callback = null)
+        {
+            return await UpgradeSystemFirmwareAsync(device, callback) == InitializeDeviceResult.OK;
         }
 
         private async Task<bool> UploadSystemFirmware(Device device, string filePath)

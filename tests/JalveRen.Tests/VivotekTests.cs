@@ -1,0 +1,172 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading.Tasks;
+using JalveRen.Constants;
+using JalveRen.Models;
+using JalveRen.Services;
+using JalveRen.Views.Windows;
+using StandIns;
+using Xunit;
+
+namespace JalveRen.Tests
+{
+    public class VivotekTests : IDisposable
+    {
+        private const string Ip = "127.0.0.13";
+        private const string Serial = "0002D1000001";
+        private const string ModelName = "VIVOTEK FD9389-EHV-v2";
+
+        private VivotekCamera camera = new VivotekCamera();
+        private readonly DeviceServiceBase service = DeviceServiceFactory.Factory(DeviceVendor.VIVOTEK);
+
+        public VivotekTests()
+        {
+            camera.Start();
+        }
+
+        public void Dispose()
+        {
+            camera.Dispose();
+        }
+
+        private static bool InTestNetwork => Environment.GetEnvironmentVariable("JALVEREN_TEST_NET") == "1";
+
+        /// <summary>A device as the list holds it once its settings are read.</summary>
+        private async Task<Device> ReadDevice()
+        {
+            var device = new Device { IPAddress = Ip, Serial = Serial, ModelName = ModelName };
+            device.DeviceInfo = await service.GetDeviceSetting(device);
+            Assert.True(device.DeviceInfo.Permission);
+            return device;
+        }
+
+        [Fact]
+        public async Task DiscoverDevicesFindsCameraInTestNetwork()
+        {
+            if (!InTestNetwork)
+            {
+                return;
+            }
+            var found = Assert.Single(await service.DiscoverDevices(), d => d.Serial == Serial);
+            Assert.Equal(Ip, found.IPAddress);
+            Assert.Equal(ModelName, found.ModelName);
+
+            // Through one interface; a device found there does not belong to another interface.
+            var netIf = new NetworkInterfaceService();
+            Assert.True(netIf.DiscoverInterface());
+            netIf.SelectedInterface = netIf.InterfaceList.Single(i => i.IPAddress.ToString() == "192.0.2.1");
+            var discovered = await DiscoverServiceFactory.Factory(DeviceVendor.VIVOTEK, netIf).DiscoverAddress(Ip, "root", "");
+            Assert.Equal(Serial, discovered.SerialNumber);
+            Assert.Equal("FD9389-EHV-v2", discovered.RawModelName);
+            var device = await service.CreateDeviceFromIDiscoveredDevice(discovered);
+            Assert.Equal("192.0.2.1", device.Dest);
+            Assert.True(netIf.IsBelongNetwork(device));
+            netIf.SelectedInterface = netIf.InterfaceList.Single(i => i.IPAddress.ToString() == "192.0.2.2");
+            Assert.False(netIf.IsBelongNetwork(device));
+        }
+
+        [Fact]
+        public async Task DiscoverDeviceWithAddressAsksTheCamera()
+        {
+            var device = await service.DiscoverDeviceWithAddress(Ip);
+            Assert.Equal(Serial, device.Serial);
+            Assert.Equal(ModelName, device.ModelName);
+            Assert.Equal("0.0.0.0", device.Dest);
+        }
+
+        [Fact]
+        public async Task NetworkFixedThenDhcp()
+        {
+            var device = await ReadDevice();
+            Assert.True(await service.SetIPAddress(device, IPAddress.Parse(Ip), IPAddress.Parse("255.255.255.0"),
+                IPAddress.Parse("127.0.0.1"), IPAddress.Parse("127.0.0.53"), null));
+            var info = (await ReadDevice()).DeviceInfo;
+            Assert.Equal(BootProto.FixedIP, info.BootProtoValue);
+            Assert.Equal("255.255.255.0", info.SubnetMask);
+            Assert.Equal("127.0.0.53", info.PrimaryDNS);
+            Assert.Equal("", info.SecondaryDNS);
+
+            Assert.True(await service.SetDHCPEnable(device));
+            Assert.Equal(BootProto.DHCP, device.DeviceInfo.BootProtoValue);
+            Assert.Equal(BootProto.DHCP, (await ReadDevice()).DeviceInfo.BootProtoValue);
+        }
+
+        [Fact]
+        public async Task ImageSettingsAreWritten()
+        {
+            var device = await ReadDevice();
+            Assert.True(await service.SetDeviceSetting(device, new Dictionary<string, string>
+            {
+                { Device.DeviceSetting.VIVOTEK_PARAMETER_TIMEZONE, "24" },
+                { Device.DeviceSetting.VIVOTEK_PARAMETER_FREQUENCY, "50" },
+                { Device.DeviceSetting.VIVOTEK_PARAMETER_EXPOSURE, "4" },
+            }));
+            var info = (await ReadDevice()).DeviceInfo;
+            Assert.Equal("24", info.TimeZone);
+            Assert.Equal("50", info.Frequency);
+            Assert.Equal("4", info.Exposure);
+        }
+
+        [Fact]
+        public async Task WifiListedButNotSet()
+        {
+            var device = await ReadDevice();
+            var wifis = await service.FindAvailableWifis(device);
+            Assert.Equal(camera.Networks.Keys, wifis.Select(w => w.SSID));
+            Assert.Equal(-48, wifis[0].Signal);
+            // This vendor's Wi-Fi is not set up by the program.
+            Assert.False(await service.SetWifiSetting(device, "jr-office", "secret"));
+        }
+
+        [Fact]
+        public async Task PasswordChangeThenServerReport()
+        {
+            var device = await ReadDevice();
+            Assert.False(device.DeviceInfo.PasswordChanged);
+            Assert.True(await service.ChangePassword(device, "cam-pass"));
+            Assert.Equal("cam-pass", camera.Password);
+            Assert.True(device.DeviceInfo.PasswordChanged);
+
+            device.ServerInfo = new Device.ServerSetting { DeviceToken = "cam-pass" };
+            var report = Path.GetTempFileName();
+            Assert.True(await service.GetServerReport(device, report));
+            Assert.Contains("root password changed", File.ReadAllText(report));
+            File.Delete(report);
+        }
+
+        [Fact]
+        public async Task LongPasswordIsWrittenAsLoginsPresentIt()
+        {
+            var device = await ReadDevice();
+            device.Model = new Model { ID = "vvtk-FD9389-EHV-v2" };
+            var token = "0123456789abcdefghij";
+            Assert.True(await service.ChangePassword(device, token));
+            Assert.Equal("a0" + token.Substring(0, 14), camera.Password);
+            device.ServerInfo = new Device.ServerSetting { DeviceToken = token };
+            Assert.True((await service.GetDeviceSetting(device)).Permission);
+        }
+
+        [Fact]
+        public async Task FactoryResetClearsPasswordAndSettings()
+        {
+            var device = await ReadDevice();
+            Assert.True(await service.SetDeviceSetting(device, new Dictionary<string, string> { { "network_type", "static" } }));
+            Assert.True(await service.ChangePassword(device, "cam-pass"));
+            device.ServerInfo = new Device.ServerSetting { DeviceToken = "cam-pass" };
+            Assert.True(await service.ResetFactoryDefault(device, true));
+            Assert.Equal("", camera.Password);
+            Assert.Equal(BootProto.DHCP, (await ReadDevice()).DeviceInfo.BootProtoValue);
+        }
+
+        [Fact]
+        public async Task FormatSDCardAsExt4()
+        {
+            var device = await ReadDevice();
+            Assert.Equal(InitializeDeviceResult.OK, await service.FormatSDCard(device));
+            Assert.Equal("ext4", camera.SdFileSystem);
+        }
+    }
+}
