@@ -3,14 +3,12 @@
 // test network namespace only, the answer on UDP 10000 to the discovery datagram.
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.IO.Compression;
+using System.Collections.Specialized;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
-using System.Web;
 
 namespace StandIns
 {
@@ -158,13 +156,13 @@ namespace StandIns
                         GetParam(context);
                         break;
                     case "/cgi-bin/admin/setparam.cgi":
-                        SetParam(context, HttpUtility.ParseQueryString(request.Url.Query));
+                        SetParam(context, Query(request));
                         break;
                     case "/cgi-bin/admin/editaccount.cgi":
-                        EditAccount(context, HttpUtility.ParseQueryString(request.Url.Query));
+                        EditAccount(context, Query(request));
                         break;
                     case "/cgi-bin/admin/vadpctrl.cgi":
-                        ControlModule(context, HttpUtility.ParseQueryString(request.Url.Query));
+                        ControlModule(context, Query(request));
                         break;
                     case "/cgi-bin/admin/upload_vadp.cgi":
                         UploadModule(context, FilePart(request, body, "uploadVadp"));
@@ -179,7 +177,7 @@ namespace StandIns
                         Reply(context, 200, $"disk_i0_cond='ready'\ndisk_i0_totalsize='{SdTotalSize}'\ndisk_i0_freespace='{SdFreeSpace}'\n");
                         break;
                     case "/cgi-bin/admin/formatSD.cgi":
-                        SdFileSystem = request.QueryString["fstype"];
+                        SdFileSystem = Query(request)["fstype"];
                         SdFreeSpace = SdTotalSize;
                         log.AppendLine("SD card formatted as " + SdFileSystem);
                         Reply(context, 200, "OK");
@@ -200,6 +198,21 @@ namespace StandIns
                 }
             }
             return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// The query's key=value pairs, decoded here: HttpUtility under Mono may swap the process's
+        /// configuration system, after which the program reads no appSettings.
+        /// </summary>
+        private static NameValueCollection Query(HttpListenerRequest request)
+        {
+            var query = new NameValueCollection();
+            foreach (var pair in request.Url.Query.TrimStart('?').Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                var index = pair.IndexOf('=');
+                query.Add(Uri.UnescapeDataString(index < 0 ? pair : pair.Substring(0, index)), index < 0 ? "" : Uri.UnescapeDataString(pair.Substring(index + 1)));
+            }
+            return query;
         }
 
         /// <summary>The query names the parameters ("a&amp;b"); known ones are answered as a='value' lines.</summary>
@@ -231,7 +244,7 @@ namespace StandIns
             return module != null && module.TryGetValue(parts[3], out var value) ? value : "";
         }
 
-        private void SetParam(HttpListenerContext context, System.Collections.Specialized.NameValueCollection query)
+        private void SetParam(HttpListenerContext context, NameValueCollection query)
         {
             var answer = new StringBuilder();
             foreach (string key in query)
@@ -254,7 +267,7 @@ namespace StandIns
             Reply(context, 200, answer.ToString());
         }
 
-        private void EditAccount(HttpListenerContext context, System.Collections.Specialized.NameValueCollection query)
+        private void EditAccount(HttpListenerContext context, NameValueCollection query)
         {
             if (query["method"] != "edit" || query["index"] != "0" || query["username"] != RootUser || query["userpass"] != query["userpass_confirm"])
             {
@@ -266,7 +279,7 @@ namespace StandIns
             Reply(context, 200, "OK");
         }
 
-        private void ControlModule(HttpListenerContext context, System.Collections.Specialized.NameValueCollection query)
+        private void ControlModule(HttpListenerContext context, NameValueCollection query)
         {
             if (!int.TryParse(query["idx"], out var slot) || slot < 0 || slot >= ModuleSlots || Modules[slot] == null)
             {
@@ -298,27 +311,20 @@ namespace StandIns
             Reply(context, 200, query["cmd"] == "remove" ? $"Module {module["name"]} is deleted" : "OK");
         }
 
-        /// <summary>A VADP package here is gzip of key=value lines: name, vendor, version and, for an agent, client.</summary>
+        /// <summary>
+        /// A VADP package here is text whose key=value lines give the module's name, vendor, version
+        /// and, for an agent, the camera client it brings up.
+        /// </summary>
         private void UploadModule(HttpListenerContext context, byte[] package)
         {
             var module = new Dictionary<string, string> { { "licence", "" }, { "status", "off" } };
-            try
+            foreach (var line in Encoding.UTF8.GetString(package ?? new byte[0]).Split('\n'))
             {
-                using (var reader = new StreamReader(new GZipStream(new MemoryStream(package), CompressionMode.Decompress)))
+                var index = line.IndexOf('=');
+                if (index > 0)
                 {
-                    string line;
-                    while ((line = reader.ReadLine()) != null)
-                    {
-                        var index = line.IndexOf('=');
-                        if (index > 0)
-                        {
-                            module[line.Substring(0, index).Trim()] = line.Substring(index + 1).Trim();
-                        }
-                    }
+                    module[line.Substring(0, index).Trim()] = line.Substring(index + 1).Trim();
                 }
-            }
-            catch (InvalidDataException)
-            {
             }
             if (!module.ContainsKey("name") || !module.ContainsKey("vendor") || !module.ContainsKey("version") || !Install(module))
             {
@@ -345,17 +351,17 @@ namespace StandIns
             return true;
         }
 
-        /// <summary>The image carries the firmware version it installs, which must be of this model.</summary>
+        /// <summary>The image begins "system firmware {version} for {product number}"; the product must be this model.</summary>
         private void Upgrade(HttpListenerContext context, byte[] image)
         {
-            var version = Encoding.ASCII.GetString(image ?? new byte[0]).Trim();
-            if (!version.StartsWith(ModelName + "-"))
+            var words = Encoding.ASCII.GetString(image ?? new byte[0]).Split(new[] { ' ', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length < 5 || words[0] != "system" || words[1] != "firmware" || !words[4].EndsWith("-" + ModelName))
             {
                 Reply(context, 200, "Error: firmware is not for " + ModelName);
                 return;
             }
-            Params["system_info_firmwareversion"] = version;
-            log.AppendLine("system firmware upgraded to " + version);
+            Params["system_info_firmwareversion"] = ModelName + "-VVTK-" + words[2];
+            log.AppendLine("system firmware upgraded to " + words[2]);
             Reply(context, 200, "Upgrade firmware OK. Reboot system now !!");
         }
 

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace JalveRen.Tests
 {
-    public class VivotekTests : IDisposable
+    public class VivotekTests : IClassFixture<CloudHosts>, IDisposable
     {
         private const string Ip = "127.0.0.13";
         private const string Serial = "0002D1000001";
@@ -21,9 +21,18 @@ namespace JalveRen.Tests
 
         private VivotekCamera camera = new VivotekCamera();
         private readonly DeviceServiceBase service = DeviceServiceFactory.Factory(DeviceVendor.VIVOTEK);
+        private readonly CloudHosts hosts;
 
-        public VivotekTests()
+        public VivotekTests(CloudHosts hosts)
         {
+            this.hosts = hosts;
+            camera.Start();
+        }
+
+        private void RestartCamera(VivotekCamera other)
+        {
+            camera.Dispose();
+            camera = other;
             camera.Start();
         }
 
@@ -75,6 +84,54 @@ namespace JalveRen.Tests
             Assert.Equal(Serial, device.Serial);
             Assert.Equal(ModelName, device.ModelName);
             Assert.Equal("0.0.0.0", device.Dest);
+        }
+
+        [Fact]
+        public async Task CheckCameraReadsSettingsModelAndCloud()
+        {
+            var device = new Device { IPAddress = Ip, Serial = Serial, ModelName = ModelName };
+            Assert.Equal(CheckDeviceInfoResult.OK, await service.CheckDeviceInfo(device));
+            var info = Assert.IsType<VivotekDeviceSetting>(device.DeviceInfo);
+            Assert.Equal("0100a", info.FirmwareVersion.ToString());
+            Assert.Equal(BootProto.DHCP, info.BootProtoValue);
+            Assert.Equal(Ip, info.IP);
+            Assert.Equal(VivotekDeviceSetting.VIVO_FIRM_CUSTOMIZED_ID.None, info.FirmCustomizedId);
+            Assert.Equal("vvtk-FD9389-EHV-v2", device.Model.ID);
+            Assert.Equal(hosts.Cloud.Devices.Single(d => d.Serial == Serial).DeviceToken, device.ServerInfo.DeviceToken);
+            Assert.Null(await service.GetLicenseString(device));
+        }
+
+        [Fact]
+        public async Task WrongPasswordOnSerialCloudDoesNotKnowIsUnauthorized()
+        {
+            RestartCamera(new VivotekCamera(serial: "0002D1000009") { Password = "not-known" });
+            var device = new Device { IPAddress = Ip, Serial = "0002D1000009", ModelName = ModelName };
+            Assert.Equal(CheckDeviceInfoResult.Unauthorized, await service.CheckDeviceInfo(device));
+            Assert.False(device.DeviceInfo.Permission);
+        }
+
+        [Fact]
+        public async Task PeltezaFirmwareIsShownAndNotUpgraded()
+        {
+            RestartCamera(new VivotekCamera(extendedModelName: "FD9389-EHV-v2-PELTEZA"));
+            var device = await ReadDevice();
+            var info = (VivotekDeviceSetting)device.DeviceInfo;
+            Assert.Equal(VivotekDeviceSetting.VIVO_FIRM_CUSTOMIZED_ID.PELTEZA, info.FirmCustomizedId);
+            Assert.Equal("pelteza-FD9389-EHV-v2", info.ProductNumber);
+            Assert.True(await service.UpgradeSystemFirmware(device));
+            Assert.Equal("FD9389-EHV-v2-VVTK-0100a", camera.Params["system_info_firmwareversion"]);
+        }
+
+        [Fact]
+        public async Task SystemFirmwareUpgradedWhenCloudRecommendsOne()
+        {
+            var device = new Device { IPAddress = Ip, Serial = Serial, ModelName = ModelName };
+            Assert.Equal(CheckDeviceInfoResult.OK, await service.CheckDeviceInfo(device));
+            var progress = new List<InitializeDeviceProgress>();
+            Assert.True(await service.UpgradeSystemFirmware(device, (d, p) => progress.Add(p)));
+            Assert.Equal("FD9389-EHV-v2-VVTK-0102a", camera.Params["system_info_firmwareversion"]);
+            Assert.Equal("0102a", device.DeviceInfo.FirmwareVersion.ToString());
+            Assert.Contains(InitializeDeviceProgress.DownloadingSystemFw, progress);
         }
 
         [Fact]
