@@ -400,13 +400,11 @@ namespace StandIns
             {
                 return body;
             }
-            var boundary = Encoding.ASCII.GetBytes("--" + contentType.Substring(index + 9).Trim('"'));
-            var text = Encoding.GetEncoding("ISO-8859-1").GetString(body);
-            var marker = Encoding.ASCII.GetString(boundary);
-            foreach (var part in text.Split(new[] { marker }, StringSplitOptions.None))
+            var latin1 = Encoding.GetEncoding("ISO-8859-1");
+            foreach (var part in latin1.GetString(body).Split(new[] { "--" + contentType.Substring(index + 9).Trim('"') }, StringSplitOptions.None))
             {
                 var headerEnd = part.IndexOf("\r\n\r\n");
-                if (headerEnd < 0 || part.IndexOf("name=\"" + field + "\"", 0, headerEnd) < 0 && part.IndexOf("name=" + field + ";", 0, headerEnd) < 0)
+                if (headerEnd < 0 || part.IndexOf("name=\"" + field + "\"", 0, headerEnd) < 0)
                 {
                     continue;
                 }
@@ -415,7 +413,7 @@ namespace StandIns
                 {
                     content = content.Substring(0, content.Length - 2);
                 }
-                return Encoding.GetEncoding("ISO-8859-1").GetBytes(content);
+                return latin1.GetBytes(content);
             }
             return null;
         }

@@ -123,6 +123,20 @@ namespace JalveRen.Tests
         }
 
         [Fact]
+        public async Task InitializeInstallsAgentThenTokenAndPassword()
+        {
+            var device = new Device { IPAddress = Ip, Serial = Serial, ModelName = ModelName };
+            Assert.Equal(CheckDeviceInfoResult.OK, await service.CheckDeviceInfo(device));
+            Assert.Equal(InitializeDeviceResult.OK, await service.InitializeDevice(device));
+            var token = device.ServerInfo.DeviceToken;
+            Assert.Equal(token, camera.Token);
+            Assert.Equal("a0" + token.Substring(0, 14), camera.Password);
+            Assert.Equal(new[] { "safieagent", "safieclient" }, camera.Modules.Where(m => m != null && m["status"] == "on").Select(m => m["name"]));
+            Assert.Equal("0", device.DeviceInfo.EvvoniaAgentIndex);
+            Assert.True((await service.GetDeviceSetting(device)).Permission);
+        }
+
+        [Fact]
         public async Task SystemFirmwareUpgradedWhenCloudRecommendsOne()
         {
             var device = new Device { IPAddress = Ip, Serial = Serial, ModelName = ModelName };
@@ -192,18 +206,6 @@ namespace JalveRen.Tests
             Assert.True(await service.GetServerReport(device, report));
             Assert.Contains("root password changed", File.ReadAllText(report));
             File.Delete(report);
-        }
-
-        [Fact]
-        public async Task LongPasswordIsWrittenAsLoginsPresentIt()
-        {
-            var device = await ReadDevice();
-            device.Model = new Model { ID = "vvtk-FD9389-EHV-v2" };
-            var token = "0123456789abcdefghij";
-            Assert.True(await service.ChangePassword(device, token));
-            Assert.Equal("a0" + token.Substring(0, 14), camera.Password);
-            device.ServerInfo = new Device.ServerSetting { DeviceToken = token };
-            Assert.True((await service.GetDeviceSetting(device)).Permission);
         }
 
         [Fact]
