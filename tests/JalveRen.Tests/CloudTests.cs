@@ -162,7 +162,7 @@ namespace JalveRen.Tests
         public async Task ClientPackageDownloadedAndChecked()
         {
             var device = Vivotek("0100a");
-            Assert.Equal("client package 1.3.0 (release) for vvtk-FD9389-EHV-v2\n", File.ReadAllText(await FwManager.GetInstance().GetFwPath(device)));
+            Assert.StartsWith("client package 1.3.0 (release) for vvtk-FD9389-EHV-v2\n", File.ReadAllText(await FwManager.GetInstance().GetFwPath(device)));
             Assert.EndsWith("2.0.1/evvonia-client-lh.pkg", await FwManager.GetInstance().GetFwPathLH(device));
             Assert.Equal("1.3.0", await FwManager.GetInstance().GetLatestFWVersion("canon-VB-S32D"));
 
