@@ -156,13 +156,13 @@ namespace StandIns
                         GetParam(context);
                         break;
                     case "/cgi-bin/admin/setparam.cgi":
-                        SetParam(context, Query(request));
+                        SetParam(context, ReadParameters(request, body));
                         break;
                     case "/cgi-bin/admin/editaccount.cgi":
-                        EditAccount(context, Query(request));
+                        EditAccount(context, ReadParameters(request, body));
                         break;
                     case "/cgi-bin/admin/vadpctrl.cgi":
-                        ControlModule(context, Query(request));
+                        ControlModule(context, ReadParameters(request, body));
                         break;
                     case "/cgi-bin/admin/upload_vadp.cgi":
                         UploadModule(context, FilePart(request, body, "uploadVadp"));
@@ -177,7 +177,7 @@ namespace StandIns
                         Reply(context, 200, $"disk_i0_cond='ready'\ndisk_i0_totalsize='{SdTotalSize}'\ndisk_i0_freespace='{SdFreeSpace}'\n");
                         break;
                     case "/cgi-bin/admin/formatSD.cgi":
-                        SdFileSystem = Query(request)["fstype"];
+                        SdFileSystem = ReadParameters(request, body)["fstype"];
                         SdFreeSpace = SdTotalSize;
                         log.AppendLine("SD card formatted as " + SdFileSystem);
                         Reply(context, 200, "OK");
@@ -198,21 +198,6 @@ namespace StandIns
                 }
             }
             return Task.CompletedTask;
-        }
-
-        /// <summary>
-        /// The query's key=value pairs, decoded here: HttpUtility under Mono may swap the process's
-        /// configuration system, after which the program reads no appSettings.
-        /// </summary>
-        private static NameValueCollection Query(HttpListenerRequest request)
-        {
-            var query = new NameValueCollection();
-            foreach (var pair in request.Url.Query.TrimStart('?').Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                var index = pair.IndexOf('=');
-                query.Add(Uri.UnescapeDataString(index < 0 ? pair : pair.Substring(0, index)), index < 0 ? "" : Uri.UnescapeDataString(pair.Substring(index + 1)));
-            }
-            return query;
         }
 
         /// <summary>The query names the parameters ("a&amp;b"); known ones are answered as a='value' lines.</summary>

@@ -171,14 +171,14 @@ namespace JalveRen.Tests
             var device = await ReadDevice();
             Assert.True(await service.SetDeviceSetting(device, new Dictionary<string, string>
             {
-                { Device.DeviceSetting.VIVOTEK_PARAMETER_TIMEZONE, "24" },
+                { Device.DeviceSetting.VIVOTEK_PARAMETER_TIMEZONE, "320" },
                 { Device.DeviceSetting.VIVOTEK_PARAMETER_FREQUENCY, "50" },
-                { Device.DeviceSetting.VIVOTEK_PARAMETER_EXPOSURE, "4" },
+                { Device.DeviceSetting.VIVOTEK_PARAMETER_EXPOSURE, "8" },
             }));
             var info = (await ReadDevice()).DeviceInfo;
-            Assert.Equal("24", info.TimeZone);
+            Assert.Equal("320", info.TimeZone);
             Assert.Equal("50", info.Frequency);
-            Assert.Equal("4", info.Exposure);
+            Assert.Equal("8", info.Exposure);
         }
 
         [Fact]
