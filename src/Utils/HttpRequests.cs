@@ -206,7 +206,9 @@ namespace JalveRen.Utils
         /// </summary>
         internal static async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, string user, string password, TimeSpan? timeout)
         {
-            byte[] body = request.Content == null ? null : await request.Content.ReadAsByteArrayAsync();
+            // Only copies are sent, so the request (and a file its content reads) is disposed here,
+            // as HttpClient does with what it sends.
+            using (request)
             using (var client = new HttpClient())
             {
                 if (timeout.HasValue)
@@ -215,6 +217,7 @@ namespace JalveRen.Utils
                 }
                 client.DefaultRequestHeaders.ExpectContinue = false;
 
+                byte[] body = request.Content == null ? null : await request.Content.ReadAsByteArrayAsync();
                 var response = await client.SendAsync(Copy(request, body, null));
                 if (response.StatusCode != HttpStatusCode.Unauthorized || string.IsNullOrEmpty(user))
                 {
