@@ -139,6 +139,7 @@ namespace JalveRen.Services
                 }
             }
 
+            if (device != null) device.Dest = discovered.Destination;
             if (discovered.InvalidIPAddress != "yes")
             {
                 LOGGER.Info("DiscoveredDeviceIPAddressSetting : Discovered! -> {0} {1} {2} {3} {4} {5} {6} {7}", discovered.SerialNumber, discovered.IPAddress, discovered.LinklocalAddress, discovered.InvalidIPAddress, discovered.DnsName, discovered.Brand, discovered.RawModelName, discovered.Name);
@@ -273,7 +274,7 @@ namespace JalveRen.Services
                                     CanonDeviceSetting.SERIAL_NUMBER));
             try
             {
-                var response = await HttpRequests.GetAsync2(uriModelAndSerial, ROOT_USER, modifyPasswordString(device, DEFAULT_ROOT_PASSWORD));
+                var response = await HttpRequests.GetAsync2(uriModelAndSerial, ROOT_USER, modifyPasswordString(new Device { ModelName = model }, DEFAULT_ROOT_PASSWORD));
                 if (response.IsSuccessStatusCode && response.Content != null)
                 {
                     var parsedResponse = ParseParamString(await response.Content.ReadAsStringAsync());
