@@ -1127,7 +1127,7 @@ namespace JalveRen.Services
         /// Newer models already on the latest firmware skip the download and install. They only get
         /// the function enabled and, outside shipping, the token-based password and the token, and
         /// the result is NoUpdate. All other devices get the firmware installed, and
-        /// PostProcessForInitializeDevice must then finish the setup.
+        /// PostProcessForInitializeDevice then finishes the setup.
         /// </summary>
         public override async Task<InitializeDeviceResult> InitializeDevice(Device device, Boolean isShipping = false, bool isRegistringSerial = true, InitializeDeviceProgressDelegate callback = null)
         {
@@ -1243,14 +1243,12 @@ namespace JalveRen.Services
                 }
 
                 callback(device, InitializeDeviceProgress.StartingFW);
+                return await PostProcessForInitializeDevice(device, isShipping, callback);
             }
             catch (Exception)
             {
                 return InitializeDeviceResult.CatchUnkownException;
             }
-
-            // success!
-            return InitializeDeviceResult.OK;
         }
 
         /// <summary>

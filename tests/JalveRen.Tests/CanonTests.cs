@@ -14,7 +14,7 @@ using Xunit;
 
 namespace JalveRen.Tests
 {
-    public class CanonTests : IDisposable
+    public class CanonTests : IClassFixture<CloudHosts>, IDisposable
     {
         private const string IP = "127.0.0.12";
         private readonly CanonCamera camera = new CanonCamera();
@@ -22,8 +22,11 @@ namespace JalveRen.Tests
         // as discovery gives it
         private readonly Device device = new Device { IPAddress = IP, ModelName = "Canon VB-S32D", Serial = "CN0000000001" };
 
-        public CanonTests()
+        private readonly string token;
+
+        public CanonTests(CloudHosts hosts)
         {
+            token = hosts.Cloud.Devices.Single(d => d.Serial == "CN0000000001").DeviceToken;
             camera.Start();
         }
 
@@ -74,6 +77,50 @@ namespace JalveRen.Tests
         }
 
         [Fact]
+        public async Task CheckCameraReadsSettingsModelAndCloudData()
+        {
+            Assert.Equal(CheckDeviceInfoResult.OK, await service.CheckDeviceInfo(device));
+            var setting = (CanonDeviceSetting)device.DeviceInfo;
+            Assert.Equal("Ver. 1.2.0", setting.FirmwareVersion.ToString());
+            Assert.Equal(2, setting.FirmwareVersion.Minor);
+            Assert.Equal("B1201", setting.BuildNumber);
+            Assert.Equal(BootProto.DHCP, setting.BootProtoValue);
+            Assert.Equal("255.255.255.0", setting.SubnetMask);
+            Assert.Equal(IP, setting.IP);
+            Assert.False(setting.PasswordChanged);
+            Assert.False(setting.IsEvvoniaFunctionEnabled);
+            Assert.Equal("canon-VB-S32D", device.Model.ID);
+            Assert.Equal(token, device.ServerInfo.DeviceToken);
+        }
+
+        [Fact]
+        public async Task WrongPasswordIsUnauthorized()
+        {
+            camera.Password = "someone-else";
+            Assert.False((await service.GetDeviceSetting(device)).Permission);
+
+            // neither the camera nor the cloud lets in: a camera the cloud does not know
+            camera.Parameters["ra12"] = device.Serial = "CN0000000099";
+            Assert.Equal(CheckDeviceInfoResult.Unauthorized, await service.CheckDeviceInfo(device));
+        }
+
+        [Fact]
+        public async Task InitializeInstallsFirmwareThenFunctionPasswordAndToken()
+        {
+            Assert.Equal(CheckDeviceInfoResult.OK, await service.CheckDeviceInfo(device));
+            var steps = new List<InitializeDeviceProgress>();
+            Assert.Equal(InitializeDeviceResult.OK, await service.InitializeDevice(device, callback: (d, p) => steps.Add(p)));
+            Assert.Equal("Ver. 1.3.0", camera.Parameters["ra01"]);
+            Assert.Equal("1", camera.Parameters["za03"]);
+            Assert.Equal("!" + token.Substring(0, 31), camera.Password);
+            Assert.Equal(token, camera.Token);
+            Assert.Equal(InitializeDeviceProgress.WritingToken, steps.Last());
+
+            // on the latest firmware there is nothing to install
+            Assert.Equal(InitializeDeviceResult.NoUpdate, await service.InitializeDevice(device));
+        }
+
+        [Fact]
         public async Task NetworkFixedThenDhcp()
         {
             device.DeviceInfo = await service.GetDeviceSetting(device);
@@ -100,7 +147,7 @@ namespace JalveRen.Tests
         [Fact]
         public async Task LicenseText()
         {
-            device.Model = new Model { ID = "canon-VB-S32D" };
+            await service.CheckDeviceInfo(device);
             Assert.Equal(camera.License, await service.GetLicenseString(device));
         }
 
