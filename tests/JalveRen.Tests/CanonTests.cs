@@ -116,7 +116,9 @@ namespace JalveRen.Tests
             Assert.Equal(token, camera.Token);
             Assert.Equal(InitializeDeviceProgress.WritingToken, steps.Last());
 
-            // on the latest firmware there is nothing to install
+            // on the latest firmware, with the function on, only the login and token are written again
+            Assert.Equal(CheckDeviceInfoResult.OK, await service.CheckDeviceInfo(device));
+            Assert.True(((CanonDeviceSetting)device.DeviceInfo).IsEvvoniaFunctionEnabled);
             Assert.Equal(InitializeDeviceResult.NoUpdate, await service.InitializeDevice(device));
         }
 
