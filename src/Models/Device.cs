@@ -39,6 +39,17 @@ namespace JalveRen.Models
             public const string AXIS_PARAMETER_FREQUENCY = "root.ImageSource.I0.Sensor.PowerLineFrequency";
             public const string AXIS_PARAMETER_EXPOSURE = "root.ImageSource.I0.Sensor.Exposure";
             public const string AXIS_PARAMETER_FREQ_SET = "root.ImageSource.I0.Sensor.CaptureFrequency";
+            public const string AXIS_PARAMETER_PROD_NUMBER = "root.Brand.ProdShortName";
+            public const string AXIS_PARAMETER_FIRMWARE_VER = "root.Properties.Firmware.Version";
+            public const string AXIS_PARAMETER_ARCHITECTURE = "root.Properties.System.Architecture";
+            public const string AXIS_PARAMETER_BOOT_PROTO = "root.Network.BootProto";
+            public const string AXIS_PARAMETER_IP_ADDRESS = "root.Network.eth0.IPAddress";
+            public const string AXIS_PARAMETER_SUBNET_MASK = "root.Network.eth0.SubnetMask";
+            public const string AXIS_PARAMETER_DEFAULT_GW = "root.Network.DefaultRouter";
+            public const string AXIS_PARAMETER_PRIMARY_DNS = "root.Network.Resolver.NameServer1";
+            public const string AXIS_PARAMETER_SECONDARY_DNS = "root.Network.Resolver.NameServer2";
+            public const string AXIS_BOOTPROTO_DHCP = "dhcp";
+            public const string AXIS_BOOTPROTO_FIXED_IP = "none";
 
             public const string VIVOTEK_PARAMETER_TIMEZONE = "system_timezoneindex";
             public const string VIVOTEK_PARAMETER_FREQUENCY = "videoin_c0_powerlinefrequency";
@@ -128,6 +139,33 @@ namespace JalveRen.Models
                         break;
                     case AXIS_PARAMETER_EXPOSURE:
                         Exposure = value;
+                        break;
+                    case AXIS_PARAMETER_PROD_NUMBER:
+                        ProductNumber = value;
+                        break;
+                    case AXIS_PARAMETER_FIRMWARE_VER:
+                        FirmwareVersion = Version.Of(value);
+                        break;
+                    case AXIS_PARAMETER_ARCHITECTURE:
+                        Architecture = DeviceArchitecture.FromName(value);
+                        break;
+                    case AXIS_PARAMETER_BOOT_PROTO:
+                        SetBootProto(value == AXIS_BOOTPROTO_DHCP ? BootProto.DHCP : BootProto.FixedIP);
+                        break;
+                    case AXIS_PARAMETER_IP_ADDRESS:
+                        IP = value;
+                        break;
+                    case AXIS_PARAMETER_SUBNET_MASK:
+                        SubnetMask = value;
+                        break;
+                    case AXIS_PARAMETER_DEFAULT_GW:
+                        DefaultGateway = value;
+                        break;
+                    case AXIS_PARAMETER_PRIMARY_DNS:
+                        PrimaryDNS = value;
+                        break;
+                    case AXIS_PARAMETER_SECONDARY_DNS:
+                        SecondaryDNS = value;
                         break;
                 }
             }
