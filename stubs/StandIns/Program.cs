@@ -10,6 +10,7 @@ namespace StandIns
             new CloudStandIn().Start(); new S3StandIn().Start();
             new IProCamera().Start();
             new VivotekCamera().Start();
+            new AxisCamera().Start();
             Console.WriteLine("Stand-ins running; press Enter to stop.");
             Console.ReadLine();
         }
