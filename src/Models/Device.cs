@@ -39,7 +39,7 @@ namespace JalveRen.Models
             public const string AXIS_PARAMETER_FREQUENCY = "root.ImageSource.I0.Sensor.PowerLineFrequency";
             public const string AXIS_PARAMETER_EXPOSURE = "root.ImageSource.I0.Sensor.Exposure";
             public const string AXIS_PARAMETER_FREQ_SET = "root.ImageSource.I0.Sensor.CaptureFrequency";
-            public const string AXIS_PARAMETER_PROD_NUMBER = "root.Brand.ProdShortName";
+            public const string AXIS_PARAMETER_PROD_NUMBER = "root.Brand.ProdNbr";
             public const string AXIS_PARAMETER_FIRMWARE_VER = "root.Properties.Firmware.Version";
             public const string AXIS_PARAMETER_ARCHITECTURE = "root.Properties.System.Architecture";
             public const string AXIS_PARAMETER_BOOT_PROTO = "root.Network.BootProto";

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using Newtonsoft.Json.Linq;
@@ -364,18 +365,18 @@ namespace StandIns
         }
 
         /// <summary>
-        /// A firmware image here starts with the line "&lt;product number&gt; &lt;version&gt;"; the
-        /// camera refuses another product's image.
+        /// A firmware image here starts with the line "system firmware &lt;version&gt; for &lt;product
+        /// number&gt;" (as the cloud stand-in serves them); the camera refuses another product's image.
         /// </summary>
         private string UpgradeFirmware(KeyValuePair<string, byte[]>? file)
         {
-            var words = file == null ? new string[0] : Encoding.ASCII.GetString(file.Value.Value).Split('\n')[0].Trim().Split(' ');
-            if (words.Length != 2 || words[0] != Param("root.Brand.ProdNbr"))
+            var image = file == null ? Match.Empty : Regex.Match(Encoding.ASCII.GetString(file.Value.Value), @"^system firmware (\S+) for (\S+)");
+            if (!image.Success || image.Groups[2].Value != Param("root.Brand.ProdNbr"))
             {
                 return "Error: invalid firmware image";
             }
             UploadedFiles.Add(file.Value.Key);
-            Parameters["root.Properties.Firmware.Version"] = words[1];
+            Parameters["root.Properties.Firmware.Version"] = image.Groups[1].Value;
             return "OK";
         }
 

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
+using JalveRen.Configures;
 using JalveRen.Constants;
 using JalveRen.Models;
 using JalveRen.Services;
@@ -13,15 +14,18 @@ using Xunit;
 
 namespace JalveRen.Tests
 {
-    public class AxisTests : IDisposable
+    public class AxisTests : IClassFixture<CloudHosts>, IDisposable
     {
         private const string Ip = "127.0.0.11";
         private const string Serial = "ACCC8E000001";
         private readonly AxisCamera camera;
         private readonly DeviceServiceBase service = DeviceServiceFactory.Factory(DeviceVendor.AXIS);
 
-        public AxisTests()
+        public AxisTests(CloudHosts hosts)
         {
+            // Under Mono the first 401 answer in the process empties the App.config settings for
+            // later readers, so the program's settings are read before any camera is asked.
+            _ = AppConfig.Instance;
             // The discovery test needs the SSDP answer, which only the test network allows.
             camera = new AxisCamera(ssdpInterface: Environment.GetEnvironmentVariable("JALVEREN_TEST_NET") == "1" ? "192.0.2.2" : null);
             camera.Start();
@@ -38,6 +42,91 @@ namespace JalveRen.Tests
             device.DeviceInfo = await service.GetDeviceSetting(device);
             Assert.True(device.DeviceInfo.Permission);
             return device;
+        }
+
+        private async Task<Device> Check()
+        {
+            var device = new Device { Serial = Serial, IPAddress = Ip, ModelName = "AXIS M3085-V" };
+            Assert.Equal(CheckDeviceInfoResult.OK, await service.CheckDeviceInfo(device));
+            return device;
+        }
+
+        [Fact]
+        public async Task CheckCameraAndWrongPassword()
+        {
+            camera.Apps.Add(new AxisCamera.App { Name = "safiecam", NiceName = "Client", Vendor = "Evvonia", Version = "1.2.0", Status = "Running" });
+            var device = await Check();
+            var info = device.DeviceInfo;
+            Assert.Equal(("M3085-V", "10.12.182", "armv7hf"), (info.ProductNumber, info.FirmwareVersion.ToString(), info.Architecture.ToString()));
+            Assert.Equal((BootProto.DHCP, Ip, "255.0.0.0"), (info.BootProtoValue, info.IP, info.SubnetMask));
+            Assert.Equal(("CET-1CEST,M3.5.0,M10.5.0/3", "50", "auto"), (info.TimeZone, info.Frequency, info.Exposure));
+            Assert.Equal(("1.2.0", "safiecam"), (info.EvvoniaClientVersion, info.EvvoniaClientIndex));
+            Assert.False(info.PasswordChanged);
+            Assert.Equal("AXIS M3085-V", device.Model.ID);
+            Assert.Equal("7f3a9c21d4e85b60a1c2e3f405b6c7d8", device.ServerInfo.DeviceToken);
+
+            // Neither the camera nor the cloud lets this one in.
+            camera.RootPassword = "other";
+            var stranger = new Device { Serial = "ACCC8E009999", IPAddress = Ip, ModelName = "AXIS M3085-V" };
+            Assert.Equal(CheckDeviceInfoResult.Unauthorized, await service.CheckDeviceInfo(stranger));
+            Assert.False(stranger.DeviceInfo.Permission);
+        }
+
+        [Fact]
+        public async Task InitializeInstallsStartsWritesTokenAndPassword()
+        {
+            var device = await Check();
+            Assert.Equal(InitializeDeviceResult.OK, await service.InitializeDevice(device));
+
+            var client = camera.Apps.Single(x => x.Name == "safiecam");
+            Assert.Equal(("1.3.0", "Running"), (client.Version, client.Status));
+            Assert.Equal(device.ServerInfo.DeviceToken, client.Token);
+            Assert.Equal(device.ServerInfo.DeviceToken, camera.RootPassword);
+            Assert.True((await service.GetDeviceSetting(device)).PasswordChanged);
+        }
+
+        [Fact]
+        public async Task PluginInstallSetsRootPasswordFirst()
+        {
+            // A camera whose root account is not set yet: the settings cannot be read before.
+            camera.RootPassword = null;
+            var device = new Device { Serial = Serial, IPAddress = Ip, ModelName = "AXIS M3085-V", DeviceInfo = Device.DeviceSetting.CreateForbidden() };
+            device.Model = await DeviceModelService.GetModel(device.ModelName);
+            var model = new DeviceViewModel(device);
+
+            await model.InstallApplicationAsync(null, default, PluginId.PeopleCounter);
+
+            Assert.Equal("インストール正常終了 ver.1.10.0", model.StateText.Value);
+            Assert.Equal("pass", camera.RootPassword);
+            Assert.Equal("Running", camera.Apps.Single(x => x.Name == "tvpc").Status);
+        }
+
+        [Fact]
+        public async Task PluginRefusedOnFirmware8()
+        {
+            camera.Parameters["root.Properties.Firmware.Version"] = "8.40.4";
+            var model = new DeviceViewModel(await Check());
+
+            await model.InstallApplicationAsync(null, default, PluginId.PeopleCounter);
+
+            Assert.Equal("AXIS People Counter 1.10.0はAXIS firmware 8.40.4に対応していません", model.StateText.Value);
+            Assert.Empty(camera.UploadedFiles);
+        }
+
+        [Fact]
+        public async Task SystemFirmwareUpgradeWhenRecommended()
+        {
+            var device = await Check();
+            var progress = new List<InitializeDeviceProgress>();
+            Assert.True(await service.UpgradeSystemFirmware(device, (d, p) => progress.Add(p)));
+
+            Assert.Equal("11.11.73", camera.Parameters["root.Properties.Firmware.Version"]);
+            Assert.Equal("11.11.73", device.DeviceInfo.FirmwareVersion.ToString());
+            Assert.Equal(InitializeDeviceProgress.UpgradeSystemFirmwareSucceeded, progress.Last());
+
+            // Now the camera has the recommended firmware.
+            Assert.True(await service.UpgradeSystemFirmware(device, (d, p) => progress.Add(p)));
+            Assert.Equal(InitializeDeviceProgress.UpgradeSystemNotNeeded, progress.Last());
         }
 
         [Fact]
