@@ -21,7 +21,7 @@ namespace JalveRen.Services
     /// </summary>
     public class AxisDiscoverService : DiscoverServiceBase
     {
-        private static readonly IPEndPoint SsdpEndPoint = new IPEndPoint(System.Net.IPAddress.Parse("239.255.255.250"), 1900);
+        private static readonly IPEndPoint SsdpEndPoint = new IPEndPoint(IPAddress.Parse("239.255.255.250"), 1900);
         private static readonly string SearchTarget = "urn:axis-com:service:BasicService:1";
         private static readonly byte[] SearchRequest = Encoding.ASCII.GetBytes("M-SEARCH * HTTP/1.1\r\nHOST: 239.255.255.250:1900\r\n"
             + "MAN: \"ssdp:discover\"\r\nMX: 1\r\nST: " + SearchTarget + "\r\n\r\n");
@@ -151,7 +151,7 @@ namespace JalveRen.Services
             Task.WaitAll(SearchTasks.ToArray());
         }
 
-        private void SearchProcess(System.Net.IPAddress interfaceAddress)
+        private void SearchProcess(IPAddress interfaceAddress)
         {
             try
             {

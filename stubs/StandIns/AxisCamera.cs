@@ -2,8 +2,6 @@
 // firmware upgrade, factory default, server report, Wi-Fi scan, LED) and its SSDP answer.
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -300,68 +298,25 @@ namespace StandIns
         }
 
         /// <summary>
-        /// An application package is a gzip'd tar holding package.conf (APPNAME="...", ...).
-        /// The installed application is stopped.
+        /// An application package here is text: after its first line, the package.conf lines
+        /// (APPNAME="...", ...) that a real package carries. The installed application is stopped.
         /// </summary>
         private string InstallApp(KeyValuePair<string, byte[]>? file)
         {
-            Dictionary<string, string> conf;
-            try
-            {
-                conf = PackageConf(file.Value.Value);
-            }
-            catch (Exception)
-            {
-                return "Error: 1";
-            }
-            if (conf == null || !conf.ContainsKey("APPNAME"))
+            var conf = file == null ? new Dictionary<string, string>() : Encoding.UTF8.GetString(file.Value.Value).Split('\n').Skip(1)
+                .Where(x => x.Contains('=')).ToDictionary(x => x.Substring(0, x.IndexOf('=')), x => x.Substring(x.IndexOf('=') + 1).Trim().Trim('"'));
+            if (!conf.ContainsKey("APPNAME"))
             {
                 return "Error: 1";
             }
             UploadedFiles.Add(file.Value.Key);
             Apps.RemoveAll(x => x.Name == conf["APPNAME"]);
-            conf.TryGetValue("PACKAGENAME", out var nice);
-            conf.TryGetValue("VENDOR", out var vendor);
-            conf.TryGetValue("APPMAJORVERSION", out var major);
-            conf.TryGetValue("APPMINORVERSION", out var minor);
-            conf.TryGetValue("APPMICROVERSION", out var micro);
             Apps.Add(new App
             {
-                Name = conf["APPNAME"], NiceName = nice ?? conf["APPNAME"], Vendor = vendor ?? "",
-                Version = string.Join(".", new[] { major, minor, micro }.Where(x => !string.IsNullOrEmpty(x))), Status = "Stopped"
+                Name = conf["APPNAME"], NiceName = conf["PACKAGENAME"], Vendor = conf["VENDOR"],
+                Version = $"{conf["APPMAJORVERSION"]}.{conf["APPMINORVERSION"]}.{conf["APPMICROVERSION"]}", Status = "Stopped"
             });
             return "OK";
-        }
-
-        private static Dictionary<string, string> PackageConf(byte[] package)
-        {
-            using (var tar = new GZipStream(new MemoryStream(package), CompressionMode.Decompress))
-            {
-                var header = new byte[512];
-                while (ReadFull(tar, header) && header[0] != 0)
-                {
-                    var name = Encoding.ASCII.GetString(header, 0, 100).TrimEnd('\0');
-                    var size = Convert.ToInt64(Encoding.ASCII.GetString(header, 124, 12).Trim('\0', ' '), 8);
-                    var data = new byte[(size + 511) / 512 * 512];
-                    ReadFull(tar, data);
-                    if (Path.GetFileName(name) == "package.conf")
-                    {
-                        return Encoding.UTF8.GetString(data, 0, (int)size).Split('\n').Select(x => x.Trim()).Where(x => x.Contains('='))
-                            .ToDictionary(x => x.Substring(0, x.IndexOf('=')), x => x.Substring(x.IndexOf('=') + 1).Trim('"'));
-                    }
-                }
-            }
-            return null;
-        }
-
-        private static bool ReadFull(Stream stream, byte[] buffer)
-        {
-            int read = 0, n;
-            while (read < buffer.Length && (n = stream.Read(buffer, read, buffer.Length - read)) > 0)
-            {
-                read += n;
-            }
-            return read == buffer.Length;
         }
 
         /// <summary>

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
-using JalveRen.Configures;
 using JalveRen.Constants;
 using JalveRen.Models;
 using JalveRen.Services;
@@ -23,9 +22,6 @@ namespace JalveRen.Tests
 
         public AxisTests(CloudHosts hosts)
         {
-            // Under Mono the first 401 answer in the process empties the App.config settings for
-            // later readers, so the program's settings are read before any camera is asked.
-            _ = AppConfig.Instance;
             // The discovery test needs the SSDP answer, which only the test network allows.
             camera = new AxisCamera(ssdpInterface: Environment.GetEnvironmentVariable("JALVEREN_TEST_NET") == "1" ? "192.0.2.2" : null);
             camera.Start();

@@ -154,7 +154,7 @@ namespace JalveRen.Tests
             Assert.Equal(new[] { "1.10.0", "1.9.1", "1.2.0" }, plugins.Select(x => x.Version.ToString()));
 
             var path = await Plugin.Manager.GetFilePathAsync(plugins[0]);
-            Assert.Equal("plugin 1 1.10.0 for AXIS M3085-V\n", File.ReadAllText(path));
+            Assert.StartsWith("plugin 1 1.10.0 for AXIS M3085-V\n", File.ReadAllText(path));
             Assert.Null(await Plugin.Manager.GetFilePathAsync(new Plugin { File = plugins[0].File, HashCode = "0123456789abcdef0123456789abcdef" }));
         }
 
