@@ -11,6 +11,7 @@ namespace StandIns
             new IProCamera().Start();
             new VivotekCamera().Start();
             new CanonCamera().Start();
+            new AxisCamera().Start();
             Console.WriteLine("Stand-ins running; press Enter to stop.");
             Console.ReadLine();
         }
