@@ -328,8 +328,8 @@ namespace JalveRen.Services
             // Event
             _InitializingFinishCallback?.Invoke(device, regResult);
 
-            // Counting, the work log and the LED depend on DeviceStatus, not on regResult.
-            if (device.DeviceStatus == Device.DeviceStatusCode.OK)
+            // Only a successful initialization is counted, logged and signalled on the LED.
+            if (regResult == InitializeDeviceResult.OK)
             {
                 IncrementCompletedNumber();
 
