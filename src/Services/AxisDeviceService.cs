@@ -520,26 +520,9 @@ namespace JalveRen.Services
             return false;
         }
 
-        public override async Task<bool> InstallEvvoniaApplication(Device device, string filePath)
+        public override Task<bool> InstallEvvoniaApplication(Device device, string filePath)
         {
-            if (!await UploadApplication(device, filePath))
-            {
-                LOGGER.Error("{0} : Failed to upload application", device.Serial);
-                return false;
-            }
-            if (!await ReadyInstallationStatus(device))
-            {
-                LOGGER.Error("{0} : Failed to ready installation", device.Serial);
-                return false;
-            }
-            // The client is started only if it is not already running.
-            if (!await IsEvvoniaApplicationRunning(device, CLIENT_APP_NAME)
-                && !await ExecuteApplication(device, true))
-            {
-                LOGGER.Error("{0} : Failed to start application", device.Serial);
-                return false;
-            }
-            return true;
+            return UploadAndStartEvvoniaApplication(device, filePath);
         }
 
         /// <summary>

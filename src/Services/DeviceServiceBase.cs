@@ -471,6 +471,31 @@ namespace JalveRen.Services
             return false;
         }
 
+        /// <summary>
+        /// Uploads the client package, waits until the camera lists it, and starts it unless it
+        /// is already running.
+        /// </summary>
+        protected async Task<bool> UploadAndStartEvvoniaApplication(Device device, string filePath)
+        {
+            if (!await UploadApplication(device, filePath))
+            {
+                LOGGER.Error("{0} : Failed to upload application", device.Serial);
+                return false;
+            }
+            if (!await ReadyInstallationStatus(device))
+            {
+                LOGGER.Error("{0} : Failed to ready installation", device.Serial);
+                return false;
+            }
+            if (!await IsEvvoniaApplicationRunning(device, CLIENT_APP_NAME)
+                && !await ExecuteApplication(device, true))
+            {
+                LOGGER.Error("{0} : Failed to start application", device.Serial);
+                return false;
+            }
+            return true;
+        }
+
         protected async Task<bool> IsEvvoniaApplicationRunning(Device device, string appName)
         {
             var appList = await GetApplicationList(device);

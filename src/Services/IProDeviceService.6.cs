@@ -297,23 +297,7 @@ namespace JalveRen.Services
                 LOGGER.Error("{0} : Failed to remove other applications", device.Serial);
                 return false;
             }
-            if (!await UploadApplication(device, filePath))
-            {
-                LOGGER.Error("{0} : Failed to upload application", device.Serial);
-                return false;
-            }
-            if (!await ReadyInstallationStatus(device))
-            {
-                LOGGER.Error("{0} : Failed to ready installation", device.Serial);
-                return false;
-            }
-            if (!await IsEvvoniaApplicationRunning(device, CLIENT_APP_NAME)
-                && !await ExecuteApplication(device, true))
-            {
-                LOGGER.Error("{0} : Failed to start application", device.Serial);
-                return false;
-            }
-            return true;
+            return await UploadAndStartEvvoniaApplication(device, filePath);
         }
 
         public override Task<bool> GetServerReport(Device device, string outputPath) => OutputDeviceLog(device, outputPath);

@@ -98,7 +98,8 @@ namespace JalveRen.Tests
 
                 Assert.Contains(hosts.Cloud.Devices, d => d.Serial == Serial1 && d.Agency == "Jalve Agency");
                 Assert.Contains(camera.Apps, a => a.Name == "safiecam" && a.Status == "Running");
-                Assert.NotNull(camera.Led);
+                // The LED is flashed just after the count.
+                await Until(() => camera.Led != null, 10);
 
                 // Discovery restarts every 30 s and finds both cameras again; neither is initialized twice.
                 await Until(() => shipment.Announcements >= 4, 40);
