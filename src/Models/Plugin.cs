@@ -65,6 +65,7 @@ namespace JalveRen.Models
             }
             if ( string.IsNullOrWhiteSpace( plugin.HashCode ) || Files.CheckHash( result, plugin.HashCode ) )
             {
+                files[plugin.File] = result;
                 return result;
             }
             return null;

@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using Amazon.S3;
 using Amazon.S3.Model;
 using Amazon;
 using System.Threading.Tasks;
+using Nito.AsyncEx;
 
 namespace JalveRen.Services
 {
@@ -11,6 +13,9 @@ namespace JalveRen.Services
     {
         private static NLog.Logger LOGGER
             = NLog.LogManager.GetCurrentClassLogger();
+
+        /// <summary>One lock per bucket and key: downloads of one file wait for each other.</summary>
+        private static readonly ConcurrentDictionary<string, AsyncLock> DownloadLocks = new ConcurrentDictionary<string, AsyncLock>();
 
         /// <summary>
         /// Downloads from the "spyderfw" bucket.
@@ -35,6 +40,7 @@ namespace JalveRen.Services
         public static async Task<string> DownloadFile(string keyName,
             string backet)
         {
+            using (await DownloadLocks.GetOrAdd(backet + "/" + keyName, _ => new AsyncLock()).LockAsync())
             using (IAmazonS3 client
                 = new AmazonS3Client("YOUR_AWS_ACCESS_KEY_ID",
                     "YOUR_AWS_SECRET_ACCESS_KEY", RegionEndpoint.APNortheast1))

@@ -67,7 +67,10 @@ namespace JalveRen.Services
                 Semaphore.Release();
             }
             Model model;
-
+            if (name == null)
+            {
+                return Model.UNKNOWN;
+            }
             IdModelMap.TryGetValue(Parse(name), out model);
 
             if (model == null) {

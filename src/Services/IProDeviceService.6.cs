@@ -377,6 +377,7 @@ namespace JalveRen.Services
                 callback(device, InitializeDeviceProgress.UpgradeSystemFirmwareFailed);
                 return false;
             }
+            device.DeviceInfo = await GetDeviceSetting(device);
             callback(device, InitializeDeviceProgress.UpgradeSystemFirmwareSucceeded);
             return true;
         }

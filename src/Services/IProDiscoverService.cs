@@ -146,6 +146,7 @@ namespace JalveRen.Services
         {
             // each receive loop ends within one receive timeout
             IsDiscovering = false;
+            Task.WaitAll(tasks.ToArray());
         }
 
         private void DiscoverProcess(IPAddress interfaceAddress)

@@ -552,10 +552,6 @@ namespace JalveRen.Services
                                     {
                                         app.Version = kvp.Value;
                                     }
-                                    else if (kvp.Key.Contains("licence"))
-                                    {
-                                        app.Version = kvp.Value;
-                                    }
                                     else if (kvp.Key.Contains("status"))
                                     {
                                         // Any status other than "on" is reported as stopped.

@@ -35,8 +35,6 @@ namespace StandIns
         public string Model = "WV-S1136";
         public string Architecture = "s3l";
         public string FirmwareVersion = "2.40";
-        /// <summary>Name of the add-on in the cloud's client package.</summary>
-        public string ClientAppName = "client";
         public string User = "admin";
         /// <summary>null in the factory state: no administrator registered.</summary>
         public string Password = "12345";
@@ -419,31 +417,32 @@ namespace StandIns
         }
 
         /// <summary>
-        /// The cloud's client package reads "client package VERSION ..."; the add-on it holds is
-        /// named ClientAppName.
+        /// The cloud's client package reads "client package VERSION ..."; its line "name=..." names
+        /// the add-on it holds.
         /// </summary>
         private void InstallOrUpdate(HttpListenerContext context, string path, Dictionary<string, byte[]> parts)
         {
             var version = parts.ContainsKey("file") ? VersionOf(parts["file"], "client package") : null;
-            if (version == null)
+            var name = version == null ? null : Regex.Match(Latin1.GetString(parts["file"]), "^name=(\\S+)", RegexOptions.Multiline).Groups[1].Value;
+            if (string.IsNullOrEmpty(name))
             {
                 Reply(context, 400, "not a package");
                 return;
             }
             if (path == "/cgi-bin/adam_install.cgi")
             {
-                if (Apps.Any(a => a.Name == ClientAppName))
+                if (Apps.Any(a => a.Name == name))
                 {
                     Reply(context, 409, "installed already");
                     return;
                 }
-                AddApp(ClientAppName, version, false);
-                Log.Add($"install {ClientAppName} {version}");
+                AddApp(name, version, false);
+                Log.Add($"install {name} {version}");
             }
             else
             {
                 var id = parts.ContainsKey("installId") ? Latin1.GetString(parts["installId"]) : null;
-                var app = Apps.FirstOrDefault(a => a.InstallId == id && a.Name == ClientAppName);
+                var app = Apps.FirstOrDefault(a => a.InstallId == id && a.Name == name);
                 if (app == null)
                 {
                     Reply(context, 404, "no such add-on");

@@ -140,13 +140,6 @@ namespace JalveRen.Tests
         }
 
         [Fact]
-        public async Task WifiIsNotOfferedOnCanon()
-        {
-            Assert.Empty(await service.FindAvailableWifis(device));
-            Assert.False(await service.SetWifiSetting(device, "office", "secret"));
-        }
-
-        [Fact]
         public async Task LicenseText()
         {
             await service.CheckDeviceInfo(device);

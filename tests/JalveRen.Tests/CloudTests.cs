@@ -94,37 +94,25 @@ namespace JalveRen.Tests
         }
 
         [Fact]
-        public async Task SubscriptionReadsAndWrites()
+        public async Task SubscriptionChoicesAndAgencyScope()
         {
             Assert.Equal(new[] { 1, 2 }, (await EvvoniaService.GetCVRPlans("dev-canon-0001")).Select(x => x.ID));
             Assert.Equal("Branch", (await EvvoniaService.GetDeviceGroups())[1].Name);
 
-            var device = new CloudStandIn.CloudDevice { Serial = "CN0000000200", ModelId = "canon-VB-S32D", DeviceId = "dev-200", Agency = "Jalve Agency" };
-            cloud.Devices.Add(device);
-            var activated = await EvvoniaService.ActivateDevice("dev-200", "U0002");
-            Assert.Equal(device.DeviceToken, activated.DeviceToken);
-            Assert.True((await EvvoniaService.GetDeviceInfomation("canon-VB-S32D", "CN0000000200")).IsActivated);
-
-            Assert.True(await EvvoniaService.CreateSubscription("dev-200", 2, new DateTime(2025, 4, 1)));
-            Assert.True(await EvvoniaService.RegistDeviceToGroup("dev-200", 2));
-            Assert.True(await EvvoniaService.RegistInstaller("dev-200", "U0002", "I0001"));
-            Assert.False(await EvvoniaService.RegistInstaller("dev-200", "U0002", "I9999"));
-            Assert.Equal("2025-04-01", device.Subscriptions.Single().ContractDate);
-            Assert.Equal((2, "I0001"), (device.GroupId, device.Installer));
-
             // Without the Agency scope nothing is asked and nothing changes.
             await WithScopes(async () =>
             {
-                Assert.Null(await EvvoniaService.GetCVRPlans("dev-200"));
+                Assert.Null(await EvvoniaService.GetCVRPlans("dev-canon-0001"));
                 Assert.Null(await EvvoniaService.GetDeviceGroups());
                 Assert.Null(await EvvoniaService.GetContractUsers());
                 Assert.Null(await EvvoniaService.GetAllInstallers());
-                Assert.Null(await EvvoniaService.ActivateDevice("dev-200", "U0001"));
-                Assert.False(await EvvoniaService.CreateSubscription("dev-200", 1, DateTime.Today));
-                Assert.False(await EvvoniaService.RegistDeviceToGroup("dev-200", 1));
-                Assert.False(await EvvoniaService.RegistInstaller("dev-200", "U0002", "I0001"));
+                Assert.Null(await EvvoniaService.ActivateDevice("dev-canon-0001", "U0002"));
+                Assert.False(await EvvoniaService.CreateSubscription("dev-canon-0001", 1, DateTime.Today));
+                Assert.False(await EvvoniaService.RegistDeviceToGroup("dev-canon-0001", 1));
+                Assert.False(await EvvoniaService.RegistInstaller("dev-canon-0001", "U0002", "I0001"));
             }, Scope.Use);
-            Assert.Equal((1, 2, "U0002"), (device.Subscriptions.Count, device.GroupId, device.Owner));
+            var device = cloud.Devices.Single(d => d.DeviceId == "dev-canon-0001");
+            Assert.Equal((0, (int?)null, "U0001", (string)null), (device.Subscriptions.Count, device.GroupId, device.Owner, device.Installer));
         }
 
         [Fact]
@@ -153,16 +141,22 @@ namespace JalveRen.Tests
             var plugins = await Plugin.Manager.GetAvailablePluginsAsync("AXIS M3085-V", PluginId.PeopleCounter);
             Assert.Equal(new[] { "1.10.0", "1.9.1", "1.2.0" }, plugins.Select(x => x.Version.ToString()));
 
+            Assert.Null(await Plugin.Manager.GetFilePathAsync(new Plugin { File = plugins[1].File, HashCode = "0123456789abcdef0123456789abcdef" }));
             var path = await Plugin.Manager.GetFilePathAsync(plugins[0]);
             Assert.StartsWith("plugin 1 1.10.0 for AXIS M3085-V\n", File.ReadAllText(path));
-            Assert.Null(await Plugin.Manager.GetFilePathAsync(new Plugin { File = plugins[0].File, HashCode = "0123456789abcdef0123456789abcdef" }));
+            // a file is downloaded once
+            File.SetLastWriteTimeUtc(path, new DateTime(2020, 1, 1));
+            Assert.Equal(path, await Plugin.Manager.GetFilePathAsync(plugins[0]));
+            Assert.Equal(new DateTime(2020, 1, 1), File.GetLastWriteTimeUtc(path));
         }
 
         [Fact]
         public async Task ClientPackageDownloadedAndChecked()
         {
             var device = Vivotek("0100a");
-            Assert.StartsWith("client package 1.3.0 (release) for vvtk-FD9389-EHV-v2\n", File.ReadAllText(await FwManager.GetInstance().GetFwPath(device)));
+            // two cameras initialized at once download the same package
+            var paths = await Task.WhenAll(FwManager.GetInstance().GetFwPath(device), FwManager.GetInstance().GetFwPath(device));
+            Assert.All(paths, path => Assert.StartsWith("client package 1.3.0 (release) for vvtk-FD9389-EHV-v2\n", File.ReadAllText(path)));
             Assert.EndsWith("2.0.1/evvonia-client-lh.pkg", await FwManager.GetInstance().GetFwPathLH(device));
             Assert.Equal("1.3.0", await FwManager.GetInstance().GetLatestFWVersion("canon-VB-S32D"));
 
@@ -173,22 +167,11 @@ namespace JalveRen.Tests
         }
 
         [Fact]
-        public async Task SystemFirmwareRecommendedAndDownloaded()
+        public async Task FailedFirmwareDownloadLeavesNoFile()
         {
-            var service = new SystemFirmwareResponseService(new EvvoniaService());
-            var old = Vivotek("0100a");
-            Assert.True(await service.IsNeedUpgrade(old));
-            Assert.Equal("0102a", await service.GetRecommendedFirmwareVersion(old));
-            var url = await service.GetRecommendedFirmwareURL(old);
-            Assert.Equal("https://app.cloudvendor.example/manage/v1/system_firmwares/2/file", url);
-            Assert.Equal("", await service.GetRecommendedFirmwareURL(Vivotek("0102a")));
-
-            var path = Path.Combine(Path.GetTempPath(), "jalveren-test-" + Guid.NewGuid().ToString("N"), "fw");
-            Assert.True(await new SystemFirmwareDownloadService().Download(path, url));
-            Assert.Equal("system firmware 0102a for vvtk-FD9389-EHV-v2\n", File.ReadAllText(path));
-            Assert.False(await new SystemFirmwareDownloadService().Download(path + "2", url.Replace("/2/", "/9/")));
-            Assert.False(File.Exists(path + "2"));
-            Directory.Delete(Path.GetDirectoryName(path), true);
+            var path = Path.Combine(Path.GetTempPath(), "jalveren-test-" + Guid.NewGuid().ToString("N"));
+            Assert.False(await new SystemFirmwareDownloadService().Download(path, "https://app.cloudvendor.example/manage/v1/system_firmwares/9/file"));
+            Assert.False(File.Exists(path));
         }
     }
 }

@@ -19,7 +19,6 @@ namespace JalveRen.Tests
 
         public IProTests(CloudHosts hosts)
         {
-            camera.ClientAppName = service.CLIENT_APP_NAME;
             camera.Start();
         }
 
@@ -49,12 +48,23 @@ namespace JalveRen.Tests
                 (setting.ArchitectureID, setting.SupportSDCard, setting.SDCardExtMode, setting.SDCardTotalSize, setting.SDCardRemainSize));
             Assert.Equal((client.InstallId, "1.2.0", "running"), (setting.EvvoniaClientIndex, setting.EvvoniaClientVersion, setting.EvvoniaClientStatus));
             Assert.True(setting.InitializedRootPassword);
+        }
 
+        [Fact]
+        public async Task FactoryStateCameraIsCheckedAndInitialized()
+        {
             camera.Password = null;
-            var initial = (IProDeviceSetting)await service.GetDeviceSetting(device);
-            Assert.True(initial.Permission);
-            Assert.False(initial.InitializedRootPassword);
-            Assert.Null(initial.ProductNumber);
+            // as the LAN search names it and the device list page presets it
+            var device = new Device { Serial = camera.Serial, IPAddress = camera.Address, ModelName = "IPRO " + camera.Model,
+                DeviceInfo = Device.DeviceSetting.CreateForbidden(), ServerInfo = Device.ServerSetting.CreateNotFound() };
+
+            Assert.Equal(CheckDeviceInfoResult.OK, await service.CheckDeviceInfo(device));
+            Assert.Equal("WV-S1136", device.Model.ID);
+            Assert.False(((IProDeviceSetting)device.DeviceInfo).InitializedRootPassword);
+
+            // nothing is sent to a camera whose root account is not set up
+            Assert.Equal(InitializeDeviceResult.ChangeSettingFailed, await service.InitializeDevice(device));
+            Assert.Equal(new[] { "boot " + camera.Model + " " + camera.Serial }, camera.Log);
         }
 
         [Fact]
@@ -79,7 +89,7 @@ namespace JalveRen.Tests
             var client = camera.AddApp(service.CLIENT_APP_NAME, "1.2.0", false);
             var device = await CheckedDevice();
             var package = Path.Combine(Path.GetTempPath(), "ipro-client.ext");
-            File.WriteAllText(package, "client package 1.4.0");
+            File.WriteAllText(package, "client package 1.4.0\nname=" + service.CLIENT_APP_NAME);
 
             Assert.True(await service.InstallEvvoniaApplication(device, package));
 
@@ -98,13 +108,10 @@ namespace JalveRen.Tests
 
             camera.Architecture = "s3l";
             var device = await CheckedDevice();
-            // the service then waits minutes for the camera; the upload is what the rule decides
-            _ = service.UpgradeSystemFirmware(device);
-            for (var i = 0; i < 300 && camera.Firmware == null; i++)
-            {
-                await Task.Delay(100);
-            }
-            Assert.Equal("2.50", camera.FirmwareVersion);
+            // still restarting when the service, two minutes after the upload, waits for it
+            camera.RebootMilliseconds = 125000;
+            Assert.True(await service.UpgradeSystemFirmware(device));
+            Assert.Equal("2.50", device.DeviceInfo.FirmwareVersion.ToString());
         }
 
         [Fact]

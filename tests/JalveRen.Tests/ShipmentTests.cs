@@ -141,7 +141,7 @@ namespace JalveRen.Tests
                 {
                     var serial = camera.Parameters["root.Properties.System.SerialNumber"];
                     Assert.Single(Worklog(WorklogManager.FormatSelect.IPSetting),
-                        l => l.Contains("," + serial + ",AXIS M3085-V," + camera.Parameters[NetworkAddress] + ",255.255.255.0,192.0.2.1,"));
+                        l => l.Contains("," + serial + ",AXIS M3085-V," + camera.Parameters[NetworkAddress] + ",固定IP,255.255.255.0,192.0.2.1,"));
                 }
                 Assert.Equal(2, service.CompletedNumberProperty);
             }

@@ -61,13 +61,14 @@ namespace JalveRen.Tests
             {
                 var device = new Device { Serial = "SER1", ModelName = "AXIS M1065", IPAddress = "127.0.0.9", DeviceInfo = new Device.DeviceSetting() };
                 device.DeviceInfo.EvvoniaClientVersion = "1.2.3";
+                device.DeviceInfo.SetDCHPSetting();
                 manager.Logging(device, WorklogManager.FormatSelect.Kitting);
                 manager.Logging(device, WorklogManager.FormatSelect.IPSetting);
 
                 var kitting = File.ReadAllLines(Path.Combine(folder, "Kitting.csv"));
                 Assert.Single(kitting);
                 Assert.EndsWith(",SER1,AXIS M1065,127.0.0.9,,1.2.3", kitting[0]);
-                Assert.Single(File.ReadAllLines(Path.Combine(folder, "IPSetting.csv")));
+                Assert.EndsWith(",SER1,AXIS M1065,127.0.0.9,DHCP,,,,", Assert.Single(File.ReadAllLines(Path.Combine(folder, "IPSetting.csv"))));
             }
             finally
             {

@@ -133,7 +133,9 @@ namespace JalveRen.Tests
             Assert.Equal("a0" + token.Substring(0, 14), camera.Password);
             Assert.Equal(new[] { "safieagent", "safieclient" }, camera.Modules.Where(m => m != null && m["status"] == "on").Select(m => m["name"]));
             Assert.Equal("0", device.DeviceInfo.EvvoniaAgentIndex);
-            Assert.True((await service.GetDeviceSetting(device)).Permission);
+            var check = await service.GetDeviceSetting(device);
+            Assert.True(check.Permission);
+            Assert.Equal(("1.3.0", "1.3.0"), (check.EvvoniaAgentVersion, check.EvvoniaClientVersion));
         }
 
         [Fact]

@@ -48,9 +48,9 @@ namespace JalveRen.Utils.Worklog
             }
             else
             {
-                // date,time,serial,model,ip,subnet mask,default gateway,primary dns,secondary dns
+                // date,time,serial,model,ip,boot protocol (DHCP or 固定IP),subnet mask,default gateway,primary dns,secondary dns
                 line = Join(now.ToString("yyyy/MM/dd"), now.ToString("HH:mm:ss"),
-                    device.Serial, device.ModelName, device.IPAddress,
+                    device.Serial, device.ModelName, device.IPAddress, info?.BootProtoDescription,
                     info?.SubnetMask, info?.DefaultGateway, info?.PrimaryDNS, info?.SecondaryDNS);
             }
 
