@@ -86,7 +86,7 @@ namespace StandIns
                 ssdp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 ssdp.Client.Bind(new IPEndPoint(IPAddress.Any, 1900));
                 ssdp.JoinMulticastGroup(IPAddress.Parse("239.255.255.250"), IPAddress.Parse(ssdpInterface));
-                Task.Run(AnswerSearches);
+                Task.Run(() => AnswerDatagrams(ssdp, AnswerSearch));
             }
         }
 
@@ -96,35 +96,23 @@ namespace StandIns
             base.Dispose();
         }
 
-        private async Task AnswerSearches()
+        private byte[] AnswerSearch(UdpReceiveResult request)
         {
-            while (true)
+            var text = Encoding.ASCII.GetString(request.Buffer);
+            var st = text.Split(new[] { "\r\n" }, StringSplitOptions.None)
+                .FirstOrDefault(x => x.StartsWith("ST:", StringComparison.OrdinalIgnoreCase))?.Substring(3).Trim();
+            if (!text.StartsWith("M-SEARCH") || (st != SearchTarget && st != "ssdp:all"))
             {
-                UdpReceiveResult request;
-                try
-                {
-                    request = await ssdp.ReceiveAsync();
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-                var text = Encoding.ASCII.GetString(request.Buffer);
-                var st = text.Split(new[] { "\r\n" }, StringSplitOptions.None)
-                    .FirstOrDefault(x => x.StartsWith("ST:", StringComparison.OrdinalIgnoreCase))?.Substring(3).Trim();
-                if (text.StartsWith("M-SEARCH") && (st == SearchTarget || st == "ssdp:all"))
-                {
-                    string serial;
-                    lock (gate)
-                    {
-                        serial = Param("root.Properties.System.SerialNumber");
-                    }
-                    var answer = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nCACHE-CONTROL: max-age=1800\r\nEXT:\r\n"
-                        + $"LOCATION: http://{Address}:{Port}/rootdesc1.xml\r\nSERVER: Linux, UPnP/1.0\r\nST: {SearchTarget}\r\n"
-                        + $"USN: uuid:Upnp-BasicDevice-1_0-{serial}::{SearchTarget}\r\n\r\n");
-                    await ssdp.SendAsync(answer, answer.Length, request.RemoteEndPoint);
-                }
+                return null;
             }
+            string serial;
+            lock (gate)
+            {
+                serial = Param("root.Properties.System.SerialNumber");
+            }
+            return Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nCACHE-CONTROL: max-age=1800\r\nEXT:\r\n"
+                + $"LOCATION: http://{Address}:{Port}/rootdesc1.xml\r\nSERVER: Linux, UPnP/1.0\r\nST: {SearchTarget}\r\n"
+                + $"USN: uuid:Upnp-BasicDevice-1_0-{serial}::{SearchTarget}\r\n\r\n");
         }
 
         protected override Task Handle(HttpListenerContext context)

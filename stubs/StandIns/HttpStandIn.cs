@@ -4,6 +4,7 @@ using System;
 using System.Collections.Specialized;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 
@@ -63,6 +64,40 @@ namespace StandIns
         }
 
         protected abstract Task Handle(HttpListenerContext context);
+
+        /// <summary>
+        /// Answers each datagram client receives with what answer makes of it (nothing for null),
+        /// sent from client, or from a socket on address from when given; ends when client is closed.
+        /// </summary>
+        protected static async Task AnswerDatagrams(UdpClient client, Func<UdpReceiveResult, byte[]> answer, string from = null)
+        {
+            while (true)
+            {
+                UdpReceiveResult received;
+                try
+                {
+                    received = await client.ReceiveAsync();
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+                var reply = answer(received);
+                if (reply == null)
+                {
+                    continue;
+                }
+                if (from == null)
+                {
+                    await client.SendAsync(reply, reply.Length, received.RemoteEndPoint);
+                    continue;
+                }
+                using (var sender = new UdpClient(new IPEndPoint(IPAddress.Parse(from), 0)))
+                {
+                    await sender.SendAsync(reply, reply.Length, received.RemoteEndPoint);
+                }
+            }
+        }
 
         protected static byte[] ReadBody(HttpListenerRequest request)
         {

@@ -98,7 +98,7 @@ namespace StandIns
         {
             base.Start();
             discovery = new UdpClient(new IPEndPoint(IPAddress.Any, DiscoveryPort));
-            Task.Run(Discovery);
+            Task.Run(() => AnswerDatagrams(discovery, AnswerDiscovery));
         }
 
         public override void Dispose()
@@ -107,26 +107,14 @@ namespace StandIns
             base.Dispose();
         }
 
-        private async Task Discovery()
+        private byte[] AnswerDiscovery(UdpReceiveResult query)
         {
-            while (true)
+            if (Encoding.ASCII.GetString(query.Buffer) != DiscoveryQuery)
             {
-                UdpReceiveResult query;
-                try
-                {
-                    query = await discovery.ReceiveAsync();
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-                if (Encoding.ASCII.GetString(query.Buffer) == DiscoveryQuery)
-                {
-                    var ip = string.Join(".", Enumerable.Range(1, 4).Select(i => Network["IP_addr" + i]));
-                    var answer = Encoding.UTF8.GetBytes($"serial={Serial}\nmodel={Model}\nip={ip}\n");
-                    await discovery.SendAsync(answer, answer.Length, query.RemoteEndPoint);
-                }
+                return null;
             }
+            var ip = string.Join(".", Enumerable.Range(1, 4).Select(i => Network["IP_addr" + i]));
+            return Encoding.UTF8.GetBytes($"serial={Serial}\nmodel={Model}\nip={ip}\n");
         }
 
         protected override Task Handle(HttpListenerContext context)

@@ -85,7 +85,7 @@ namespace StandIns
             if (Environment.GetEnvironmentVariable("JALVEREN_TEST_NET") == "1")
             {
                 discovery = new UdpClient(new IPEndPoint(IPAddress.Any, 10000));
-                Task.Run(AnswerDiscovery);
+                Task.Run(() => AnswerDatagrams(discovery, AnswerDiscovery, Address));
             }
         }
 
@@ -100,36 +100,21 @@ namespace StandIns
         /// the id after 0x02, then fields of type, length, value: 0x01 firmware version,
         /// 0x02 MAC (the serial), 0x03 IPv4 address, 0x08 language "en", 0x09 model name; 0xFF ends it.
         /// </summary>
-        private async Task AnswerDiscovery()
+        private byte[] AnswerDiscovery(UdpReceiveResult query)
         {
-            while (true)
+            if (query.Buffer.Length != 5 || query.Buffer[0] != 0x01)
             {
-                UdpReceiveResult query;
-                try
-                {
-                    query = await discovery.ReceiveAsync();
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-                if (query.Buffer.Length != 5 || query.Buffer[0] != 0x01)
-                {
-                    continue;
-                }
-                var answer = new List<byte> { 0x02 };
-                answer.AddRange(query.Buffer.Skip(1));
-                AddField(answer, 0x01, Encoding.ASCII.GetBytes(Params["system_info_firmwareversion"]));
-                AddField(answer, 0x02, Enumerable.Range(0, 6).Select(i => Convert.ToByte(Serial.Substring(i * 2, 2), 16)).ToArray());
-                AddField(answer, 0x03, IPAddress.Parse(Address).GetAddressBytes());
-                AddField(answer, 0x08, Encoding.ASCII.GetBytes("en"));
-                AddField(answer, 0x09, Encoding.ASCII.GetBytes(ModelName));
-                answer.Add(0xFF);
-                using (var sender = new UdpClient(new IPEndPoint(IPAddress.Parse(Address), 0)))
-                {
-                    await sender.SendAsync(answer.ToArray(), answer.Count, query.RemoteEndPoint);
-                }
+                return null;
             }
+            var answer = new List<byte> { 0x02 };
+            answer.AddRange(query.Buffer.Skip(1));
+            AddField(answer, 0x01, Encoding.ASCII.GetBytes(Params["system_info_firmwareversion"]));
+            AddField(answer, 0x02, Enumerable.Range(0, 6).Select(i => Convert.ToByte(Serial.Substring(i * 2, 2), 16)).ToArray());
+            AddField(answer, 0x03, IPAddress.Parse(Address).GetAddressBytes());
+            AddField(answer, 0x08, Encoding.ASCII.GetBytes("en"));
+            AddField(answer, 0x09, Encoding.ASCII.GetBytes(ModelName));
+            answer.Add(0xFF);
+            return answer.ToArray();
         }
 
         private static void AddField(List<byte> answer, byte type, byte[] value)
