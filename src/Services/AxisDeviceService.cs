@@ -179,19 +179,7 @@ namespace JalveRen.Services
                         setting.From(await res.Content.ReadAsStringAsync());
                         // Agent and client versions come from the application list, read with the
                         // password that just worked.
-                        foreach (var app in await RequestApplicationList(ROOT_USER, info.Password, device.IPAddress))
-                        {
-                            if (app.Name.ToLower() == AGENT_APP_NAME)
-                            {
-                                setting.EvvoniaAgentVersion = app.Version;
-                                setting.EvvoniaAgentIndex = app.Index;
-                            }
-                            else if (app.Name.ToLower() == CLIENT_APP_NAME)
-                            {
-                                setting.EvvoniaClientVersion = app.Version;
-                                setting.EvvoniaClientIndex = app.Index;
-                            }
-                        }
+                        SetEvvoniaApps(setting, await RequestApplicationList(ROOT_USER, info.Password, device.IPAddress));
                         device.APIErrorPossibility = false;
                         return setting;
                     }

@@ -472,6 +472,26 @@ namespace JalveRen.Services
         }
 
         /// <summary>
+        /// Takes the agent and client versions and indexes from the camera's application list.
+        /// </summary>
+        protected void SetEvvoniaApps(Device.DeviceSetting setting, List<DeviceApp> apps)
+        {
+            foreach (var app in apps)
+            {
+                if (app.Name.ToLower() == AGENT_APP_NAME)
+                {
+                    setting.EvvoniaAgentVersion = app.Version;
+                    setting.EvvoniaAgentIndex = app.Index;
+                }
+                else if (app.Name.ToLower() == CLIENT_APP_NAME)
+                {
+                    setting.EvvoniaClientVersion = app.Version;
+                    setting.EvvoniaClientIndex = app.Index;
+                }
+            }
+        }
+
+        /// <summary>
         /// Uploads the client package, waits until the camera lists it, and starts it unless it
         /// is already running.
         /// </summary>

@@ -415,20 +415,7 @@ namespace JalveRen.Services
                     setting.From(responseContent);
                     // Agent and client versions and indexes come from the installed module list.
                     // This list is read with the same password that just worked.
-                    var apps = await RequestApplicationList(ROOT_USER, info.Password, device.IPAddress);
-                    foreach (var app in apps)
-                    {
-                        if (app.Name.ToLower() == AGENT_APP_NAME)
-                        {
-                            setting.EvvoniaAgentVersion = app.Version;
-                            setting.EvvoniaAgentIndex = app.Index;
-                        }
-                        else if (app.Name.ToLower() == CLIENT_APP_NAME)
-                        {
-                            setting.EvvoniaClientVersion = app.Version;
-                            setting.EvvoniaClientIndex = app.Index;
-                        }
-                    }
+                    SetEvvoniaApps(setting, await RequestApplicationList(ROOT_USER, info.Password, device.IPAddress));
 
                     device.APIErrorPossibility = false;
                     return setting;
