@@ -146,7 +146,8 @@ namespace JalveRen.Services
 
                 if(NetIfService == null || NetIfService.IsBelongNetwork(device))
                 {
-                    DiscoveredDevices.TryAdd(device.Serial, device);
+                    if (!DiscoveredDevices.TryAdd(device.Serial, device))
+                        return null; // 同時に届いた二度目の発見
                     device.DeviceInfo = Device.DeviceSetting.CreateForbidden();
                     device.ServerInfo = Device.ServerSetting.CreateNotFound();
                     _DiscoverdCallback?.Invoke(device);

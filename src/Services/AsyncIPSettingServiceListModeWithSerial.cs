@@ -156,7 +156,8 @@ namespace JalveRen.Services
 
                 if (TargetSerials.Contains(device.Serial))
                 {
-                    DiscoveredDevices.TryAdd(device.Serial, device);
+                    if (!DiscoveredDevices.TryAdd(device.Serial, device))
+                        return null; // 同時に届いた二度目の発見
                     device.DeviceInfo = Device.DeviceSetting.CreateForbidden();
                     device.ServerInfo = Device.ServerSetting.CreateNotFound();
                     _DiscoverdCallback?.Invoke(device);

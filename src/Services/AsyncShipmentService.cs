@@ -195,8 +195,10 @@ namespace JalveRen.Services
                 {
                     if (NetIfService is null || NetIfService.IsBelongNetwork(device))
                     {
-                        // Add DiscoveredDevices
-                        DiscoveredDevices.TryAdd(device.Serial, device);
+                        // Add DiscoveredDevices; an announcement that arrived together with the
+                        // first one of this device is a repeat announcement.
+                        if (!DiscoveredDevices.TryAdd(device.Serial, device))
+                            return null;
 
                         // New devices start as forbidden and not found until CheckDeviceProcess
                         // fills in the real state.

@@ -17,6 +17,9 @@ namespace JalveRen.Services
         /// <summary>One lock per bucket and key: downloads of one file wait for each other.</summary>
         private static readonly ConcurrentDictionary<string, AsyncLock> DownloadLocks = new ConcurrentDictionary<string, AsyncLock>();
 
+        /// <summary>Local paths of the keys this run has downloaded: each is written once (keys carry the version).</summary>
+        private static readonly ConcurrentDictionary<string, string> DownloadedPaths = new ConcurrentDictionary<string, string>();
+
         /// <summary>
         /// Downloads from the "spyderfw" bucket.
         /// </summary>
@@ -40,11 +43,16 @@ namespace JalveRen.Services
         public static async Task<string> DownloadFile(string keyName,
             string backet)
         {
-            using (await DownloadLocks.GetOrAdd(backet + "/" + keyName, _ => new AsyncLock()).LockAsync())
+            string id = backet + "/" + keyName;
+            using (await DownloadLocks.GetOrAdd(id, _ => new AsyncLock()).LockAsync())
             using (IAmazonS3 client
                 = new AmazonS3Client("YOUR_AWS_ACCESS_KEY_ID",
                     "YOUR_AWS_SECRET_ACCESS_KEY", RegionEndpoint.APNortheast1))
             {
+                if (DownloadedPaths.TryGetValue(id, out string downloadedPath))
+                {
+                    return downloadedPath;
+                }
                 try
                 {
                     GetObjectRequest request = new GetObjectRequest {
@@ -55,9 +63,9 @@ namespace JalveRen.Services
                     using (GetObjectResponse response = client.GetObject(request))
                     {
                         string destinationPath = System.IO.Path.Combine(Path.GetTempPath(), "qualatix", keyName);
-                        // Append is false, so an earlier download of the same key is overwritten.
+                        // Append is false, so an earlier run's download of the same key is overwritten.
                         await response.WriteResponseStreamToFileAsync(destinationPath, false, System.Threading.CancellationToken.None);
-                        return destinationPath;
+                        return DownloadedPaths[id] = destinationPath;
                     }
                 }
                 catch (AmazonS3Exception e)

@@ -157,6 +157,10 @@ namespace JalveRen.Tests
             // two cameras initialized at once download the same package
             var paths = await Task.WhenAll(FwManager.GetInstance().GetFwPath(device), FwManager.GetInstance().GetFwPath(device));
             Assert.All(paths, path => Assert.StartsWith("client package 1.3.0 (release) for vvtk-FD9389-EHV-v2\n", File.ReadAllText(path)));
+            // and a later one gets the same file, not written again
+            File.SetLastWriteTimeUtc(paths[0], new DateTime(2020, 1, 1));
+            Assert.Equal(paths[0], await FwManager.GetInstance().GetFwPath(device));
+            Assert.Equal(new DateTime(2020, 1, 1), File.GetLastWriteTimeUtc(paths[0]));
             Assert.EndsWith("2.0.1/evvonia-client-lh.pkg", await FwManager.GetInstance().GetFwPathLH(device));
             Assert.Equal("1.3.0", await FwManager.GetInstance().GetLatestFWVersion("canon-VB-S32D"));
 
