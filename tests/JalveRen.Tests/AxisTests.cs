@@ -97,16 +97,27 @@ namespace JalveRen.Tests
             Assert.Equal("Running", camera.Apps.Single(x => x.Name == "tvpc").Status);
         }
 
+        private class Ends : IObserver<int>
+        {
+            public bool Completed { get; private set; }
+            public void OnCompleted() => Completed = true;
+            public void OnError(Exception error) { }
+            public void OnNext(int value) { }
+        }
+
         [Fact]
         public async Task PluginRefusedOnFirmware8()
         {
             camera.Parameters["root.Properties.Firmware.Version"] = "8.40.4";
             var model = new DeviceViewModel(await Check());
+            var ends = new Ends();
 
-            await model.InstallApplicationAsync(null, default, PluginId.PeopleCounter);
+            await model.InstallApplicationAsync(ends, default, PluginId.PeopleCounter);
 
             Assert.Equal("AXIS People Counter 1.10.0はAXIS firmware 8.40.4に対応していません", model.StateText.Value);
             Assert.Empty(camera.UploadedFiles);
+            // The observer learns that the work ended.
+            Assert.True(ends.Completed);
         }
 
         [Fact]

@@ -76,6 +76,7 @@ namespace JalveRen.Views.Windows
                     {
                         StateText.Value = "設定にはAgency権限が必要です";
                     }
+                    observer?.OnCompleted();
                     return;
                 }
 
@@ -94,6 +95,7 @@ namespace JalveRen.Views.Windows
                         && latestPlugin.Version <= notSupportedVersionMax)
                     {
                         StateText.Value = $"AXIS People Counter {latestPlugin.Version}は" + $"AXIS firmware {this.Device.DeviceInfo.FirmwareVersion}に対応していません";
+                        observer?.OnCompleted();
                         return;
                     }
                 }
@@ -103,6 +105,7 @@ namespace JalveRen.Views.Windows
                 if (string.IsNullOrWhiteSpace(appFilePath))
                 {
                     StateText.Value = "プラグインファイルのダウンロードに失敗しました";
+                    observer?.OnCompleted();
                     return;
                 }
 
@@ -164,6 +167,7 @@ namespace JalveRen.Views.Windows
                             reason = result.Item3.GetType().Name;
                     }
                     StateText.Value = $"アップロード失敗 " + reason;
+                    observer?.OnCompleted();
                     return;
                 }
 
@@ -173,6 +177,7 @@ namespace JalveRen.Views.Windows
                 {
                     string uploadFailedText = "アップロード失敗 返信 : " + upRes;
                     StateText.Value = uploadFailedText;
+                    observer?.OnCompleted();
                     return;
                 }
                 StateText.Value = "アップロード完了";
@@ -238,6 +243,7 @@ namespace JalveRen.Views.Windows
             catch (OperationCanceledException)
             {
                 StateText.Value = "処理が中断されました";
+                observer?.OnCompleted();
                 return;
             }
             catch (Exception exc)
