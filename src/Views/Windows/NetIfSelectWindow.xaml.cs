@@ -35,7 +35,7 @@ namespace JalveRen.Views.Windows
         {
             if (settingData.SelectedItems.Count == 1)
             {
-                netIfservice.SelectedInterface = netIfservice.InterfaceList[settingData.SelectedIndex];
+                netIfservice.SelectedInterface = settingData.SelectedItem as NetworkInterfaceInfo;
                 this.Close();
             }
         }

@@ -68,7 +68,8 @@ namespace JalveRen.Views.Windows
             }
 
             IPAddress ipAddress = null;
-            if (IPAddress.TryParse(text, out ipAddress) == false)
+            // Only four dotted parts; IPAddress.TryParse alone would also accept forms such as "10.1".
+            if (text.Split('.').Length != 4 || IPAddress.TryParse(text, out ipAddress) == false)
             {
                 MessageBox.Show(name + "が正しくありません。");
                 throw new InvalidOperationException("Invalid " + name + ": value=" + text);
@@ -133,9 +134,12 @@ namespace JalveRen.Views.Windows
                 return null;
             }
 
-            // Like the copy in IPSettingWindow, this expects four dotted parts and throws on
-            // fewer.
             var rows = ipAddress.Split('.');
+            if (rows.Length != 4)
+            {
+                // Returned as typed, so GetIPAddressValue rejects it with a message.
+                return ipAddress;
+            }
 
             var ret = "";
             for (var i = 0; i != 4; i++)

@@ -57,7 +57,8 @@ namespace JalveRen.Views.Windows
                 this.Password = this.WifiPasswordText.Text;
             }
 
-            if (selectedItem != null)
+            // Picking a network fills the text box, so an edited text box wins over the list.
+            if (selectedItem != null && String.IsNullOrEmpty(this.WifiSSIDText.Text))
             {
                 this.SSID = (selectedItem as WifiInfo).SSID;
             }
