@@ -96,9 +96,9 @@ namespace JalveRen.Services
             }
             else
             {
-                // The request goes to discovered.IPAddress, not to the ip chosen above, so the
-                // link-local fallback is not used for this lookup.
-                var getModelAndSerialUrl = new Uri(String.Format(GET_PARAM_URL, discovered.IPAddress) +
+                // The request goes to the ip chosen above, so it reaches the link-local address
+                // when that is the one in use.
+                var getModelAndSerialUrl = new Uri(String.Format(GET_PARAM_URL, ip) +
                                     String.Format("{0},{1}",
                                         CanonDeviceSetting.MODEL_NAME,
                                         CanonDeviceSetting.SERIAL_NUMBER));
@@ -189,7 +189,7 @@ namespace JalveRen.Services
                     }
                     else
                     {
-                        var uriModelAndSerial = new Uri(String.Format(GET_PARAM_URL, discoveredDevice.IPAddress) +
+                        var uriModelAndSerial = new Uri(String.Format(GET_PARAM_URL, ip) +
                                             String.Format("{0},{1}",
                                                 CanonDeviceSetting.MODEL_NAME,
                                                 CanonDeviceSetting.SERIAL_NUMBER));
@@ -557,7 +557,7 @@ namespace JalveRen.Services
                     await Task.Delay(10000);
                     throw ErrorDeviceAccessException.Instance;
                 }
-                LOGGER.Error("{0} : Error ChangeModeForUploadApplicatio: status={0}", device.Serial, response.StatusCode);
+                LOGGER.Error("{0} : Error ChangeModeForUploadApplicatio: status={1}", device.Serial, response.StatusCode);
                 throw ErrorDeviceAccessException.Instance;
             }, false);
         }
@@ -617,7 +617,7 @@ namespace JalveRen.Services
                     await Task.Delay(10000);
                     throw ErrorDeviceAccessException.Instance;
                 }
-                LOGGER.Error("{0} : Error ChangeModeForUploadApplicatio: status={0}", device.Serial, response.StatusCode);
+                LOGGER.Error("{0} : Error ChangeModeForUploadApplicatio: status={1}", device.Serial, response.StatusCode);
                 throw ErrorDeviceAccessException.Instance;
             }, false);
         }
@@ -817,6 +817,7 @@ namespace JalveRen.Services
             catch (Exception)
             {
                 LOGGER.Error("{0} : Failed to upload application", device.Serial);
+                return false;
             }
 
             return true;

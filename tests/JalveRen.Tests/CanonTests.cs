@@ -77,6 +77,15 @@ namespace JalveRen.Tests
         }
 
         [Fact]
+        public async Task AnnouncementWithoutSerialIsReadAtTheLinkLocalAddress()
+        {
+            // no IPv4 address and no serial: the camera is asked at its link-local address (here the stand-in's)
+            var found = await service.CreateDeviceFromIDiscoveredDevice(new CanonDiscoveredDevice("canon-CN0000000001.local", "", IP, "0.0.0.0"));
+            Assert.Equal("CN0000000001", found.Serial);
+            Assert.Equal(IP, found.IPAddress);
+        }
+
+        [Fact]
         public async Task CheckCameraReadsSettingsModelAndCloudData()
         {
             Assert.Equal(CheckDeviceInfoResult.OK, await service.CheckDeviceInfo(device));
@@ -120,6 +129,14 @@ namespace JalveRen.Tests
             Assert.Equal(CheckDeviceInfoResult.OK, await service.CheckDeviceInfo(device));
             Assert.True(((CanonDeviceSetting)device.DeviceInfo).IsEvvoniaFunctionEnabled);
             Assert.Equal(InitializeDeviceResult.NoUpdate, await service.InitializeDevice(device));
+        }
+
+        [Fact]
+        public async Task InstallFailsWhenTheFirmwareFileCannotBeRead()
+        {
+            Assert.Equal(CheckDeviceInfoResult.OK, await service.CheckDeviceInfo(device));
+            // both uploads throw, the retry 30 s after the first
+            Assert.False(await service.InstallEvvoniaApplication(device, Path.Combine(Path.GetTempPath(), "jr-missing-" + Guid.NewGuid().ToString("N"))));
         }
 
         [Fact]
