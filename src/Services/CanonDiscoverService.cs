@@ -148,6 +148,11 @@ namespace JalveRen.Services
                         break;
                     }
                 }
+                // An interface without an IPv4 address (IPv6 only) gives no reference or destination.
+                if (master_ip_address == null)
+                {
+                    return;
+                }
                 string ipAddress = null;
                 string linklocalAddress = null;
                 foreach (var address in announcement.Addresses)

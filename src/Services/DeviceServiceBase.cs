@@ -671,7 +671,7 @@ namespace JalveRen.Services
             {
                 ipAddress = discovered.IPAddress;
             }
-            else if (discovered.LinklocalAddress != null)
+            else if (!string.IsNullOrEmpty(discovered.LinklocalAddress))
             {
                 LOGGER.Info("Use LinklocalAddress: {0} {1}", discovered.SerialNumber, discovered.LinklocalAddress);
                 ipAddress = discovered.LinklocalAddress;
