@@ -125,7 +125,7 @@ namespace JalveRen.Services
                 }));
 
                 return;
-            });
+            }).ContinueWith(t => LOGGER.Error(t.Exception, "DiscoverUpdateCallback : discovered device not processed"), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         /// <summary>

@@ -372,7 +372,7 @@ namespace JalveRen.Services
                         await InitializeDeviceProcess(device, service);
                     }));
                 }
-            });
+            }).ContinueWith(t => LOGGER.Error(t.Exception, "DiscoverUpdateCallback : discovered device not processed"), TaskContinuationOptions.OnlyOnFaulted);
 
         }
 
@@ -398,8 +398,12 @@ namespace JalveRen.Services
 
                 DeviceDiscoverRestartFlag = true;
                 // DeviceDiscoverRestart calls DeviceDiscover.Start before its first await, so
-                // discovery is running when this returns.
+                // discovery is running when this returns, or the task has already faulted.
                 DeviceDiscoverRestartTask = DeviceDiscoverRestart();
+                if (DeviceDiscoverRestartTask.IsFaulted)
+                {
+                    throw DeviceDiscoverRestartTask.Exception;
+                }
 
                 // Restarted last so the 2 s no-wait window begins after discovery has started.
                 BootWaitStartCounter.Restart();
@@ -408,7 +412,11 @@ namespace JalveRen.Services
             {
                 BootWaitStartCounter.Stop();
                 DeviceDiscoverRestartFlag = false;
-                DeviceDiscoverRestartTask.Wait();
+                // Null when the factory or the subscription threw; faulted when discovery did not start.
+                if (DeviceDiscoverRestartTask != null && !DeviceDiscoverRestartTask.IsFaulted)
+                {
+                    DeviceDiscoverRestartTask.Wait();
+                }
                 return false;
             }
 
