@@ -33,7 +33,7 @@ namespace JalveRen.Utils
             uint[] array = new uint[size];
             byte[] asciiByteArray = Encoding.ASCII.GetBytes(password);
             byte[] limitLengthByteArray = new byte[maxLength];
-            Array.Copy(asciiByteArray, 0, limitLengthByteArray, 0, asciiByteArray.Length);
+            Array.Copy(asciiByteArray, 0, limitLengthByteArray, 0, Math.Min(asciiByteArray.Length, limitLengthByteArray.Length));
             int j = 0;
             for (int i = 0; i < size; i++)
             {
