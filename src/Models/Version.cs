@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace JalveRen.Models
 {
@@ -56,6 +57,12 @@ namespace JalveRen.Models
         private Version(string st)
         {
             VersionString = st;
+            // The numbers in the text order it, e.g. "0102a" after "0100a".
+            var numbers = Regex.Matches(st, "[0-9]{1,9}").Cast<Match>().Select(m => int.Parse(m.Value)).ToList();
+            Major = numbers.ElementAtOrDefault(0);
+            Minor = numbers.ElementAtOrDefault(1);
+            Revision = numbers.Count > 2 ? numbers[2] : (int?)null;
+            SubRevision = numbers.Count > 3 ? numbers[3] : (int?)null;
         }
         public static Version Of(string str)
         {

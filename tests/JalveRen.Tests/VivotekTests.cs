@@ -143,10 +143,12 @@ namespace JalveRen.Tests
         {
             var device = new Device { IPAddress = Ip, Serial = Serial, ModelName = ModelName };
             Assert.Equal(CheckDeviceInfoResult.OK, await service.CheckDeviceInfo(device));
+            var before = device.DeviceInfo.FirmwareVersion;
             var progress = new List<InitializeDeviceProgress>();
             Assert.True(await service.UpgradeSystemFirmware(device, (d, p) => progress.Add(p)));
             Assert.Equal("FD9389-EHV-v2-VVTK-0102a", camera.Params["system_info_firmwareversion"]);
             Assert.Equal("0102a", device.DeviceInfo.FirmwareVersion.ToString());
+            Assert.True(device.DeviceInfo.FirmwareVersion.CompareTo(before) > 0);
             Assert.Contains(InitializeDeviceProgress.DownloadingSystemFw, progress);
         }
 
