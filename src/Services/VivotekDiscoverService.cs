@@ -70,8 +70,7 @@ namespace JalveRen.Services
             {
                 tempList.Enqueue(d);
             };
-            // Runs with the default timeout, not the timeout argument.
-            await Discover();
+            await Discover(timeout);
             DiscoverUpdate = discoverUpdateTemp;
             foreach (IDiscoveredDevice d in tempList)
             {
@@ -101,9 +100,10 @@ namespace JalveRen.Services
 
         public override void Stop()
         {
-            // Clearing the flag ends each receive loop within about one receive timeout.
+            // Clearing the flag ends each receive loop within about one receive timeout; waiting
+            // for them (a loop that failed counts as ended) frees the port for a Start right after.
             IsDiscovering = false;
-            Task.WhenAll(TaskQueue);
+            Task.WhenAll(TaskQueue).ContinueWith(t => { }).Wait();
         }
 
         public override void Restart()
@@ -163,15 +163,14 @@ namespace JalveRen.Services
         protected async Task TimeoutProcess(int timeout)
         {
             int progress = 0;
-            // Whole seconds only: a timeout under 1000 gives count 0, so the loop never runs and
-            // the workers are never stopped here.
-            int count = timeout / 1000;
+            // One step a second, the last one shorter: 2500 gives 40, 80, 100.
+            int count = (timeout + 999) / 1000;
             for (int i = 0; i != count; ++i)
             {
-                await Task.Delay(1000);
-                // Progress in percent: with timeout 3000, after the 2nd second (2 * 100000) / 3000
+                await Task.Delay(Math.Min(1000, timeout - i * 1000));
+                // Progress in percent: with timeout 3000, after the 2nd second (2000 * 100) / 3000
                 // = 66.
-                progress = ((i + 1) * 100000) / timeout;
+                progress = (Math.Min(timeout, (i + 1) * 1000) * 100) / timeout;
                 // At 100 percent the workers are stopped and awaited before the final progress
                 // report.
                 if (progress >= 100)

@@ -85,7 +85,7 @@ namespace JalveRen.Services
                 byte length = rawData[lengthIndex];
                 // The name is read only when the declared length fits inside the buffer; otherwise
                 // rawModelName stays null.
-                if (rawData.Length > (lengthIndex + length + 1)) 
+                if (rawData.Length >= (lengthIndex + length + 1)) 
                     rawModelName = UTF8Encoding.UTF8.GetString(rawData, lengthIndex + 1, length);
             }
         }

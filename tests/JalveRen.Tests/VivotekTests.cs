@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using JalveRen.Constants;
 using JalveRen.Models;
@@ -75,6 +76,25 @@ namespace JalveRen.Tests
             Assert.True(netIf.IsBelongNetwork(device));
             netIf.SelectedInterface = netIf.InterfaceList.Single(i => i.IPAddress.ToString() == "192.0.2.2");
             Assert.False(netIf.IsBelongNetwork(device));
+
+            // Once Stop returns the scan's port is free, so a Start right after can bind it even
+            // where sockets do not share a port (Windows).
+            netIf.SelectedInterface = netIf.InterfaceList.Single(i => i.IPAddress.ToString() == "192.0.2.1");
+            var scanner = DiscoverServiceFactory.Factory(DeviceVendor.VIVOTEK, netIf);
+            scanner.Start();
+            await Task.Delay(500);
+            scanner.Stop();
+            using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+            {
+                socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
+                socket.Bind(new IPEndPoint(IPAddress.Parse("192.0.2.1"), 5678));
+            }
+
+            // A scan time that is not whole seconds still ends at 100 percent.
+            var progress = new List<int>();
+            scanner.ProgressUpdate += (s, p) => progress.Add(p);
+            await scanner.Discover(1500);
+            Assert.Equal(new[] { 66, 100 }, progress);
         }
 
         [Fact]
