@@ -548,13 +548,13 @@ namespace JalveRen.Services
                                 app.Index = i.ToString();
                                 ret.Add(app);
                             }
-                            else if (responseMessage.StatusCode == HttpStatusCode.Unauthorized)
+                            else if (res.StatusCode == HttpStatusCode.Unauthorized)
                             {
                                 throw UnauthorizedDeviceAccessException.Instance;
                             }
                             else
                             {
-                                LOGGER.Error("Error RequestApplicationList: msg={0}", responseMessage.ToString());
+                                LOGGER.Error("Error RequestApplicationList: msg={0}", res.ToString());
                                 throw ErrorDeviceAccessException.Instance;
                             }
                         }
@@ -796,10 +796,11 @@ namespace JalveRen.Services
         {
             return await ExecuteRequest(device, async (AccessInfo info) =>
             {
-                string content = "Content-Disposition:form-data;name=\"UploadEventScriptFile\";filename=\"script.xml\"\r\nContent-Type:text/xml\r\n\r\n" + scriptFile.ToString();
+                string boundary = "------------------------0098f8e2033e1e91";
+                string content = "--" + boundary + "\r\nContent-Disposition:form-data;name=\"UploadEventScriptFile\";filename=\"script.xml\"\r\nContent-Type:text/xml\r\n\r\n" + scriptFile.ToString() + "\r\n--" + boundary + "--\r\n";
 
                 byte[] data = System.Text.Encoding.UTF8.GetBytes(content);
-                string contentType = "multipart/form-data; boundary=------------------------0098f8e2033e1e91";
+                string contentType = "multipart/form-data; boundary=" + boundary;
                 var headers = new Dictionary<string, string>();
                 var uri = new Uri(new CameraUrlBuilder(device.IPAddress).Path("/cgi-bin/admin/eventscript.cgi").Build("&"));
                 using (var res = await HttpRequests.PostAsync2(uri, contentType, headers, data, ROOT_USER, info.Password))
@@ -1428,7 +1429,7 @@ namespace JalveRen.Services
             {
                 try
                 {
-                    var content = CreateSystemFirmwareContent(filePath);
+                    using var content = CreateSystemFirmwareContent(filePath);
                     var responseMessage = await HttpRequests.PostAsyncForVivoSystemUpgradeBasic(new Uri(new CameraUrlBuilder(device.IPAddress).Path(UPGRADE_SYSTE_FIRMWARE_CGI).Build("&")), content, ROOT_USER, info.Password);
                     // Basic authentication is tried first. A 401 repeats the upload with Digest,
                     // which sends the file from its path.

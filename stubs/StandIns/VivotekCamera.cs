@@ -31,6 +31,9 @@ namespace StandIns
         /// <summary>VADP module slots; null is a free slot.</summary>
         public Dictionary<string, string>[] Modules { get; } = new Dictionary<string, string>[ModuleSlots];
 
+        /// <summary>The event script uploaded last (eventscript.cgi); null when none.</summary>
+        public string EventScript { get; private set; }
+
         public string SdFileSystem { get; set; }
         public long SdFreeSpace { get; set; }
         public long SdTotalSize { get; } = 31000000;
@@ -73,6 +76,8 @@ namespace StandIns
             Params["network_dns1"] = "127.0.0.1";
             Params["network_dns2"] = "";
             Params["vadp_module_save2sd"] = "1";
+            Params["event_customtaskfile_i0_name"] = "";
+            EventScript = null;
             Password = "";
             Token = null;
             Array.Clear(Modules, 0, ModuleSlots);
@@ -151,6 +156,9 @@ namespace StandIns
                         break;
                     case "/cgi-bin/admin/upload_vadp.cgi":
                         UploadModule(context, FilePart(request, body, "uploadVadp"));
+                        break;
+                    case "/cgi-bin/admin/eventscript.cgi":
+                        UploadEventScript(context, FilePart(request, body, "UploadEventScriptFile"));
                         break;
                     case "/cgi-bin/admin/upgrade.cgi":
                         Upgrade(context, FilePart(request, body, "fimage"));
@@ -321,6 +329,26 @@ namespace StandIns
             return true;
         }
 
+        /// <summary>The script must be an XML event manager document.</summary>
+        private void UploadEventScript(HttpListenerContext context, byte[] script)
+        {
+            var text = Encoding.UTF8.GetString(script ?? new byte[0]);
+            try
+            {
+                if (System.Xml.Linq.XDocument.Parse(text).Root.Name == "eventmgr")
+                {
+                    EventScript = text;
+                    log.AppendLine("event script uploaded");
+                    Reply(context, 200, "Checking End");
+                    return;
+                }
+            }
+            catch (System.Xml.XmlException)
+            {
+            }
+            Reply(context, 200, "Error: not an event script");
+        }
+
         /// <summary>The image begins "system firmware {version} for {product number}"; the product must be this model.</summary>
         private void Upgrade(HttpListenerContext context, byte[] image)
         {
@@ -371,7 +399,8 @@ namespace StandIns
                 return body;
             }
             var latin1 = Encoding.GetEncoding("ISO-8859-1");
-            foreach (var part in latin1.GetString(body).Split(new[] { "--" + contentType.Substring(index + 9).Trim('"') }, StringSplitOptions.None))
+            // What comes before the first boundary line is no part.
+            foreach (var part in latin1.GetString(body).Split(new[] { "--" + contentType.Substring(index + 9).Trim('"') }, StringSplitOptions.None).Skip(1))
             {
                 var headerEnd = part.IndexOf("\r\n\r\n");
                 if (headerEnd < 0 || part.IndexOf("name=\"" + field + "\"", 0, headerEnd) < 0)

@@ -145,6 +145,7 @@ namespace JalveRen.Tests
         [Fact]
         public async Task InitializeInstallsAgentThenTokenAndPassword()
         {
+            camera.Params["pir_enable"] = "1";
             var device = new Device { IPAddress = Ip, Serial = Serial, ModelName = ModelName };
             Assert.Equal(CheckDeviceInfoResult.OK, await service.CheckDeviceInfo(device));
             Assert.Equal(InitializeDeviceResult.OK, await service.InitializeDevice(device));
@@ -156,6 +157,9 @@ namespace JalveRen.Tests
             var check = await service.GetDeviceSetting(device);
             Assert.True(check.Permission);
             Assert.Equal(("1.3.0", "1.3.0"), (check.EvvoniaAgentVersion, check.EvvoniaClientVersion));
+            // The camera has a PIR sensor and no custom event yet, so it got the PIR script.
+            Assert.Contains("PIR trigger", camera.EventScript);
+            Assert.Equal("pir2di", camera.Params["event_customtaskfile_i0_name"]);
         }
 
         [Fact]
