@@ -28,6 +28,7 @@ namespace JalveRen.Services
             {"canon", "CANON" },
             {"vivotek", "VIVOTEK" },
             {"ipro", "IPRO"},
+            {"i-pro", "IPRO"},
             {"secom", "SECOM"}
         };
 
@@ -36,13 +37,21 @@ namespace JalveRen.Services
         private static Dictionary<string, Model> IdModelMap = new Dictionary<string, Model>();
 
         /// <summary>
-        /// Loads without the semaphore, so this can race with GetModel on first use.
+        /// Loads under the same semaphore as GetModel, so only one load fills the catalogue.
         /// </summary>
         public static async Task<List<Model>> GetAllModel()
         {
-            if(Models.Count == 0)
+            await Semaphore.WaitAsync();
+            try
             {
-                await InitModels();
+                if(Models.Count == 0)
+                {
+                    await InitModels();
+                }
+            }
+            finally
+            {
+                Semaphore.Release();
             }
             return Models;
         }

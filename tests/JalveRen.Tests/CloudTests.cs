@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using JalveRen.Configures;
 using JalveRen.Constants;
@@ -53,6 +54,20 @@ namespace JalveRen.Tests
             Assert.Equal("canon-VB-S32D", (await DeviceModelService.GetModel("Canon VB-S32VE")).ID);
             Assert.Equal("AXIS M3085-V", (await DeviceModelService.GetModel("M3085-V")).ID);
             Assert.Same(Model.UNKNOWN, await DeviceModelService.GetModel("AXIS Q9999"));
+        }
+
+        [Fact]
+        public async Task ModelCatalogueLoadedOnceOnConcurrentFirstUse()
+        {
+            // Nothing loaded yet, as at start-up.
+            foreach (var name in new[] { "Models", "IdModelMap", "DescriptionModelMap" })
+            {
+                var store = typeof(DeviceModelService).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                store.GetType().GetMethod("Clear").Invoke(store, null);
+            }
+            await Task.WhenAll(DeviceModelService.GetAllModel(), DeviceModelService.GetModel("M3085-V"));
+            var ids = (await DeviceModelService.GetAllModel()).Select(m => m.ID).ToList();
+            Assert.Equal(ids.Distinct(), ids);
         }
 
         [Fact]
