@@ -260,13 +260,15 @@ namespace JalveRen.Services
             }
             catch (System.Exception)
             {
+                // A list cut short is not kept, so the next call fetches it again.
+                Responses.TryRemove(modelId, out _);
+                throw;
             }
             finally
             {
                 sem.Release();
             }
-            // Returns null when the fetch failed, when there was no list, or when the list had no
-            // default.
+            // Returns null when there was no list, or when the list had no default.
             if (Responses.ContainsKey(modelId))
             {
                 return Responses[modelId];

@@ -22,13 +22,14 @@ namespace JalveRen.Services
             var urlFinal = new ApiUrlBuilder()
                             .Path(apiPath)
                             .Build("&");
-            var mr = new ManualResetEvent(false);
+            using var mr = new ManualResetEvent(false);
             mr.Reset();
-            var wc = new WebClient();
+            using var wc = new WebClient();
             // The event fires on success, failure and cancel alike, so the wait below always ends
             // once the transfer stops.
             Exception error = null;
-            wc.DownloadFileCompleted += (sender, args) => { error = args.Error; mr.Set(); };
+            var cancelled = false;
+            wc.DownloadFileCompleted += (sender, args) => { error = args.Error; cancelled = args.Cancelled; mr.Set(); };
             try
             {
                 wc.DownloadFileAsync(new Uri(urlFinal), path);
@@ -39,9 +40,9 @@ namespace JalveRen.Services
             {
                 return false;
             }
-            // A failed transfer can leave a partial or empty file, which a later Download would take
-            // as done.
-            if (error != null)
+            // A failed or cancelled transfer can leave a partial or empty file, which a later
+            // Download would take as done.
+            if (error != null || cancelled)
             {
                 File.Delete(path);
                 return false;

@@ -109,13 +109,14 @@ namespace JalveRen.Services
             }
             catch (Exception)
             {
+                // A failed lookup reaches the caller rather than reading as "no upgrade".
+                throw;
             }
             finally
             {
                 semaphoreKey.Release();
             }
 
-            // Reached after an exception too; then no entry may exist and null is returned.
             if (Responses.ContainsKey(modelId))
             {
                 return Responses[modelId];
