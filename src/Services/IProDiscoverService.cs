@@ -92,11 +92,11 @@ namespace JalveRen.Services
         public override async Task Discover(int timeout = 1000)
         {
             Start();
-            // progress once a second, e.g. 33, 66, 100 for 3000
-            for (var i = 1; i <= timeout / 1000; i++)
+            // progress once a second, the last step shorter, e.g. 66, 100 for 1500
+            for (var i = 1; i <= (timeout + 999) / 1000; i++)
             {
-                await Task.Delay(1000);
-                ProgressUpdate?.Invoke(this, i * 100000 / timeout);
+                await Task.Delay(Math.Min(1000, timeout - (i - 1) * 1000));
+                ProgressUpdate?.Invoke(this, Math.Min(timeout, i * 1000) * 100 / timeout);
             }
             Stop();
             await Task.WhenAll(tasks);

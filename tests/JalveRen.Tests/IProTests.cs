@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
@@ -187,6 +188,13 @@ namespace JalveRen.Tests
             }
             var device = Assert.Single(await service.DiscoverDevices(), d => d.Serial == camera.Serial);
             Assert.Equal((camera.Address, "IPRO " + camera.Model), (device.IPAddress, device.ModelName));
+
+            // A scan time that is not whole seconds still ends at 100 percent.
+            var scanner = DiscoverServiceFactory.Factory(DeviceVendor.IPRO);
+            var progress = new List<int>();
+            scanner.ProgressUpdate += (s, p) => progress.Add(p);
+            await scanner.Discover(1500);
+            Assert.Equal(new[] { 66, 100 }, progress);
         }
     }
 }
