@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using JalveRen.Constants;
 using JalveRen.Models;
@@ -75,6 +76,25 @@ namespace JalveRen.Tests
             Assert.True(netIf.IsBelongNetwork(device));
             netIf.SelectedInterface = netIf.InterfaceList.Single(i => i.IPAddress.ToString() == "192.0.2.2");
             Assert.False(netIf.IsBelongNetwork(device));
+
+            // Once Stop returns the scan's port is free, so a Start right after can bind it even
+            // where sockets do not share a port (Windows).
+            netIf.SelectedInterface = netIf.InterfaceList.Single(i => i.IPAddress.ToString() == "192.0.2.1");
+            var scanner = DiscoverServiceFactory.Factory(DeviceVendor.VIVOTEK, netIf);
+            scanner.Start();
+            await Task.Delay(500);
+            scanner.Stop();
+            using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+            {
+                socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
+                socket.Bind(new IPEndPoint(IPAddress.Parse("192.0.2.1"), 5678));
+            }
+
+            // A scan time that is not whole seconds still ends at 100 percent.
+            var progress = new List<int>();
+            scanner.ProgressUpdate += (s, p) => progress.Add(p);
+            await scanner.Discover(1500);
+            Assert.Equal(new[] { 66, 100 }, progress);
         }
 
         [Fact]
@@ -125,6 +145,7 @@ namespace JalveRen.Tests
         [Fact]
         public async Task InitializeInstallsAgentThenTokenAndPassword()
         {
+            camera.Params["pir_enable"] = "1";
             var device = new Device { IPAddress = Ip, Serial = Serial, ModelName = ModelName };
             Assert.Equal(CheckDeviceInfoResult.OK, await service.CheckDeviceInfo(device));
             Assert.Equal(InitializeDeviceResult.OK, await service.InitializeDevice(device));
@@ -136,6 +157,9 @@ namespace JalveRen.Tests
             var check = await service.GetDeviceSetting(device);
             Assert.True(check.Permission);
             Assert.Equal(("1.3.0", "1.3.0"), (check.EvvoniaAgentVersion, check.EvvoniaClientVersion));
+            // The camera has a PIR sensor and no custom event yet, so it got the PIR script.
+            Assert.Contains("PIR trigger", camera.EventScript);
+            Assert.Equal("pir2di", camera.Params["event_customtaskfile_i0_name"]);
         }
 
         [Fact]
@@ -143,10 +167,12 @@ namespace JalveRen.Tests
         {
             var device = new Device { IPAddress = Ip, Serial = Serial, ModelName = ModelName };
             Assert.Equal(CheckDeviceInfoResult.OK, await service.CheckDeviceInfo(device));
+            var before = device.DeviceInfo.FirmwareVersion;
             var progress = new List<InitializeDeviceProgress>();
             Assert.True(await service.UpgradeSystemFirmware(device, (d, p) => progress.Add(p)));
             Assert.Equal("FD9389-EHV-v2-VVTK-0102a", camera.Params["system_info_firmwareversion"]);
             Assert.Equal("0102a", device.DeviceInfo.FirmwareVersion.ToString());
+            Assert.True(device.DeviceInfo.FirmwareVersion.CompareTo(before) > 0);
             Assert.Contains(InitializeDeviceProgress.DownloadingSystemFw, progress);
         }
 
