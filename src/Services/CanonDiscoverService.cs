@@ -84,7 +84,7 @@ namespace JalveRen.Services
             Stop();
         }
         /// <summary>
-        /// Runs a fixed one-second browse regardless of timeout; user and password are not used.
+        /// Browses for the given time; user and password are not used.
         /// Returns the first device whose routable or link-local address equals address, else null.
         /// </summary>
         public override async Task<IDiscoveredDevice> DiscoverAddress(string address, string user, string password, int timeout = 1000)
@@ -95,7 +95,7 @@ namespace JalveRen.Services
             // instead of reaching the normal subscriber; the previous handler is restored
             // afterwards.
             DiscoverUpdate = ((s, d) => { tempList.Enqueue(d);  });
-            await Discover(1000);
+            await Discover(timeout);
             DiscoverUpdate = discoverUpdateTemp;
             foreach (var d in tempList)
             {
@@ -198,11 +198,12 @@ namespace JalveRen.Services
         protected async Task TimeoutProcess(int timeout)
         {
             int current_progress = 0;
-            var count = timeout / 1000;
+            // One step a second, the last one shorter: 2500 gives 40, 80, 100.
+            var count = (timeout + 999) / 1000;
             for(int i = 0; i != count; i += 1)
             {
-                await Task.Delay(1000);
-                current_progress = ((i + 1) * 100000) / timeout;
+                await Task.Delay(Math.Min(1000, timeout - i * 1000));
+                current_progress = (Math.Min(timeout, (i + 1) * 1000) * 100) / timeout;
                 ProgressUpdate?.Invoke(this, current_progress);
             }
         }

@@ -62,7 +62,11 @@ namespace JalveRen.Tests
                 var discover = DiscoverServiceFactory.Factory(DeviceVendor.CANON, netIf);
                 var heard = new ConcurrentQueue<IDiscoveredDevice>();
                 discover.DiscoverUpdate += (s, d) => heard.Enqueue(d);
-                await discover.Discover(1000);
+                // a browse time that is not whole seconds still ends at 100 percent
+                var progress = new List<int>();
+                discover.ProgressUpdate += (s, p) => progress.Add(p);
+                await discover.Discover(1500);
+                Assert.Equal(new[] { 66, 100 }, progress);
                 var devices = new List<Device>();
                 foreach (var d in heard)
                 {
