@@ -1,235 +1,385 @@
-using Newtonsoft.Json.Linq;
-using NLog;
-using JalveRen.Models;
-using static JalveRen.Models.Device;
-using JalveRen.Utils;
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Net.Http;
-using System.Threading.Tasks;
-using System.IO.Compression;
-using System.IO;
 using System.Net.Http.Headers;
+using System.Runtime.Serialization;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using JalveRen.Constants;
+using JalveRen.Models;
+using JalveRen.Utils;
+using static JalveRen.Utils.HttpRequests;
 
 namespace JalveRen.Services
 {
+    public class DeviceSettingWriter
+    {
+    }
+
     public partial class IProDeviceService : DeviceServiceBase
     {
-        public override async Task<DeviceSetting> GetDeviceSetting(Models.Device device)
+        private const string IPRO_S3L_EXTMODE_VALUE_NAME = "s3l_extmode";
+        private const int IPRO_SDFORMAT_CHECK_COUNT = 60;
+        private const int IPRO_SDFORMAT_CHECK_INTERVAL = 5000;
+
+        private static readonly IProSystemFiremwareResponseService ResponseService = new IProSystemFiremwareResponseService(new EvvoniaService());
+        private static readonly SystemFirmwareDownloadService FirmwareDownloadService = new SystemFirmwareDownloadService();
+
+        public IProDeviceService() : base(DeviceVendor.IPRO, "admin", "12345")
         {
-            try
+        }
+
+        /// <summary>
+        /// Answer of /cgi-bin/adam.cgi?methodName=getApplicationList.
+        /// </summary>
+        [DataContract]
+        public class GetApplicationResponse
+        {
+            [DataMember] public int appCount { get; set; }
+            [DataMember] public List<AppListItem> appList { get; set; }
+
+            [DataContract]
+            public class AppListItem
             {
-                // The flag stays true while requests are in flight and is cleared only on a 401 or
-                // after the full read; any other failure leaves it true.
-                device.APIErrorPossibility = true;
-                var initialParam = await GetInitialParam(device);
-                // A non-empty initial parameter means the camera is still unset, so a default
-                // setting is returned without asking the camera: permission granted, password
-                // unchanged, root password not set.
-                if (!StringExtensions.IsNullOrEmpty(initialParam))
-                {
-                    return new IProDeviceSetting { Permission = true, PasswordChanged = false, InitializedRootPassword = false };
-                }
-                else
-                {
-                    return await ExecuteRequest<DeviceSetting>(
-                        device,
-                        async info =>
-                        {
-                            var url = new Uri(new HttpRequests.CameraUrlBuilder(device.IPAddress).Path("/cgi-bin/getinfo").AppendParameter("FILE", "1").Build("&"));
+                [DataMember] public AppInfo appInfo { get; set; }
+            }
 
-                            var response = await HttpRequests.GetAsync2(url, ROOT_USER, info.Password);
-                            if (response.StatusCode == HttpStatusCode.Unauthorized)
-                            {
-                                // A 401 is a credential problem, not an API fault, so the flag is
-                                // cleared before throwing.
-                                device.APIErrorPossibility = false;
-                                throw UnauthorizedDeviceAccessException.Instance;
-                            }
-                            if (!response.IsSuccessStatusCode)
-                            {
-                                LOGGER.Error("Error GetDeviceSetting: msg={0}", response.ToString());
-                                throw ErrorDeviceAccessException.Instance;
-                            }
-                            // 設定情報結果取得
-                            var setting = new IProDeviceSetting();
-                            setting.Permission = true;
-                            setting.PasswordChanged = !string.IsNullOrEmpty(info.Password) ? true : false;
-                            setting.InitializedRootPassword = true;
-
-                            // The getinfo body is applied first; the later calls are optional, and
-                            // their failures are ignored so the setting keeps what it already has.
-                            setting.From(await response.Content.ReadAsStringAsync());
-
-                            url = new Uri(new HttpRequests.CameraUrlBuilder(device.IPAddress).Path("/cgi-bin/getdata").Build("&"));
-
-                            var responseForWifiInfo = await HttpRequests.GetAsync2(url, ROOT_USER, info.Password);
-                            if (responseForWifiInfo.IsSuccessStatusCode && responseForWifiInfo.Content != null)
-                            {
-                                setting.From(await responseForWifiInfo.Content.ReadAsStringAsync());
-                            }
-
-                            url = new Uri(new HttpRequests.CameraUrlBuilder(device.IPAddress).Path("/cgi-bin/get_capability").Build("&"));
-
-                            var responseForCapability = await HttpRequests.GetAsync2(url, ROOT_USER, info.Password);
-                            if (responseForCapability.IsSuccessStatusCode && responseForCapability.Content != null)
-                            {
-                                setting.From(await responseForCapability.Content.ReadAsStringAsync());
-                            }
-                            var applications = await RequestApplicationList(
-                                ROOT_USER,
-                                info.Password,
-                                device.IPAddress);
-                            // Matching is case-insensitive on the add-on side only: the lowered
-                            // name is compared with CLIENT_APP_NAME as it stands. If several
-                            // entries match, the last one wins.
-                            foreach (var item in applications)
-                            {
-                                if (item.Name.ToLower() == CLIENT_APP_NAME)
-                                {
-                                    setting.EvvoniaClientVersion = item.Version;
-                                    setting.EvvoniaClientIndex = item.Index;
-                                    setting.EvvoniaClientStatus = item.Status;
-                                }
-                            }
-                            // The SD card page is read only for the s3l architecture;
-                            // SDCardExtMode is set only when the value is exactly "1" and
-                            // otherwise keeps its default.
-                            if (setting.ArchitectureID == IProDeviceSetting.IPRO_ARCHITECTURE_ID.s3l)
-                            {
-                                url = new Uri(new HttpRequests.CameraUrlBuilder(device.IPAddress).Path("admin/setup_sdcard.html").Build("&"));
-                                var responseSdCard = await HttpRequests.GetAsync2(url, ROOT_USER, info.Password);
-                                if (responseSdCard.IsSuccessStatusCode && responseSdCard.Content != null)
-                                {
-                                    using (var reader = new System.IO.StringReader(await responseSdCard.Content.ReadAsStringAsync()))
-                                    {
-                                        if (FindValue(reader, IPRO_S3L_EXTMODE_VALUE_NAME) == "1")
-                                        {
-                                            setting.SDCardExtMode = true;
-                                        }
-                                    }
-                                }
-                            }
-                            device.APIErrorPossibility = false;
-
-                            return setting;
-                        },
-                        DeviceSetting.CreateForbidden());
-                }
-            } catch (Exception)
+            [DataContract]
+            public class AppInfo
             {
-                throw;
+                [DataMember] public string installId { get; set; }
+                [DataMember] public List<AppName> appNameList { get; set; }
+            }
+
+            [DataContract]
+            public class AppName
+            {
+                [DataMember] public string name { get; set; }
             }
         }
 
-        public async Task<bool> OutputDeviceLog(Models.Device device, string outputPath)
+        protected Task<T> ExecuteRequest<T>(Device device, RequestToDevice<T> func) => ExecuteRequest(device, func, default(T));
+
+        /// <summary>
+        /// /cgi-bin/addon_info answers one line per add-on: "addon=installId,name,version,status".
+        /// </summary>
+        protected override async Task<List<DeviceApp>> RequestApplicationList(string user, string password, string ip)
         {
-            return await ExecuteRequest(
-                device,
-                async info =>
+            var apps = new List<DeviceApp>();
+            using (var response = await HttpRequests.GetAsync2(new Uri(new CameraUrlBuilder(ip).Path("/cgi-bin/addon_info").Build("&")), user, password))
+            {
+                if (response.StatusCode == HttpStatusCode.Unauthorized)
                 {
-                    var url = new Uri(new HttpRequests.CameraUrlBuilder(device.IPAddress).Path("/cgi-bin/data_download").Build("&"));
-                    // The file name keeps the caller's path but always ends in .tgz, replacing any
-                    // extension given.
-                    var targetFilePath = Path.ChangeExtension(outputPath, "tgz");
-                    using (var content = new FormUrlEncodedContent(new Dictionary<string, string>
+                    throw UnauthorizedDeviceAccessException.Instance;
+                }
+                if (!response.IsSuccessStatusCode)
+                {
+                    LOGGER.Error("Error RequestApplicationList: msg={0}", response.ToString());
+                    throw ErrorDeviceAccessException.Instance;
+                }
+                using (var reader = new StringReader(await response.Content.ReadAsStringAsync()))
+                {
+                    string line;
+                    while ((line = reader.ReadLine()) != null)
                     {
-                        { "kind", "systemlog" }
-                    }))
-                    {
-                        var response = await HttpRequests.PostAsync2(url, content, ROOT_USER, info.Password);
-                        if (response.IsSuccessStatusCode)
+                        var fields = line.StartsWith("addon=") ? line.Substring(6).Split(',') : new string[0];
+                        if (fields.Length == 4)
                         {
-                            // FileMode.Create truncates an existing file. The body is buffered
-                            // whole in memory before it is written.
-                            using (var fs = new FileStream(targetFilePath, FileMode.Create))
-                            {
-                                var bytes = await response.Content.ReadAsByteArrayAsync();
-                                fs.Write(bytes, 0, bytes.Length);
-                                return true;
-                            }
-                        }
-                        else
-                        {
-                            // A 401 throws a distinct exception so the caller can tell bad
-                            // credentials from other failures.
-                            if (response.StatusCode == HttpStatusCode.Unauthorized)
-                            {
-                                throw UnauthorizedDeviceAccessException.Instance;
-                            } else
-                            {
-                                LOGGER.Error("Error GetDeviceSetting: msg={0}", response.ToString());
-                                throw ErrorDeviceAccessException.Instance;
-                            }
+                            apps.Add(new DeviceApp { Index = fields[0], Name = fields[1], NiceName = fields[1], Version = fields[2], Status = fields[3] });
                         }
                     }
-                },
-                false);
+                }
+            }
+            return apps;
         }
 
-        public async Task<bool> ExecuteApplication(Models.Device device, bool onOff, string installId)
+        /// <summary>
+        /// /cgi-bin/initial answers without login; its "initial" value is non-empty only while the
+        /// camera is in its factory state, with no administrator registered.
+        /// </summary>
+        private async Task<string> GetInitialParam(Device device)
         {
-            return await ExecuteRequest(
-                device,
-                async info =>
+            using (var response = await HttpRequests.GetAsync2(new Uri(new CameraUrlBuilder(device.IPAddress).Path("/cgi-bin/initial").Build("&")), null, null))
+            {
+                if (!response.IsSuccessStatusCode)
                 {
-                    // Stopping uninstalls the add-on first; starting skips this step.
-                    if (!onOff)
-                    {
-                        using (var response = await HttpRequests.GetAsync2(
-                            new Uri(new HttpRequests.CameraUrlBuilder(device.IPAddress)
-                                .Path("/cgi-bin/addon_uninstall")
-                                .AppendParameter("installId", installId)
-                                .Build("&")),
-                            ROOT_USER,
-                            info.Password))
-                        {
-                            if (!response.IsSuccessStatusCode &&
-                                response.StatusCode != HttpStatusCode.Conflict)
-                            {
-                                if (response.StatusCode == HttpStatusCode.Unauthorized)
-                                {
-                                    throw UnauthorizedDeviceAccessException.Instance;
-                                }
-                                LOGGER.Error("Error ExecuteApplication: msg={0}", response.ToString());
-                                throw ErrorDeviceAccessException.Instance;
-                            }
-                            // 前のアプリケーションのアンインストールが走っているとインストールに失敗するので1秒だけ待つ
-                            await Task.Delay(1000);
+                    return "";
+                }
+                using (var reader = new StringReader(await response.Content.ReadAsStringAsync()))
+                {
+                    return FindValue(reader, "initial") ?? "";
+                }
+            }
+        }
 
-                        }
-                    }
+        /// <summary>
+        /// Value of the first "name=value" in the text, as in "iState=3" or a page script's
+        /// s3l_extmode = "1" (quotes dropped); null when the name does not occur.
+        /// </summary>
+        private static string FindValue(TextReader reader, string name)
+        {
+            var pattern = new Regex(@"(?<!\w)" + Regex.Escape(name) + @"\s*=\s*[""']?([^""'&;<\s]*)");
+            string line;
+            while ((line = reader.ReadLine()) != null)
+            {
+                var match = pattern.Match(line);
+                if (match.Success)
+                {
+                    return match.Groups[1].Value;
+                }
+            }
+            return null;
+        }
 
-                    // The same installId chooses the add-on for both the uninstall and the start
-                    // or stop call.
-                    using (var response = await HttpRequests.GetAsync2(
-                            new Uri(new HttpRequests.CameraUrlBuilder(device.IPAddress)
-                                .Path("/cgi-bin/adam.cgi")
-                                .AppendParameter("methodName", onOff ? "startApplication" : "stopApplication")
-                                .AppendParameter("installId", installId)
-                                .Build("&")),
-                            ROOT_USER,
-                            info.Password))
+        /// <summary>
+        /// A fresh one-time value from the camera, sent back as "Randomnum" with a request that
+        /// changes the camera; "" when the camera gives none.
+        /// </summary>
+        private async Task<string> GetRandomParam(Device device, AccessInfo info)
+        {
+            using (var response = await HttpRequests.GetAsync2(new Uri(new CameraUrlBuilder(device.IPAddress).Path("/cgi-bin/get_random").Build("&")), ROOT_USER, info.Password))
+            {
+                if (response.StatusCode == HttpStatusCode.Unauthorized)
+                {
+                    throw UnauthorizedDeviceAccessException.Instance;
+                }
+                if (!response.IsSuccessStatusCode)
+                {
+                    LOGGER.Error("Error GetRandomParam: msg={0}", response.ToString());
+                    return "";
+                }
+                using (var reader = new StringReader(await response.Content.ReadAsStringAsync()))
+                {
+                    return FindValue(reader, "Randomnum") ?? "";
+                }
+            }
+        }
+
+        /// <summary>
+        /// The octets of address as keyPrefix1 to keyPrefix4; nothing for a null address.
+        /// </summary>
+        private void AddOctets(ref Dictionary<string, string> parameters, IPAddress address, string keyPrefix)
+        {
+            if (address == null)
+            {
+                return;
+            }
+            var octets = address.GetAddressBytes();
+            for (var i = 0; i < octets.Length; i++)
+            {
+                parameters.Add(keyPrefix + (i + 1), octets[i].ToString());
+            }
+        }
+
+        /// <summary>
+        /// Waits for the camera to restart: first until it stops answering (a camera still answering
+        /// after downWaitSeconds is taken as restarted already), then until getinfo answers again
+        /// with info's password, for at most timeout ms.
+        /// </summary>
+        private async Task<bool> WaitAfterReboot(Device device, AccessInfo info, int timeout = 120000, int downWaitSeconds = 10)
+        {
+            var watch = Stopwatch.StartNew();
+            while (watch.ElapsedMilliseconds < downWaitSeconds * 1000L && await IsAnswering(device, info))
+            {
+                await Task.Delay(1000);
+            }
+            watch.Restart();
+            while (watch.ElapsedMilliseconds < timeout)
+            {
+                if (await IsAnswering(device, info))
+                {
+                    return true;
+                }
+                await Task.Delay(1000);
+            }
+            LOGGER.Error("WaitAfterReboot({0}): no answer after reboot.", device.Serial);
+            return false;
+        }
+
+        private async Task<bool> IsAnswering(Device device, AccessInfo info)
+        {
+            try
+            {
+                using (var response = await HttpRequests.GetAsync2(new Uri(new CameraUrlBuilder(device.IPAddress).Path("/cgi-bin/getinfo").AppendParameter("FILE", "1").Build("&")), ROOT_USER, info.Password))
+                {
+                    return response.IsSuccessStatusCode;
+                }
+            }
+            catch (Exception)
+            {
+                // refused or cut off while restarting
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Polls every second, for at most 10 minutes, until the camera answers in its factory
+        /// state.
+        /// </summary>
+        private async Task<bool> WaitAfterFactoryReset(Device device)
+        {
+            for (var i = 0; i < 600; i++)
+            {
+                try
+                {
+                    if (!(await GetInitialParam(device)).IsNullOrEmpty())
                     {
-                        // A 409 Conflict counts as success, so a start on an add-on already
-                        // running or a stop on one already stopped still returns true.
-                        if (response.IsSuccessStatusCode ||
-                            response.StatusCode == HttpStatusCode.Conflict)
-                        {
-                            return true;
-                        } else
-                        {
-                            if (response.StatusCode == HttpStatusCode.Unauthorized)
-                            {
-                                throw UnauthorizedDeviceAccessException.Instance;
-                            }
-                            LOGGER.Error("Error ExecuteApplication: msg={0}", response.ToString());
-                            throw ErrorDeviceAccessException.Instance;
-                        }
+                        return true;
                     }
-                },
-                false);
+                }
+                catch (Exception)
+                {
+                    // restarting
+                }
+                await Task.Delay(1000);
+            }
+            LOGGER.Error("WaitAfterFactoryReset({0}): camera did not come back.", device.Serial);
+            return false;
+        }
+
+        /// <summary>
+        /// Deletes a stopped add-on from the camera.
+        /// </summary>
+        private async Task<bool> RemoveExtApplication_(string installId, string ipAddress, string user, string password)
+        {
+            using (var response = await HttpRequests.GetAsync2(
+                new Uri(new CameraUrlBuilder(ipAddress)
+                    .Path("/cgi-bin/adam.cgi")
+                    .AppendParameter("methodName", "uninstallApplication")
+                    .AppendParameter("installId", installId)
+                    .Build("&")),
+                user,
+                password))
+            {
+                if (!response.IsSuccessStatusCode)
+                {
+                    LOGGER.Error("Error RemoveExtApplication_: msg={0}", response.ToString());
+                }
+                return response.IsSuccessStatusCode;
+            }
+        }
+
+        /// <summary>
+        /// The package as the form's "file" part.
+        /// </summary>
+        private HttpContent CreateInstallContent(string filePath)
+        {
+            var content = new MultipartFormDataContent();
+            var file = new StreamContent(File.OpenRead(filePath));
+            file.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
+            content.Add(file, "file", Path.GetFileName(filePath));
+            return content;
+        }
+
+        /// <summary>
+        /// The package with the "installId" of the add-on it replaces.
+        /// </summary>
+        private HttpContent CreateUpdateContent(string filePath, string evvoniaClientIndex)
+        {
+            var content = (MultipartFormDataContent)CreateInstallContent(filePath);
+            content.Add(new StringContent(evvoniaClientIndex), "installId");
+            return content;
+        }
+
+        /// <summary>
+        /// Other add-ons are removed first (RemoveApplicationsExceptClient), then the client is
+        /// installed or updated, its install id read back, and it is started unless running.
+        /// </summary>
+        public override async Task<bool> InstallEvvoniaApplication(Device device, string filePath)
+        {
+            if (!await RemoveApplicationsExceptClient(device))
+            {
+                LOGGER.Error("{0} : Failed to remove other applications", device.Serial);
+                return false;
+            }
+            return await UploadAndStartEvvoniaApplication(device, filePath);
+        }
+
+        public override Task<bool> GetServerReport(Device device, string outputPath) => OutputDeviceLog(device, outputPath);
+
+        public override Task<bool> ExecuteApplication(Device device, bool onOff) => ExecuteApplication(device, onOff, device.DeviceInfo.EvvoniaClientIndex);
+
+        public override Task<bool> SetDHCPEnable(Device device) => SetIPAddress(device, true, null, null, null, null, null);
+
+        public override Task<bool> SetIPAddress(Device device, IPAddress ip, IPAddress subnetMask, IPAddress defaultGateway, IPAddress primaryDNS, IPAddress secondaryDNS)
+            => SetIPAddress(device, false, ip, subnetMask, defaultGateway, primaryDNS, secondaryDNS);
+
+        /// <summary>
+        /// The camera has no LED the service can drive.
+        /// </summary>
+        public override Task<bool> FlashingLED(Device device, List<CameraLEDColors> colors, uint interval, uint duration) => Task.FromResult(false);
+
+        /// <summary>
+        /// The camera has no Wi-Fi.
+        /// </summary>
+        public override Task<List<WifiInfo>> FindAvailableWifis(Device device) => Task.FromResult(new List<WifiInfo>());
+
+        public override Task<bool> SetWifiSetting(Device device, string ssid, string password) => Task.FromResult(false);
+
+        /// <summary>
+        /// The IPRO settings are fixed (ramextend and SD card modes); parameterList is not used.
+        /// </summary>
+        public override Task<bool> SetDeviceSetting(Device device, Dictionary<string, string> parameterList) => SetDeviceSetting(device, null, null);
+
+        public override Task<bool> ReadyInstallationStatus(Device device) => GetEvvoniaAppInfo(device);
+
+        /// <summary>
+        /// The client receives the device token as JSON: {"token":"..."}.
+        /// </summary>
+        public override Task<bool> SetDeviceToken(Device device)
+            => SetDeviceToken(device, new JObject { ["token"] = device.ServerInfo.DeviceToken }.ToString(Formatting.None));
+
+        /// <summary>
+        /// The camera has one kind of reset, so hard is not used.
+        /// </summary>
+        public override Task<bool> ResetFactoryDefault(Device device, bool hard) => ResetFactoryDefault(device);
+
+        /// <summary>
+        /// The camera offers no license text.
+        /// </summary>
+        public override Task<string> GetLicenseString(Device device) => Task.FromResult<string>(null);
+
+        /// <summary>
+        /// Uploads the model's default firmware when IProSystemFiremwareResponseService allows it
+        /// for the camera's architecture and version; with nothing to upgrade the result is true.
+        /// </summary>
+        public override async Task<bool> UpgradeSystemFirmware(Device device, InitializeDeviceProgressDelegate callback = null)
+        {
+            if (callback == null)
+            {
+                callback = (dev, prog) => { };
+            }
+
+            var url = await ResponseService.GetRecommendedFirmwareURL(device);
+            if (url.IsNullOrEmpty())
+            {
+                callback(device, InitializeDeviceProgress.UpgradeSystemNotNeeded);
+                return true;
+            }
+            var version = await ResponseService.GetRecommendedFirmwareVersion(device);
+            var filePath = Path.Combine(Path.GetTempPath(), "system_firm", $"{device.DeviceInfo.ProductNumber}_{version.Replace(".", "_")}");
+
+            callback(device, InitializeDeviceProgress.DownloadingSystemFw);
+            if (!await FirmwareDownloadService.Download(filePath, url))
+            {
+                callback(device, InitializeDeviceProgress.DownloadSystemFirmwareFailed);
+                return false;
+            }
+
+            callback(device, InitializeDeviceProgress.UpgradingSystemFirmware);
+            if (!await UploadSystemFirmware(device, filePath))
+            {
+                callback(device, InitializeDeviceProgress.UpgradeSystemFirmwareFailed);
+                return false;
+            }
+            device.DeviceInfo = await GetDeviceSetting(device);
+            callback(device, InitializeDeviceProgress.UpgradeSystemFirmwareSucceeded);
+            return true;
         }
     }
 }
