@@ -170,7 +170,7 @@ namespace JalveRen.Models
                 }
             }
 
-            public virtual void SetDCHPSetting()
+            public virtual void SetDHCPSetting()
             {
                 SetBootProto(BootProto.DHCP);
             }

@@ -131,10 +131,10 @@ namespace JalveRen.Models
                 return revision - otherRevision;
             }
             var subRevision = SubRevision ?? 0;
-            var surOtherRevision = other.SubRevision ?? 0;
-            if ( subRevision != surOtherRevision )
+            var otherSubRevision = other.SubRevision ?? 0;
+            if ( subRevision != otherSubRevision )
             {
-                return subRevision - surOtherRevision;
+                return subRevision - otherSubRevision;
             }
             return 0;
         }

@@ -150,7 +150,7 @@ namespace JalveRen.Services
                         return null; // 同時に届いた二度目の発見
                     device.DeviceInfo = Device.DeviceSetting.CreateForbidden();
                     device.ServerInfo = Device.ServerSetting.CreateNotFound();
-                    _DiscoverdCallback?.Invoke(device);
+                    _DiscoveredCallback?.Invoke(device);
                 }
                 else
                 {

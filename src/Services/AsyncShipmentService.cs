@@ -121,9 +121,9 @@ namespace JalveRen.Services
 
 
         /// <summary>
-        /// Callback when device is discoverd
+        /// Callback when device is discovered
         /// </summary>
-        public DiscoveredCallback _DiscoverdCallback { get; set; }
+        public DiscoveredCallback _DiscoveredCallback { get; set; }
 
         /// <summary>
         /// Callback when device test finished
@@ -205,7 +205,7 @@ namespace JalveRen.Services
                         device.DeviceInfo = Device.DeviceSetting.CreateForbidden();
                         device.ServerInfo = Device.ServerSetting.CreateNotFound();
 
-                        _DiscoverdCallback?.Invoke(device);
+                        _DiscoveredCallback?.Invoke(device);
                     }
                     else
                     {
@@ -338,7 +338,7 @@ namespace JalveRen.Services
                 // Generate operation log
                 WorklogManager.GetInstance().Logging(device, WorklogManager.FormatSelect.Kitting);
 
-                await CompleteLEDFlushing(device, service);
+                await CompleteLEDFlashing(device, service);
             }
         }
 
@@ -478,7 +478,7 @@ namespace JalveRen.Services
         /// <summary>
         /// Static so it can run without a service instance.
         /// </summary>
-        public static async Task CompleteLEDFlushing(Device device, DeviceServiceBase service)
+        public static async Task CompleteLEDFlashing(Device device, DeviceServiceBase service)
         {
             await service.FlashingLED(device, AsyncShipmentService.ShippingCompleteLEDs, AsyncShipmentService.ShippingCompleteLEDInterval, AsyncShipmentService.ShippingCompleteLEDDuration);
         }

@@ -41,9 +41,9 @@ namespace JalveRen.Services
         /// reports an error. Any other exception propagates.
         /// </summary>
         public static async Task<string> DownloadFile(string keyName,
-            string backet)
+            string bucket)
         {
-            string id = backet + "/" + keyName;
+            string id = bucket + "/" + keyName;
             using (await DownloadLocks.GetOrAdd(id, _ => new AsyncLock()).LockAsync())
             using (IAmazonS3 client
                 = new AmazonS3Client("YOUR_AWS_ACCESS_KEY_ID",
@@ -56,7 +56,7 @@ namespace JalveRen.Services
                 try
                 {
                     GetObjectRequest request = new GetObjectRequest {
-                        BucketName = backet,
+                        BucketName = bucket,
                         Key = keyName
                     };
 

@@ -366,7 +366,7 @@ namespace JalveRen.Services
             {
                 return false;
             }
-            device.DeviceInfo.SetDCHPSetting();
+            device.DeviceInfo.SetDHCPSetting();
             return true;
         }
 

@@ -843,7 +843,7 @@ namespace JalveRen.Services
                                 + Models.CanonDeviceSetting.BOOT_PROTO_DHCP), ROOT_USER, info.Password);
                 if (response.IsSuccessStatusCode)
                 {
-                    device.DeviceInfo.SetDCHPSetting();
+                    device.DeviceInfo.SetDHCPSetting();
                     return true;
                 }
                 else if (response.StatusCode == HttpStatusCode.Unauthorized)
@@ -1130,7 +1130,7 @@ namespace JalveRen.Services
         /// the result is NoUpdate. All other devices get the firmware installed, and
         /// PostProcessForInitializeDevice then finishes the setup.
         /// </summary>
-        public override async Task<InitializeDeviceResult> InitializeDevice(Device device, Boolean isShipping = false, bool isRegistringSerial = true, InitializeDeviceProgressDelegate callback = null)
+        public override async Task<InitializeDeviceResult> InitializeDevice(Device device, Boolean isShipping = false, bool isRegisteringSerial = true, InitializeDeviceProgressDelegate callback = null)
         {
             if (callback == null) callback = (dev, prog) => { };
 
@@ -1159,14 +1159,14 @@ namespace JalveRen.Services
                 // must already be activated.
                 if (isShipping)
                 {
-                    if (!device.ServerInfo.SerialRegisterd && isRegistringSerial)
+                    if (!device.ServerInfo.SerialRegisterd && isRegisteringSerial)
                     {
                         callback(device, InitializeDeviceProgress.RegisteringSerial);
                         if (!await EvvoniaService.RegistSerials(device.Model.ID, new List<string>() { device.Serial }))
                         {
                             return InitializeDeviceResult.RegisterSerialFailed;
                         }
-                        device.ServerInfo = await EvvoniaService.GetDeviceInfomation(device.Model.ID, device.Serial);
+                        device.ServerInfo = await EvvoniaService.GetDeviceInformation(device.Model.ID, device.Serial);
                         LOGGER.Info("{0} : Successful to registering serial", device.Serial);
                     }
                 }

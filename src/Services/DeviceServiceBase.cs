@@ -222,17 +222,17 @@ namespace JalveRen.Services
         {
             var service = DiscoverServiceFactory.Factory(VENDOR);
             service.ProgressUpdate += ProgressCallback;
-            var discovereDevice = default(IDiscoveredDevice);
-            discovereDevice = await service.DiscoverAddress(ip, ROOT_USER, DEFAULT_ROOT_PASSWORD);
-            if (discovereDevice != null)
+            var discoveredDevice = default(IDiscoveredDevice);
+            discoveredDevice = await service.DiscoverAddress(ip, ROOT_USER, DEFAULT_ROOT_PASSWORD);
+            if (discoveredDevice != null)
             {
                 return new Device()
                 {
-                    Serial = discovereDevice.SerialNumber,
-                    IPAddress = discovereDevice.InvalidIPAddress != "yes"
-                        ? discovereDevice.IPAddress : discovereDevice.LinklocalAddress,
-                    ModelName = discovereDevice.RawModelName,
-                    Dest = discovereDevice.Destination
+                    Serial = discoveredDevice.SerialNumber,
+                    IPAddress = discoveredDevice.InvalidIPAddress != "yes"
+                        ? discoveredDevice.IPAddress : discoveredDevice.LinklocalAddress,
+                    ModelName = discoveredDevice.RawModelName,
+                    Dest = discoveredDevice.Destination
                 };
             }
             return null;
@@ -400,7 +400,7 @@ namespace JalveRen.Services
             }
 
 
-            device.ServerInfo = await EvvoniaService.GetDeviceInfomation(device.Model.ID, device.Serial);
+            device.ServerInfo = await EvvoniaService.GetDeviceInformation(device.Model.ID, device.Serial);
 
             if (!device.DeviceInfo.Permission)
             {
@@ -537,9 +537,9 @@ namespace JalveRen.Services
         /// earlier steps are not rolled back. Shipping stops after the firmware starts, so no token
         /// is written and the password is not changed.
         /// </summary>
-        public virtual async Task<InitializeDeviceResult> InitializeDevice(Device device, bool isShipping = false, bool isRegistringSerial = true, InitializeDeviceProgressDelegate callback = null)
+        public virtual async Task<InitializeDeviceResult> InitializeDevice(Device device, bool isShipping = false, bool isRegisteringSerial = true, InitializeDeviceProgressDelegate callback = null)
         {
-            if (callback == null) callback = ((Device devuce, InitializeDeviceProgress progress) => { });
+            if (callback == null) callback = ((Device dev, InitializeDeviceProgress progress) => { });
 
             if (device.DeviceStatus != Device.DeviceStatusCode.OK)
             {
@@ -555,7 +555,7 @@ namespace JalveRen.Services
             {
                 if (isShipping)
                 {
-                    if (!device.ServerInfo.SerialRegisterd && isRegistringSerial)
+                    if (!device.ServerInfo.SerialRegisterd && isRegisteringSerial)
                     {
                         callback(device, InitializeDeviceProgress.RegisteringSerial);
                         if (!await EvvoniaService.RegistSerials(device.Model.ID, new List<string>() { device.Serial }))
@@ -563,7 +563,7 @@ namespace JalveRen.Services
                             return InitializeDeviceResult.RegisterSerialFailed;
                         }
                         // Refreshes server info so later steps see the new registration.
-                        device.ServerInfo = await EvvoniaService.GetDeviceInfomation(device.Model.ID, device.Serial);
+                        device.ServerInfo = await EvvoniaService.GetDeviceInformation(device.Model.ID, device.Serial);
                     }
                 }
                 else

@@ -659,7 +659,7 @@ namespace JalveRen.Services
         /// the Use endpoint when Permission is false, and returns Forbidden when neither scope is
         /// held.
         /// </summary>
-        public static async Task<Models.Device.ServerSetting> GetDeviceInfomation(string model, string serial)
+        public static async Task<Models.Device.ServerSetting> GetDeviceInformation(string model, string serial)
         {
             // Agency専用APIについては使えない場合がある
             if (AppConfig.Instance.Scopes.Contains(Scope.Agency))

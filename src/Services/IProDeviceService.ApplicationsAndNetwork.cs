@@ -138,7 +138,7 @@ namespace JalveRen.Services
             async Task<bool> DoRequest(AccessInfo info)
             {
                 string index = device.DeviceInfo.EvvoniaClientIndex;
-                if (await RemoveExtApplication_(index, device.IPAddress, ROOT_USER, info.Password))
+                if (await RemoveExtApplication(index, device.IPAddress, ROOT_USER, info.Password))
                 {
                     // Both fields are cleared only after a successful removal, so the next upload
                     // takes the install path.

@@ -134,7 +134,7 @@ namespace JalveRen.Services
                             await Task.Delay(1000);
 
                             // 対象アプリを削除
-                            var result = await RemoveExtApplication_(installId, device.IPAddress, ROOT_USER, info.Password);
+                            var result = await RemoveExtApplication(installId, device.IPAddress, ROOT_USER, info.Password);
                             // The uninstall result is only logged; a failed removal does not stop
                             // the loop or change the returned true.
                             LOGGER.Info("UninstallExtApplication:{0}({1}) {2}", appInfo.appInfo.appNameList[0], installId, result);

@@ -250,23 +250,23 @@ namespace JalveRen.Services
                  };
 
                  using var content = new FormUrlEncodedContent(kvs);
-                 using var resposne = await Utils.HttpRequests.PostAsync2(
+                 using var response = await Utils.HttpRequests.PostAsync2(
                      new Uri(new CameraUrlBuilder(device.IPAddress).Path(@"/cgi-bin/reg_user").Build("&")),
                      content, ROOT_USER, info.Password);
 
-                 if (resposne.IsSuccessStatusCode)
+                 if (response.IsSuccessStatusCode)
                  {
                      // The flag is set only on success; after it, later requests need the new
                      // password rather than info.Password.
                      device.DeviceInfo.PasswordChanged = true;
                      return true;
                  }
-                 if (resposne.StatusCode == HttpStatusCode.Unauthorized)
+                 if (response.StatusCode == HttpStatusCode.Unauthorized)
                  {
                      throw UnauthorizedDeviceAccessException.Instance;
                  }
 
-                 LOGGER.Error("Error ChangePassword: msg={0}", resposne.ToString());
+                 LOGGER.Error("Error ChangePassword: msg={0}", response.ToString());
                  throw ErrorDeviceAccessException.Instance;
              });
         }

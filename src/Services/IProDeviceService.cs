@@ -27,7 +27,7 @@ namespace JalveRen.Services
         private const int IPRO_SDFORMAT_CHECK_COUNT = 60;
         private const int IPRO_SDFORMAT_CHECK_INTERVAL = 5000;
 
-        private static readonly IProSystemFiremwareResponseService ResponseService = new IProSystemFiremwareResponseService(new EvvoniaService());
+        private static readonly IProSystemFirmwareResponseService ResponseService = new IProSystemFirmwareResponseService(new EvvoniaService());
         private static readonly SystemFirmwareDownloadService FirmwareDownloadService = new SystemFirmwareDownloadService();
 
         public IProDeviceService() : base(DeviceVendor.IPRO, "admin", "12345")
@@ -245,7 +245,7 @@ namespace JalveRen.Services
         /// <summary>
         /// Deletes a stopped add-on from the camera.
         /// </summary>
-        private async Task<bool> RemoveExtApplication_(string installId, string ipAddress, string user, string password)
+        private async Task<bool> RemoveExtApplication(string installId, string ipAddress, string user, string password)
         {
             using (var response = await HttpRequests.GetAsync2(
                 new Uri(new CameraUrlBuilder(ipAddress)
@@ -258,7 +258,7 @@ namespace JalveRen.Services
             {
                 if (!response.IsSuccessStatusCode)
                 {
-                    LOGGER.Error("Error RemoveExtApplication_: msg={0}", response.ToString());
+                    LOGGER.Error("Error RemoveExtApplication: msg={0}", response.ToString());
                 }
                 return response.IsSuccessStatusCode;
             }
@@ -345,7 +345,7 @@ namespace JalveRen.Services
         public override Task<string> GetLicenseString(Device device) => Task.FromResult<string>(null);
 
         /// <summary>
-        /// Uploads the model's default firmware when IProSystemFiremwareResponseService allows it
+        /// Uploads the model's default firmware when IProSystemFirmwareResponseService allows it
         /// for the camera's architecture and version; with nothing to upgrade the result is true.
         /// </summary>
         public override async Task<bool> UpgradeSystemFirmware(Device device, InitializeDeviceProgressDelegate callback = null)

@@ -47,7 +47,7 @@ namespace JalveRen.Services
         public string InactiveFirmwareVersion { get; set; }
 
         [DataMember(Name = "isCommited")]
-        public bool? IsCommited { get; set; }
+        public bool? IsCommitted { get; set; }
 
 
         [DataMember(Name = "LastUpgradeAt")]
@@ -68,11 +68,11 @@ namespace JalveRen.Services
     }
 
 
-    public class IProSystemFiremwareResponseService: SystemFirmwareResponseService
+    public class IProSystemFirmwareResponseService: SystemFirmwareResponseService
     {
         protected static ConcurrentDictionary<string, ConcurrentDictionary<string, SystemFirmwareResponseBase>> responseAllFirmware = new ConcurrentDictionary<string, ConcurrentDictionary<string, SystemFirmwareResponseBase>>();
 
-        public IProSystemFiremwareResponseService(EvvoniaService service) : base(service)
+        public IProSystemFirmwareResponseService(EvvoniaService service) : base(service)
         {
 
         }

@@ -126,7 +126,7 @@ namespace JalveRen.Services
             // link-local, and other devices always belong.
             if (SelectedInterface == null)
             {
-                if (IPCalc.IsLinkLocalAddress(device.IPAddress)) return HasLinkLocalDevice();
+                if (IPCalc.IsLinkLocalAddress(device.IPAddress)) return HasLinkLocalInterface();
                 return true;
             }
             else
@@ -135,7 +135,7 @@ namespace JalveRen.Services
             }
         }
 
-        public bool HasLinkLocalDevice()
+        public bool HasLinkLocalInterface()
         {
             foreach (NetworkInterfaceInfo info in InterfaceList)
             {

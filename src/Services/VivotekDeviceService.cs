@@ -50,7 +50,7 @@ namespace JalveRen.Services
             {"videoin_c0_s2_h264_smartstream2_enable", "0"}
         };
 
-        private static readonly string UPGRADE_SYSTE_FIRMWARE_CGI = "/cgi-bin/admin/upgrade.cgi";
+        private static readonly string UPGRADE_SYSTEM_FIRMWARE_CGI = "/cgi-bin/admin/upgrade.cgi";
         /// <summary>
         /// The firmware services are shared by all instances of this class.
         /// </summary>
@@ -265,16 +265,16 @@ namespace JalveRen.Services
                 // instead.
                 var svr = DiscoverServiceFactory.Factory(VENDOR);
                 svr.ProgressUpdate += ProgressCallback;
-                IDiscoveredDevice discoverd = null;
-                discoverd = await svr.DiscoverAddress(ip, ROOT_USER, DEFAULT_ROOT_PASSWORD, 1000);
-                if (discoverd != null)
+                IDiscoveredDevice discovered = null;
+                discovered = await svr.DiscoverAddress(ip, ROOT_USER, DEFAULT_ROOT_PASSWORD, 1000);
+                if (discovered != null)
                 {
                     result = new Device()
                     {
-                        Serial = discoverd.SerialNumber,
-                        IPAddress = discoverd.InvalidIPAddress != "yes" ? discoverd.IPAddress : discoverd.LinklocalAddress,
-                        ModelName = discoverd.GetModelName(),
-                        Dest = discoverd.Destination
+                        Serial = discovered.SerialNumber,
+                        IPAddress = discovered.InvalidIPAddress != "yes" ? discovered.IPAddress : discovered.LinklocalAddress,
+                        ModelName = discovered.GetModelName(),
+                        Dest = discovered.Destination
                     };
                 }
             }
@@ -792,7 +792,7 @@ namespace JalveRen.Services
         /// The multipart body is built by hand with the same boundary that the Content-Type header
         /// declares.
         /// </summary>
-        private async Task<bool> UploadEvnetScriptFile(Device device, XDocument scriptFile)
+        private async Task<bool> UploadEventScriptFile(Device device, XDocument scriptFile)
         {
             return await ExecuteRequest(device, async (AccessInfo info) =>
             {
@@ -975,7 +975,7 @@ namespace JalveRen.Services
             // overwritten.
             if (await IsNeedUploadPirEventScript(device))
             {
-                if (!await UploadEvnetScriptFile(device, PirEventXml))
+                if (!await UploadEventScriptFile(device, PirEventXml))
                 {
                     LOGGER.Error("{0} : Failed to upload pir evnet xml.", device.Serial);
                     return false;
@@ -1037,7 +1037,7 @@ namespace JalveRen.Services
                 {
                     // The cached setting is switched to DHCP only after the camera accepts the
                     // change.
-                    device.DeviceInfo.SetDCHPSetting();
+                    device.DeviceInfo.SetDHCPSetting();
                     return true;
                 }
                 else if (responseMessage.StatusCode == HttpStatusCode.Unauthorized)
@@ -1284,12 +1284,12 @@ namespace JalveRen.Services
                 {
                     if (await IsEvvoniaApplicationRunning(device, CLIENT_APP_NAME))
                     {
-                        var deviceSeting = await GetDeviceSetting(device);
+                        var deviceSetting = await GetDeviceSetting(device);
                         // The setting is replaced only when it was read with permission. A
                         // forbidden fallback does not overwrite the known values.
-                        if (deviceSeting.Permission == true)
+                        if (deviceSetting.Permission == true)
                         {
-                            device.DeviceInfo = deviceSeting;
+                            device.DeviceInfo = deviceSetting;
                         }
                         // This returns true once the client is running, even if the setting could
                         // not be reread.
@@ -1393,10 +1393,10 @@ namespace JalveRen.Services
                 await Task.Delay(10000);
                 try
                 {
-                    var deviceSeting = await GetDeviceSetting(device);
-                    if (deviceSeting != null && deviceSeting.FirmwareVersion != null)
+                    var deviceSetting = await GetDeviceSetting(device);
+                    if (deviceSetting != null && deviceSetting.FirmwareVersion != null)
                     {
-                        device.DeviceInfo.FirmwareVersion = deviceSeting.FirmwareVersion;
+                        device.DeviceInfo.FirmwareVersion = deviceSetting.FirmwareVersion;
                         // The first successful read of a firmware version ends the polling. Read
                         // errors during the reboot are ignored.
                         break;
@@ -1430,12 +1430,12 @@ namespace JalveRen.Services
                 try
                 {
                     using var content = CreateSystemFirmwareContent(filePath);
-                    var responseMessage = await HttpRequests.PostAsyncForVivoSystemUpgradeBasic(new Uri(new CameraUrlBuilder(device.IPAddress).Path(UPGRADE_SYSTE_FIRMWARE_CGI).Build("&")), content, ROOT_USER, info.Password);
+                    var responseMessage = await HttpRequests.PostAsyncForVivoSystemUpgradeBasic(new Uri(new CameraUrlBuilder(device.IPAddress).Path(UPGRADE_SYSTEM_FIRMWARE_CGI).Build("&")), content, ROOT_USER, info.Password);
                     // Basic authentication is tried first. A 401 repeats the upload with Digest,
                     // which sends the file from its path.
                     if (responseMessage.StatusCode == HttpStatusCode.Unauthorized)
                     {
-                        responseMessage = await HttpRequests.PostAsyncForVivoSystemUpgradeDigest(new Uri(new CameraUrlBuilder(device.IPAddress).Path(UPGRADE_SYSTE_FIRMWARE_CGI).Build("&")), filePath, ROOT_USER, info.Password);
+                        responseMessage = await HttpRequests.PostAsyncForVivoSystemUpgradeDigest(new Uri(new CameraUrlBuilder(device.IPAddress).Path(UPGRADE_SYSTEM_FIRMWARE_CGI).Build("&")), filePath, ROOT_USER, info.Password);
                     }
 
                     if (responseMessage.IsSuccessStatusCode)
@@ -1485,7 +1485,7 @@ namespace JalveRen.Services
         }
 
         public override async Task<InitializeDeviceResult> InitializeDevice(Device device,
-                                                                            bool isShipping = false, bool isRegistringSerial = true,
+                                                                            bool isShipping = false, bool isRegisteringSerial = true,
                                                                             InitializeDeviceProgressDelegate callback = null)
         {
             if (callback == null)
@@ -1536,7 +1536,7 @@ namespace JalveRen.Services
                     // A serial is registered only once. After registration, the server info is
                     // reloaded so that the device token and flags reflect the new registration.
                     if (!device.ServerInfo.SerialRegisterd
-                        && isRegistringSerial == true)
+                        && isRegisteringSerial == true)
                     {
                         Progress = InitializeDeviceProgress.RegisteringSerial;
                         callback(device, Progress);
@@ -1544,7 +1544,7 @@ namespace JalveRen.Services
                         {
                             return InitializeDeviceResult.RegisterSerialFailed;
                         }
-                        device.ServerInfo = await EvvoniaService.GetDeviceInfomation(device.Model.ID, device.Serial);
+                        device.ServerInfo = await EvvoniaService.GetDeviceInformation(device.Model.ID, device.Serial);
                         LOGGER.Info("{0} : Successful to registering serial", device.Serial);
                     }
                 }

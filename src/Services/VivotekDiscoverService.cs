@@ -15,7 +15,7 @@ namespace JalveRen.Services
         protected static readonly int ReceivePort = 5678;
         protected static readonly byte[] SendData = { 0x01, 0xA5, 0xAC, 0x6B, 0x6C };
 
-        protected readonly List<IPAddress> InterfaceAdresses;
+        protected readonly List<IPAddress> InterfaceAddresses;
         protected long DiscoveringFlag;
         /// <summary>
         /// Read and written through Interlocked because the worker tasks poll it while the caller
@@ -33,12 +33,12 @@ namespace JalveRen.Services
         public VivotekDiscoverService(List<IPAddress> interfaceAddresses)
         {
             // A null list makes the service scan the machine's adapters itself.
-            if (interfaceAddresses != null) InterfaceAdresses = interfaceAddresses        ;
+            if (interfaceAddresses != null) InterfaceAddresses = interfaceAddresses        ;
             else
             {
                 NetworkInterfaceService iface = new NetworkInterfaceService();
                 iface.DiscoverInterface();
-                InterfaceAdresses = iface.InterfaceAddressList;
+                InterfaceAddresses = iface.InterfaceAddressList;
             }
         }
 
@@ -48,9 +48,9 @@ namespace JalveRen.Services
             // A second call while a scan runs returns at once without waiting for it.
             if (IsDiscovering) return;                  // do nothing when discovering
             TaskQueue.Clear();
-            if (InterfaceAdresses == null || InterfaceAdresses.Count == 0) return;    // do nothing when no interface
+            if (InterfaceAddresses == null || InterfaceAddresses.Count == 0) return;    // do nothing when no interface
             IsDiscovering = true;
-            foreach (var i in InterfaceAdresses)
+            foreach (var i in InterfaceAddresses)
             {
                 // One receive loop per interface, each bound to that interface address.
                 var task = Task.Run(() => DiscoverProcess(i));
@@ -89,9 +89,9 @@ namespace JalveRen.Services
             // Same as Discover but without the timeout, so the loops run until Stop is called.
             if (IsDiscovering) return;                  // do nothing when discovering
             TaskQueue.Clear();
-            if (InterfaceAdresses == null || InterfaceAdresses.Count == 0) return;    // do nothing when no interface
+            if (InterfaceAddresses == null || InterfaceAddresses.Count == 0) return;    // do nothing when no interface
             IsDiscovering = true;
-            foreach (var i in InterfaceAdresses)
+            foreach (var i in InterfaceAddresses)
             {
                 var task = Task.Run(() => DiscoverProcess(i));
                 TaskQueue.Enqueue(task);

@@ -73,34 +73,34 @@ namespace JalveRen.Tests
         [Fact]
         public async Task CredentialByScope()
         {
-            var available = await EvvoniaService.GetDeviceInfomation("AXIS M3085-V", "ACCC8E000001");
+            var available = await EvvoniaService.GetDeviceInformation("AXIS M3085-V", "ACCC8E000001");
             Assert.True(available.Permission && available.IsActivated);
             Assert.Equal("dev-axis-0001", available.DeviceID);
             Assert.Equal(cloud.Devices[0].DeviceToken, available.DeviceToken);
 
-            var notFound = await EvvoniaService.GetDeviceInfomation("AXIS M3085-V", "ACCC8E009999");
+            var notFound = await EvvoniaService.GetDeviceInformation("AXIS M3085-V", "ACCC8E009999");
             Assert.False(notFound.Permission || notFound.SerialRegisterd);
 
             // Registered by another agency: the Agency endpoint refuses, the Use endpoint answers
             // only to the owning user.
             cloud.Devices.Add(new CloudStandIn.CloudDevice { Serial = "ACCC8E000002", ModelId = "AXIS M3085-V", DeviceId = "dev-x2", DeviceToken = "t2", Agency = "Other Agency", Owner = "U0001" });
             cloud.Devices.Add(new CloudStandIn.CloudDevice { Serial = "ACCC8E000003", ModelId = "AXIS M3085-V", DeviceId = "dev-x3", DeviceToken = "t3", Agency = "Other Agency", Owner = "U9001" });
-            Assert.Equal("dev-x2", (await EvvoniaService.GetDeviceInfomation("AXIS M3085-V", "ACCC8E000002")).DeviceID);
-            Assert.False((await EvvoniaService.GetDeviceInfomation("AXIS M3085-V", "ACCC8E000003")).Permission);
+            Assert.Equal("dev-x2", (await EvvoniaService.GetDeviceInformation("AXIS M3085-V", "ACCC8E000002")).DeviceID);
+            Assert.False((await EvvoniaService.GetDeviceInformation("AXIS M3085-V", "ACCC8E000003")).Permission);
             await WithScopes(async () =>
-                Assert.False((await EvvoniaService.GetDeviceInfomation("AXIS M3085-V", "ACCC8E000002")).Permission), Scope.Agency);
+                Assert.False((await EvvoniaService.GetDeviceInformation("AXIS M3085-V", "ACCC8E000002")).Permission), Scope.Agency);
             await WithScopes(async () =>
-                Assert.False((await EvvoniaService.GetDeviceInfomation("AXIS M3085-V", "ACCC8E000001")).Permission));
+                Assert.False((await EvvoniaService.GetDeviceInformation("AXIS M3085-V", "ACCC8E000001")).Permission));
         }
 
         [Fact]
         public async Task RegistSerialsThenRegistered()
         {
-            Assert.False((await EvvoniaService.GetDeviceInfomation("canon-VB-S32D", "CN0000000100")).SerialRegisterd);
+            Assert.False((await EvvoniaService.GetDeviceInformation("canon-VB-S32D", "CN0000000100")).SerialRegisterd);
 
             Assert.True(await EvvoniaService.RegistSerials("canon-VB-S32D", new List<string> { "CN0000000100", "CN0000000101" }));
 
-            var registered = await EvvoniaService.GetDeviceInfomation("canon-VB-S32D", "CN0000000101");
+            var registered = await EvvoniaService.GetDeviceInformation("canon-VB-S32D", "CN0000000101");
             Assert.True(registered.SerialRegisterd);
             Assert.StartsWith("dev-", registered.DeviceID);
             // The token comes with activation.

@@ -61,7 +61,7 @@ namespace JalveRen.Tests
             {
                 var device = new Device { Serial = "SER1", ModelName = "AXIS M1065", IPAddress = "127.0.0.9", DeviceInfo = new Device.DeviceSetting() };
                 device.DeviceInfo.EvvoniaClientVersion = "1.2.3";
-                device.DeviceInfo.SetDCHPSetting();
+                device.DeviceInfo.SetDHCPSetting();
                 manager.Logging(device, WorklogManager.FormatSelect.Kitting);
                 manager.Logging(device, WorklogManager.FormatSelect.IPSetting);
 

@@ -466,7 +466,7 @@ namespace JalveRen.Views.Pages
             rows.Clear();
             listVendor = vendor;
             // The service calls back from its own tasks: rows change on the page's thread.
-            service._DiscoverdCallback = device => Dispatcher.InvokeAsync(() => rows.Add(new DeviceRow(device, "発見")));
+            service._DiscoveredCallback = device => Dispatcher.InvokeAsync(() => rows.Add(new DeviceRow(device, "発見")));
             service._CheckFinishCallback = (device, result) => Dispatcher.InvokeAsync(() => SetState(device, "確認 : " + result));
             service._InitializingProgressCallback = (device, progress) => Dispatcher.InvokeAsync(() => SetState(device, "初期化 : " + progress));
             service._InitializingFinishCallback = (device, result) => Dispatcher.InvokeAsync(() => SetState(device, "初期化 : " + result));
