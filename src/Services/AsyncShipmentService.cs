@@ -158,11 +158,11 @@ namespace JalveRen.Services
                 if (Vendor == DeviceVendor.AXIS && AxisSpeaker.IsSpeakerModel(device)) // Speaker not allow connect
                     return null;
 
-                Device Tmp;
+                Device knownDevice;
 
                 // Devices are keyed by serial. A repeat announcement can only update the IP
                 // address; it never starts a second check or initialization task.
-                if (DiscoveredDevices.TryGetValue(device.Serial, out Tmp))
+                if (DiscoveredDevices.TryGetValue(device.Serial, out knownDevice))
                 {
 
                     var ipChange = false;
@@ -171,23 +171,23 @@ namespace JalveRen.Services
                     if (NetIfService is null || NetIfService.IsBelongNetwork(device))
                     {
 
-                        if (!string.IsNullOrEmpty(Tmp.IPAddress) && Tmp.DeviceInfo != null)
+                        if (!string.IsNullOrEmpty(knownDevice.IPAddress) && knownDevice.DeviceInfo != null)
                         {
 
                             // Update the IP address unless it would change to a link-local one
-                            if (IPCalc.IsLinkLocalAddress(Tmp.IPAddress) || !IPCalc.IsLinkLocalAddress(device.IPAddress))
+                            if (IPCalc.IsLinkLocalAddress(knownDevice.IPAddress) || !IPCalc.IsLinkLocalAddress(device.IPAddress))
                             {
                                 // Link-local to link-local and anything to routable both update;
                                 // routable to link-local keeps the old address.
                                 ipChange = true;
-                                Tmp.DeviceInfo.IP = device.IPAddress;
+                                knownDevice.DeviceInfo.IP = device.IPAddress;
                             }
                         }
                     }
                     // IP address update
                     if (ipChange)
                     {
-                        Tmp.IPAddress = device.IPAddress;
+                        knownDevice.IPAddress = device.IPAddress;
                     }
                     return null; // Do not display duplicate devices
                 }
@@ -309,13 +309,13 @@ namespace JalveRen.Services
         private async Task InitializeDeviceProcess(Device device, DeviceServiceBase service)
         {
             // Initialize Device
-            var regResult
+            var initResult
                 = await service.InitializeDevice(device, true, IsRegisteringSerialInShipping, (d, r) => _InitializingProgressCallback?.Invoke(d, r));
             // UnknownModelID and Unauthorized are final. Any other failure, or a flagged API
             // error, gets one retry, and the second result is final whatever it is.
-            if ((regResult != InitializeDeviceResult.OK
-                && regResult != InitializeDeviceResult.UnknownModelID
-                && regResult != InitializeDeviceResult.Unauthorized)
+            if ((initResult != InitializeDeviceResult.OK
+                && initResult != InitializeDeviceResult.UnknownModelID
+                && initResult != InitializeDeviceResult.Unauthorized)
                 || device.APIErrorPossibility)
             {
                 // Status is reset to OK so the retry starts from a clean state.
@@ -324,14 +324,14 @@ namespace JalveRen.Services
 
                 _InitializingProgressCallback?.Invoke(device, InitializeDeviceProgress.RetryWait);
                 await Task.Delay(DeviceInitRetryWait);
-                regResult = await service.InitializeDevice(device, true, IsRegisteringSerialInShipping, (d, r) => _InitializingProgressCallback?.Invoke(d, r));
+                initResult = await service.InitializeDevice(device, true, IsRegisteringSerialInShipping, (d, r) => _InitializingProgressCallback?.Invoke(d, r));
             }
 
             // Event
-            _InitializingFinishCallback?.Invoke(device, regResult);
+            _InitializingFinishCallback?.Invoke(device, initResult);
 
             // Only a successful initialization is counted, logged and signalled on the LED.
-            if (regResult == InitializeDeviceResult.OK)
+            if (initResult == InitializeDeviceResult.OK)
             {
                 IncrementCompletedNumber();
 

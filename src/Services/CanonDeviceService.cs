@@ -568,7 +568,7 @@ namespace JalveRen.Services
         /// the upload endpoint to answer. Each stage allows 30 checks, 5 seconds apart, at most 150
         /// seconds. Timing out returns false without any retry.
         /// </summary>
-        private async Task<bool> ChangeModeForUploadApplication2(Device device)
+        private async Task<bool> ChangeModeForUploadApplicationNewModel(Device device)
         {
             return await ExecuteRequest<bool>(device, async (AccessInfo info) =>
             {
@@ -769,7 +769,7 @@ namespace JalveRen.Services
             }
             if (NEW_MODEL_IDS.Contains(device.Model.ID))
             {
-                if (!await ChangeModeForUploadApplication2(device))
+                if (!await ChangeModeForUploadApplicationNewModel(device))
                 {
                     LOGGER.Error("{0} : Failed to change mode", device.Serial);
                     return false;
@@ -946,14 +946,14 @@ namespace JalveRen.Services
             }
             // The token is encrypted once, outside the retry loop, to the fixed
             // CANON_TOKEN_LENGTH.
-            string w = JalveRen.Utils.CanonPasswordEncrypt.Encrypt
+            string encryptedToken = JalveRen.Utils.CanonPasswordEncrypt.Encrypt
                 (device.ServerInfo.DeviceToken, JalveRen.Utils.CanonPasswordEncrypt.CANON_TOKEN_LENGTH);
             return await ExecuteRequest<bool>(device, async (AccessInfo info) =>
             {
                 HttpResponseMessage response = await HttpRequests.GetAsync2(new Uri(
                     String.Format(SET_PARAM_URL, device.IPAddress)
                     + "&za01="
-                    + w), ROOT_USER, info.Password);
+                    + encryptedToken), ROOT_USER, info.Password);
                 if (response.IsSuccessStatusCode)
                 {
                     return true;
@@ -1186,13 +1186,13 @@ namespace JalveRen.Services
                         return InitializeDeviceResult.CatchUnkownException;
                     }
                     var currentVersion = versionAndBuild[1];
-                    var firmwareVersion = await FwManager.GetInstance().GetLatestFWVersion(device.Model.ID);
-                    if (string.IsNullOrEmpty(firmwareVersion))
+                    var latestVersion = await FwManager.GetInstance().GetLatestFWVersion(device.Model.ID);
+                    if (string.IsNullOrEmpty(latestVersion))
                     {
                         return InitializeDeviceResult.CatchUnkownException;
                     }
 
-                    if(firmwareVersion == currentVersion)
+                    if(latestVersion == currentVersion)
                     {
                         if(!(device.DeviceInfo as CanonDeviceSetting).IsEvvoniaFunctionEnabled)
                         {

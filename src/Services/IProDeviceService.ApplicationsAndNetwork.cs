@@ -164,11 +164,11 @@ namespace JalveRen.Services
                 HttpResponseMessage response;
                 // The camera's random value is fetched first and sent back as "Randomnum" in the
                 // same form.
-                var fullRandomValue = await GetRandomParam(device, info);
+                var randomValue = await GetRandomParam(device, info);
 
                 var parameters = new Dictionary<string, string>
                 {
-                    { "Randomnum", fullRandomValue },
+                    { "Randomnum", randomValue },
                 };
 
                 parameters.Add("dhcp", enableDHCP ? "1" : "0");

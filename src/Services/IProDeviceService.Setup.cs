@@ -32,10 +32,10 @@ namespace JalveRen.Services
             return await ExecuteRequest(device, async info =>
             {
                 // step 10-1 ;ランダム値取得
-                var sha256salt = await GetRandomParam(device, info);
+                var randomValue = await GetRandomParam(device, info);
                 // The random value is only checked here; an empty result means the camera is not
                 // answering properly and no mode change is attempted.
-                if (sha256salt.IsNullOrEmpty())
+                if (randomValue.IsNullOrEmpty())
                 {
                     LOGGER.Error("SetDeviceSetting({0}): GetRandomParam failed.", device.Serial);
                     return false;

@@ -120,14 +120,14 @@ namespace JalveRen.Services
         /// </summary>
         public async Task<bool> CanUpgradeVersion(Device device, string newVerStr)
         {
-            var trimmedResponse = await GetFirmwareResponse(device.Model.ID);
-            if(trimmedResponse == null)
+            var firmwareResponse = await GetFirmwareResponse(device.Model.ID);
+            if(firmwareResponse == null)
             {
                 return false;
             }
 
             // 現在のバージョンと同じならアップグレード対象外
-            if (device.DeviceInfo.FirmwareVersion != null && trimmedResponse.Version==device.DeviceInfo.FirmwareVersion.ToString())
+            if (device.DeviceInfo.FirmwareVersion != null && firmwareResponse.Version==device.DeviceInfo.FirmwareVersion.ToString())
             {
                 return false;
             }
@@ -144,19 +144,19 @@ namespace JalveRen.Services
         public override async Task<bool> IsNeedUpgrade(Device device)
         {
             // レスポンスが取得できなかった場合
-            var trimmedResponse = await this.GetFirmwareResponse(device.Model.ID);
-            if (trimmedResponse == null)
+            var firmwareResponse = await this.GetFirmwareResponse(device.Model.ID);
+            if (firmwareResponse == null)
             {
                 return false;
             }
 
             // 現在のバージョンと同じならアップグレード対象外
-            if (device.DeviceInfo.FirmwareVersion!=null && trimmedResponse.Version == device.DeviceInfo.FirmwareVersion.ToString())
+            if (device.DeviceInfo.FirmwareVersion!=null && firmwareResponse.Version == device.DeviceInfo.FirmwareVersion.ToString())
             {
                 return false;
             }
 
-            Version newVer = Version.Of(trimmedResponse.Version);
+            Version newVer = Version.Of(firmwareResponse.Version);
 
             return CheckNormalUpgradable(device, newVer);
         }

@@ -84,22 +84,22 @@ namespace JalveRen.Services
         public bool DiscoverInterface()
         {
             // The list and index map are rebuilt from scratch on every call.
-            NetworkInterface[] neta1 = NetworkInterface.GetAllNetworkInterfaces();
+            NetworkInterface[] adapters = NetworkInterface.GetAllNetworkInterfaces();
             InterfaceList.Clear();
             IndexToInterface.Clear();
 
-            foreach (NetworkInterface adapter in neta1)
+            foreach (NetworkInterface adapter in adapters)
             {
                 // Only adapters that are up and neither loopback nor tunnel are kept.
                 if (adapter.OperationalStatus == OperationalStatus.Up &&
                     adapter.NetworkInterfaceType != NetworkInterfaceType.Loopback &&
                     adapter.NetworkInterfaceType != NetworkInterfaceType.Tunnel)
                 {
-                    IPAddress mask0 = new IPAddress(0);
+                    IPAddress zeroMask = new IPAddress(0);
                     foreach (UnicastIPAddressInformation ip in adapter.GetIPProperties().UnicastAddresses)
                     {
                         // Addresses whose IPv4 mask is all zeros are skipped.
-                        if (!ip.IPv4Mask.Equals(mask0))
+                        if (!ip.IPv4Mask.Equals(zeroMask))
                         {
                             // The IPv4 index identifies the adapter, so only its first address
                             // with a mask is kept and later ones are dropped.

@@ -638,7 +638,7 @@ namespace JalveRen.Services
         /// This posts the raw package bytes as the request body. A response with no content is
         /// treated as unauthorized, so the next password is tried.
         /// </summary>
-        protected async Task<bool> UploadApplication2(Device device, string filePath)
+        protected async Task<bool> UploadApplicationRawBody(Device device, string filePath)
         {
             byte[] data = null;
             using (System.IO.FileStream fileStream = new System.IO.FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read))
@@ -997,7 +997,7 @@ namespace JalveRen.Services
             // The multipart upload is tried first. The raw-body upload runs only if the first one
             // fails.
             if (!await UploadApplication(device, filePath)
-                && !await UploadApplication2(device, filePath))
+                && !await UploadApplicationRawBody(device, filePath))
             {
                 LOGGER.Error("{0} : Failed to upload application", device.Serial);
                 return false;
