@@ -13,8 +13,7 @@ namespace JalveRen.Utils
         {
             uint[] uintArray = StrToUint32Array(password, maxLength);
             var seed = GenerateRandom();
-            var token = ExOrProcess(seed, uintArray);
-            return UInt32ArrayToPassString(token);
+            return UInt32ArrayToPassString(ExOrProcess(seed, uintArray));
         }
 
         private static uint GenerateRandom()
@@ -42,18 +41,17 @@ namespace JalveRen.Utils
                 {
                     Array.Reverse(tmp);
                 }
-                var value = BitConverter.ToUInt32(tmp, 0);
-                array[i] = value;
+                array[i] = BitConverter.ToUInt32(tmp, 0);
                 j += 4;
             }
             return array;
         }
 
-        private static uint[] ExOrProcess(uint A0, uint[] passAsUInt32)
+        private static uint[] ExOrProcess(uint seed, uint[] passAsUInt32)
         {
            uint[] result = new uint[passAsUInt32.Length + 1];
-            result[0] = A0;
-            var before = A0;
+            result[0] = seed;
+            var before = seed;
             int count = 1;
             foreach (uint item in passAsUInt32)
             {
@@ -73,8 +71,7 @@ namespace JalveRen.Utils
                 {
                     Array.Reverse(buf);
                 }
-                var tmp = BitConverter.ToString(buf).Replace("-", string.Empty);
-                result += tmp;
+                result += BitConverter.ToString(buf).Replace("-", string.Empty);
             }
             return result.ToLower();
         }
