@@ -176,8 +176,7 @@ namespace JalveRen.Models
             }
 
             /// <summary>
-            /// Settings written to the camera when it is initialized. No vendor's services show
-            /// any, so it is empty.
+            /// Settings written to the camera when it is initialized; the base setting has none.
             /// </summary>
             public virtual Dictionary<string, string> GetDefaultSetting()
             {

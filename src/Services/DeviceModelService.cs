@@ -80,10 +80,10 @@ namespace JalveRen.Services
             {
                 return Model.UNKNOWN;
             }
-            IdModelMap.TryGetValue(Parse(name), out model);
+            IdModelMap.TryGetValue(Normalize(name), out model);
 
             if (model == null) {
-                DescriptionModelMap.TryGetValue(Parse(name), out model);
+                DescriptionModelMap.TryGetValue(Normalize(name), out model);
             }
             return model ?? Model.UNKNOWN;
         }
@@ -125,10 +125,10 @@ namespace JalveRen.Services
                         continue;
                     }
                     Models.Add(model);
-                    IdModelMap.Add(Parse(model.ID), model);
+                    IdModelMap.Add(Normalize(model.ID), model);
                     foreach (var desc in ParseDescription(model.Description, model.VendorID))
                     {
-                        var d = Parse(desc);
+                        var d = Normalize(desc);
                         // This one description is stored under a shorter key.
                         if (d == "AXISP12THERMALNETWORKCAMERA")
                         {
@@ -151,7 +151,7 @@ namespace JalveRen.Services
         /// <summary>
         /// Normalises for matching, e.g. " axis p-1 2 " becomes "AXISP12". Null stays null.
         /// </summary>
-        private static string Parse(string str)
+        private static string Normalize(string str)
         {
             if (str == null)
             {

@@ -183,11 +183,11 @@ namespace JalveRen.Services
 
         /// <summary>
         /// Picks the highest firmware version from the full list whose major number is 1, or 2 when
-        /// islh is set. The version is taken from the second segment of the file path, so
+        /// isLocalHybrid is set. The version is taken from the second segment of the file path, so
         /// "x/2.1.0/fw.bin" yields 2.1.0. Returns an empty string when nothing matches and null
         /// when the request fails.
         /// </summary>
-        public static async Task<string> GetLatestFirmwareAwsPathFromList(string modelID, bool islh = false)
+        public static async Task<string> GetLatestFirmwareAwsPathFromList(string modelID, bool isLocalHybrid = false)
         {
             using (var client = new HttpClient())
             {
@@ -204,11 +204,11 @@ namespace JalveRen.Services
 
                         string latestFirmwarePath = "";
                         Models.Version latestVersion = null;
-                        int majorFinder = 1;
+                        int targetMajor = 1;
 
-                        if (islh)
+                        if (isLocalHybrid)
                         {
-                            majorFinder = 2;
+                            targetMajor = 2;
                         }
 
                         foreach (var c in res.List)
@@ -225,7 +225,7 @@ namespace JalveRen.Services
 
                                     // Entries whose version segment does not parse are skipped, as
                                     // are those with the wrong major number.
-                                    if (version != null && version.Major == majorFinder)
+                                    if (version != null && version.Major == targetMajor)
                                     {
                                         // The first match is taken outright; after that a file
                                         // replaces it only when its version compares strictly
