@@ -115,8 +115,7 @@ namespace JalveRen.Services
                     if (!await CheckDeviceProcess(device, service)) { return; }
 
                     // IP設定
-                    bool res = await IPSetting(device, service);
-                    if (res)
+                    if (await IPSetting(device, service))
                     {
                         WorklogManager.GetInstance().Logging(device, WorklogManager.FormatSelect.IPSetting);
                     }

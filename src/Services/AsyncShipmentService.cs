@@ -53,7 +53,7 @@ namespace JalveRen.Services
         /// Restarted in Start, so elapsed time is measured from when discovery starts.
         /// </summary>
         private Stopwatch BootWaitStartCounter = new Stopwatch();
-        private static readonly long BootWaitStartTime = (long)(2 * 1000);
+        private static readonly long BootWaitStartTime = 2 * 1000;
         /// <summary>
         /// BootWaitStartTime is 2000 ms after Start; BootWait is a 10000 ms delay per device.
         /// </summary>
@@ -63,11 +63,11 @@ namespace JalveRen.Services
         /// least 45 s before giving up.
         /// </summary>
         private static readonly int DeviceCheckRetryMax = 10;
-        private static readonly int DeviceCheckRetryWait = (int)5 * 1000;
+        private static readonly int DeviceCheckRetryWait = 5 * 1000;
         /// <summary>
         /// Initialization is retried at most once, after this 20 s wait.
         /// </summary>
-        private static readonly int DeviceInitRetryWait = (int)20 * 1000;
+        private static readonly int DeviceInitRetryWait = 20 * 1000;
         //serial registration dialog OK button is pressed at supplier
         public bool IsRegisteringSerialInShipping { get; set; } = true;
         // Discover State

@@ -395,8 +395,7 @@ namespace JalveRen.Services
 
                     try
                     {
-                        var result = await func.Invoke(tryInfo);
-                        return result;
+                        return await func.Invoke(tryInfo);
                     }
                     catch (UnauthorizedDeviceAccessException)
                     {
@@ -429,7 +428,7 @@ namespace JalveRen.Services
             // Stays true unless the camera answered with either success or 401. Other outcomes
             // leave it set for callers to inspect.
             device.APIErrorPossibility = true;
-            var deviceSetting = await ExecuteRequest<Device.DeviceSetting>(device, async (AccessInfo info) =>
+            return await ExecuteRequest<Device.DeviceSetting>(device, async (AccessInfo info) =>
             {
                 HttpResponseMessage response = await HttpRequests.GetAsync2(new Uri(
                                     String.Format(GET_PARAM_URL, device.IPAddress) +
@@ -501,7 +500,6 @@ namespace JalveRen.Services
                 }
                 throw ErrorDeviceAccessException.Instance;
             }, Device.DeviceSetting.CreateForbidden());
-            return deviceSetting;
         }
 
         #endregion

@@ -222,8 +222,7 @@ namespace JalveRen.Services
         {
             var service = DiscoverServiceFactory.Factory(VENDOR);
             service.ProgressUpdate += ProgressCallback;
-            var discoveredDevice = default(IDiscoveredDevice);
-            discoveredDevice = await service.DiscoverAddress(ip, ROOT_USER, DEFAULT_ROOT_PASSWORD);
+            var discoveredDevice = await service.DiscoverAddress(ip, ROOT_USER, DEFAULT_ROOT_PASSWORD);
             if (discoveredDevice != null)
             {
                 return new Device()

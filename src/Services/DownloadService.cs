@@ -30,10 +30,9 @@ namespace JalveRen.Services
 
             var ret = false;
 
-            var semaphore = new SemaphoreSlim(1, 1);
             // Only the first caller's semaphore is stored, so concurrent downloads of one path all
             // wait on the same lock and only one of them writes the file.
-            var sem = DLLockers.GetOrAdd(path, semaphore);
+            var sem = DLLockers.GetOrAdd(path, new SemaphoreSlim(1, 1));
 
             // NOTE Mutual exclusion of Download.
             await sem.WaitAsync();

@@ -137,8 +137,7 @@ namespace JalveRen.Services
                 {
                     if (response.IsSuccessStatusCode)
                     {
-                        var res = await HttpRequests.ParseJsonResponse<FirmwareResponse>(response);
-                        return res;
+                        return await HttpRequests.ParseJsonResponse<FirmwareResponse>(response);
                     }
                     else
                     {
@@ -168,8 +167,7 @@ namespace JalveRen.Services
                 {
                     if (response.IsSuccessStatusCode)
                     {
-                        var res = await HttpRequests.ParseJsonResponse<FirmwareResponse>(response);
-                        return res;
+                        return await HttpRequests.ParseJsonResponse<FirmwareResponse>(response);
                     }
                     else
                     {
@@ -409,10 +407,9 @@ namespace JalveRen.Services
 					                // The total is re-read on every page, so the end point follows
 					                // the latest reported value.
 					                max = System.Math.Min(res.Total, CONTRACT_USERS_LIMIT);
-					                var count = res.Count;
 					                // Continues from the server's offset and count rather than the
 					                // requested ones.
-					                offset  = res.Offset + count;
+					                offset  = res.Offset + res.Count;
 
 					                retList.AddRange(res.Users.ToList());
 				                }
@@ -759,8 +756,7 @@ namespace JalveRen.Services
             {
                 if (response.IsSuccessStatusCode)
                 {
-                    var res = await HttpRequests.ParseJsonResponse<SystemFirmwareResponse>(response);
-                    return res;
+                    return await HttpRequests.ParseJsonResponse<SystemFirmwareResponse>(response);
                 }
                 else
                 {
@@ -792,8 +788,7 @@ namespace JalveRen.Services
             {
                 if (response.IsSuccessStatusCode)
                 {
-                    var res = await HttpRequests.ParseJsonResponse<SystemFirmwareResponse>(response);
-                    return res;
+                    return await HttpRequests.ParseJsonResponse<SystemFirmwareResponse>(response);
                 }
                 else
                 {

@@ -137,8 +137,7 @@ namespace JalveRen.Services
         {
             async Task<bool> DoRequest(AccessInfo info)
             {
-                string index = device.DeviceInfo.EvvoniaClientIndex;
-                if (await RemoveExtApplication(index, device.IPAddress, ROOT_USER, info.Password))
+                if (await RemoveExtApplication(device.DeviceInfo.EvvoniaClientIndex, device.IPAddress, ROOT_USER, info.Password))
                 {
                     // Both fields are cleared only after a successful removal, so the next upload
                     // takes the install path.

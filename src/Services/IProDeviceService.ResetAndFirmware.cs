@@ -96,13 +96,12 @@ namespace JalveRen.Services
                 {
                     if (response.IsSuccessStatusCode)
                     {
-                        IProDeviceService.GetApplicationResponse jsonObject = new IProDeviceService.GetApplicationResponse();
+                        IProDeviceService.GetApplicationResponse jsonObject;
                         DataContractJsonSerializer ds = new DataContractJsonSerializer(typeof(IProDeviceService.GetApplicationResponse));
                         using (var stream = (await response.Content.ReadAsStreamAsync()))
                         {
                             jsonObject = (IProDeviceService.GetApplicationResponse)ds.ReadObject(stream);
                         }
-                        ds = null;
 
                         // CLIENT_APP_NAMEと一致するアプリは対象外とし、それ以外を削除
                         for (int i = 0; i < jsonObject.appCount; i++)
@@ -196,8 +195,7 @@ namespace JalveRen.Services
                         stream.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
                         content.Add(stream);
 
-                        string initialValue = initialize ? "1" : "0";
-                        using (var init = new StringContent(initialValue))
+                        using (var init = new StringContent(initialize ? "1" : "0"))
                         {
                             content.Add(init, "\"initial\"");
                             using (var rStr = new StringContent(rand))

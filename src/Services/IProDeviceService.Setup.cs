@@ -198,8 +198,6 @@ namespace JalveRen.Services
                 return false;
             }
 
-            var strjson = data;
-
             // The data string goes into the query string unchanged, so its size is limited by what
             // the camera accepts in a URL.
             return await ExecuteRequest(device, async info =>
@@ -210,7 +208,7 @@ namespace JalveRen.Services
                         .AppendParameter("methodName", "sendDataToAdamApplication")
                         .AppendParameter("installId", installId)
                         .AppendParameter("s_appDataType", "0")
-                        .AppendParameter("s_appData", strjson)
+                        .AppendParameter("s_appData", data)
                         .Build("&"))
                     , ROOT_USER, info.Password);
 

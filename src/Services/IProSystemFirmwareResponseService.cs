@@ -132,9 +132,7 @@ namespace JalveRen.Services
                 return false;
             }
 
-            Version newVer = Version.Of(newVerStr);
-
-            return CheckNormalUpgradable(device, newVer);
+            return CheckNormalUpgradable(device, Version.Of(newVerStr));
         }
 
         /// <summary>
@@ -156,9 +154,7 @@ namespace JalveRen.Services
                 return false;
             }
 
-            Version newVer = Version.Of(firmwareResponse.Version);
-
-            return CheckNormalUpgradable(device, newVer);
+            return CheckNormalUpgradable(device, Version.Of(firmwareResponse.Version));
         }
 
 
@@ -214,8 +210,7 @@ namespace JalveRen.Services
         {
             // GetOrAdd keeps the semaphore already stored for the model, so this new one is used
             // only on the first call for that model.
-            var newLocker = new SemaphoreSlim(1, 1);
-            var sem = DLLockers.GetOrAdd(modelId, newLocker);
+            var sem = DLLockers.GetOrAdd(modelId, new SemaphoreSlim(1, 1));
             await sem.WaitAsync();
             try
             {

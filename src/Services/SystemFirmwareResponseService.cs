@@ -85,10 +85,9 @@ namespace JalveRen.Services
             {
                 return null;
             }
-            var tmp = new SemaphoreSlim(1, 1);
             // The new semaphore is discarded if another caller already added one for this model.
-            var semaphoreKey = DLLockers.GetOrAdd(modelId, tmp);
-            await semaphoreKey.WaitAsync();
+            var sem = DLLockers.GetOrAdd(modelId, new SemaphoreSlim(1, 1));
+            await sem.WaitAsync();
             try
             {
                 if (!Responses.ContainsKey(modelId))
@@ -114,7 +113,7 @@ namespace JalveRen.Services
             }
             finally
             {
-                semaphoreKey.Release();
+                sem.Release();
             }
 
             if (Responses.ContainsKey(modelId))

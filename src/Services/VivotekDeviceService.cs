@@ -265,8 +265,7 @@ namespace JalveRen.Services
                 // instead.
                 var svr = DiscoverServiceFactory.Factory(VENDOR);
                 svr.ProgressUpdate += ProgressCallback;
-                IDiscoveredDevice discovered = null;
-                discovered = await svr.DiscoverAddress(ip, ROOT_USER, DEFAULT_ROOT_PASSWORD, 1000);
+                IDiscoveredDevice discovered = await svr.DiscoverAddress(ip, ROOT_USER, DEFAULT_ROOT_PASSWORD, 1000);
                 if (discovered != null)
                 {
                     result = new Device()
@@ -1127,8 +1126,6 @@ namespace JalveRen.Services
                 {
                     LOGGER.Info(responseMessage.ToString());
                     XmlSerializer serializer = new XmlSerializer(typeof(WlanScan2Response));
-                    var emptyNameSpace = new XmlSerializerNamespaces();
-                    emptyNameSpace.Add(String.Empty, String.Empty);
                     var response = serializer.Deserialize(await responseMessage.Content.ReadAsStreamAsync()) as WlanScan2Response;
                     var infos = new List<WifiInfo>();
                     foreach (var wlan in response.Success.ScanSuccess.Nets)

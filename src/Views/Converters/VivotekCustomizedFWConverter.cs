@@ -24,8 +24,7 @@ namespace JalveRen.Views.Converters
             if (value == null) return UnknownString;
             Device.DeviceSetting setting = (Device.DeviceSetting)value;
             if (setting.Vendor != DeviceVendor.VIVOTEK) return UnknownString;
-            VivotekDeviceSetting viv = setting as VivotekDeviceSetting;
-            VivotekDeviceSetting.VIVO_FIRM_CUSTOMIZED_ID fwType = viv.FirmCustomizedId;
+            VivotekDeviceSetting.VIVO_FIRM_CUSTOMIZED_ID fwType = (setting as VivotekDeviceSetting).FirmCustomizedId;
             if (fwType == VivotekDeviceSetting.VIVO_FIRM_CUSTOMIZED_ID.Unknown) return UnknownString;
             if (fwType != VivotekDeviceSetting.VIVO_FIRM_CUSTOMIZED_ID.None) return CustomizedString;
             else return NonCustomizedString;

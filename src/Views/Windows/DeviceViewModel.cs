@@ -175,8 +175,7 @@ namespace JalveRen.Views.Windows
                 string upRes = Encoding.UTF8.GetString(result.Item2).Trim();
                 if (upRes != "OK")
                 {
-                    string uploadFailedText = "アップロード失敗 返信 : " + upRes;
-                    StateText.Value = uploadFailedText;
+                    StateText.Value = "アップロード失敗 返信 : " + upRes;
                     observer?.OnCompleted();
                     return;
                 }
