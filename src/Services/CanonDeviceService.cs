@@ -102,13 +102,13 @@ namespace JalveRen.Services
                                     String.Format("{0},{1}",
                                         CanonDeviceSetting.MODEL_NAME,
                                         CanonDeviceSetting.SERIAL_NUMBER));
-                var response = await HttpRequests.GetAsync2(getModelAndSerialUrl, "admin", "Password");
+                var response = await HttpRequests.GetAsync2(getModelAndSerialUrl, ROOT_USER, DEFAULT_ROOT_PASSWORD);
                 if (response.IsSuccessStatusCode)
                 {
                     var parsedResponse = ParseParamString(await response.Content.ReadAsStringAsync());
                     string model;
                     string serial;
-                    if (parsedResponse.TryGetValue("ra00", out model) && parsedResponse.TryGetValue("ra12", out serial))
+                    if (parsedResponse.TryGetValue(CanonDeviceSetting.MODEL_NAME, out model) && parsedResponse.TryGetValue(CanonDeviceSetting.SERIAL_NUMBER, out serial))
                     {
                         device = new Device
                         {
@@ -120,13 +120,13 @@ namespace JalveRen.Services
                 }
                 else
                 {
-                    response = await HttpRequests.GetAsync2(getModelAndSerialUrl, "admin", "!Password");
+                    response = await HttpRequests.GetAsync2(getModelAndSerialUrl, ROOT_USER, "!Password");
                     if (response.IsSuccessStatusCode)
                     {
                         var parsedResponse = ParseParamString(await response.Content.ReadAsStringAsync());
                         string model;
                         string initialSerial;
-                        if (parsedResponse.TryGetValue("ra00", out model) && parsedResponse.TryGetValue("ra12", out initialSerial))
+                        if (parsedResponse.TryGetValue(CanonDeviceSetting.MODEL_NAME, out model) && parsedResponse.TryGetValue(CanonDeviceSetting.SERIAL_NUMBER, out initialSerial))
                         {
                             device = new Device
                             {
@@ -193,7 +193,7 @@ namespace JalveRen.Services
                                             String.Format("{0},{1}",
                                                 CanonDeviceSetting.MODEL_NAME,
                                                 CanonDeviceSetting.SERIAL_NUMBER));
-                        var response = await HttpRequests.GetAsync2(uriModelAndSerial, "admin", "Password");
+                        var response = await HttpRequests.GetAsync2(uriModelAndSerial, ROOT_USER, DEFAULT_ROOT_PASSWORD);
                         if (response.IsSuccessStatusCode && response.Content != null)
                         {
                             var parsedResponse = ParseParamString(await response.Content.ReadAsStringAsync());
@@ -202,7 +202,7 @@ namespace JalveRen.Services
                             string serial;
                             // Both keys are needed. A response with only one of them skips this
                             // camera without logging the error below.
-                            if (!parsedResponse.TryGetValue("ra00", out model) || !parsedResponse.TryGetValue("ra12", out serial))
+                            if (!parsedResponse.TryGetValue(CanonDeviceSetting.MODEL_NAME, out model) || !parsedResponse.TryGetValue(CanonDeviceSetting.SERIAL_NUMBER, out serial))
                             {
                                 continue;
                             }
@@ -218,14 +218,14 @@ namespace JalveRen.Services
                         }
                         else
                         {
-                            response = await HttpRequests.GetAsync2(uriModelAndSerial, "admin", "!Password");
+                            response = await HttpRequests.GetAsync2(uriModelAndSerial, ROOT_USER, "!Password");
                             if (response.IsSuccessStatusCode)
                             {
                                 var parsedResponse = ParseParamString(await response.Content.ReadAsStringAsync());
 
                                 string model;
                                 string initialSerial;
-                                if (!parsedResponse.TryGetValue("ra00", out model) || !parsedResponse.TryGetValue("ra12", out initialSerial))
+                                if (!parsedResponse.TryGetValue(CanonDeviceSetting.MODEL_NAME, out model) || !parsedResponse.TryGetValue(CanonDeviceSetting.SERIAL_NUMBER, out initialSerial))
                                 {
                                     continue;
                                 }

@@ -1220,7 +1220,7 @@ namespace JalveRen.Services
                     {Device.DeviceSetting.VIVOTEK_PARAMETER_PASSWORD_INDEX, "0"},
                     {Device.DeviceSetting.VIVOTEK_PARAMETER_PASSWORD, password},
                     {Device.DeviceSetting.VIVOTEK_PARAMETER_PASSWORD_CONFIRM, password},
-                    {Device.DeviceSetting.VIVOTEK_PARAMETER_PASSWORD_USERNAME, "root"},
+                    {Device.DeviceSetting.VIVOTEK_PARAMETER_PASSWORD_USERNAME, ROOT_USER},
                     {Device.DeviceSetting.VIVOTEK_PARAMETER_ACCOUNT_CGI_METHOD, "edit"}
                 };
 
