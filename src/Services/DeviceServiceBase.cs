@@ -369,12 +369,12 @@ namespace JalveRen.Services
             {
                 device.DeviceInfo = await GetDeviceSetting(device);
             }
-            catch (TaskCanceledException tce)
+            catch (TaskCanceledException)
             {
                 LOGGER.Error("Timeout");
                 return CheckDeviceInfoResult.Timeout;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 LOGGER.Error("Unknown Exception");
                 return CheckDeviceInfoResult.CatchUnknownException;
@@ -409,12 +409,12 @@ namespace JalveRen.Services
                     // tries before the default password.
                     device.DeviceInfo = await GetDeviceSetting(device);
                 }
-                catch (TaskCanceledException tce)
+                catch (TaskCanceledException)
                 {
                     LOGGER.Error("Timeout");
                     return CheckDeviceInfoResult.Timeout;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     LOGGER.Error("Unknown Exception");
                     return CheckDeviceInfoResult.CatchUnknownException;
@@ -631,7 +631,7 @@ namespace JalveRen.Services
                 }
                 return InitializeDeviceResult.OK;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Any exception here, including cancellation, becomes CatchUnkownException.
                 return InitializeDeviceResult.CatchUnkownException;

@@ -355,7 +355,7 @@ namespace JalveRen.Services
                     {
                         break;
                     }
-                    catch (ErrorDeviceAccessException ex)
+                    catch (ErrorDeviceAccessException)
                     {
                         await Task.Delay(1000);
                         continue;
