@@ -88,13 +88,13 @@ namespace JalveRen.Views.Windows
             this.FixedIPSettingEnabled(true);
         }
 
-        private void FixedIPSettingEnabled(bool e)
+        private void FixedIPSettingEnabled(bool enabled)
         {
-            this.IPAddressText.IsEnabled = e;
-            this.SubnetMaskText.IsEnabled = e;
-            this.DefaultGatewayText.IsEnabled = e;
-            this.PrimaryDNSText.IsEnabled = e;
-            this.SecondaryDNSText.IsEnabled = e;
+            this.IPAddressText.IsEnabled = enabled;
+            this.SubnetMaskText.IsEnabled = enabled;
+            this.DefaultGatewayText.IsEnabled = enabled;
+            this.PrimaryDNSText.IsEnabled = enabled;
+            this.SecondaryDNSText.IsEnabled = enabled;
         }
 
         public void SetCurrentConfig(Device device)
