@@ -33,7 +33,7 @@ namespace JalveRen.Services
         private DiscoverServiceBase DeviceDiscover;
         // NetworkInterfaceService
         public NetworkInterfaceService NetIfService { get; set; }
-        // Onvif Device Discoverd Device List
+        // Onvif Device Discovered Device List
         protected ConcurrentDictionary<string, JalveRen.Models.Device> DiscoveredDevices
             = new ConcurrentDictionary<string, JalveRen.Models.Device>();
         // Device Process Task
